@@ -1,0 +1,17 @@
+using BranelorLogger;
+using System;
+
+namespace Motion.Platform
+{
+    internal static class PlatformStateFactory
+    {
+        /// <summary>
+        /// The version is only logged; the same PlatformState type is always returned.
+        /// </summary>
+        internal static PlatformStateBase Create(int stateMachineVesion)
+        {
+            BranelorLog.Log.Debug($"Platform State Machine Version: {stateMachineVesion}");
+            return new PlatformState();
+        }
+    }
+}

@@ -1,0 +1,17 @@
+namespace API.ViewModelServer
+{
+    public enum ModalMessageStyle
+    {
+        Affirmative,
+        AffirmativeNegative,
+        AffirmativeNegativeAuxiliary
+    }
+
+    public enum ModalMessageResponse
+    {
+        Affirmative,
+        Negative,
+        Auxiliary,
+        Invalid
+    }
+}

@@ -1,0 +1,16 @@
+using BranelorLogger;
+
+namespace Controls.Platform
+{
+	internal static class PlatformStateFactory
+	{
+		/// <summary>
+		/// The version is only logged; every version gets the same PlatformState.
+		/// </summary>
+		internal static PlatformStateBase Create(int stateMachineVesion)
+		{
+			BranelorLog.Log.Debug($"Platform State Machine Version: {stateMachineVesion}");
+			return new PlatformState();
+		}
+	}
+}
