@@ -103,26 +103,26 @@ namespace BranelorLogger
 
         /// <summary>
         /// Builds &lt;LocalAppData&gt;\RenmeZa&lt;LogFolder&gt; and creates both loggers. The
-        /// folder and file names already start with a backslash, so plain concatenation forms the
-        /// paths.
+        /// folder and file names start with a backslash, which is dropped when the paths are
+        /// combined.
         /// </summary>
         public void Initialize(bool isHighFreqLogging)
         {
             // Get Local%\AppData folder and create log folder under RenmeZa company folder
-            var logFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + RenmeZaFolder;
+            var logFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), RenmeZaFolder.TrimStart('\\'));
             if (!Directory.Exists(logFolderPath))
             {
                 Directory.CreateDirectory(logFolderPath);
             }
 
-            _logFolderPath = logFolderPath + LogFolder;
+            _logFolderPath = Path.Combine(logFolderPath, LogFolder.TrimStart('\\'));
             if (!Directory.Exists(_logFolderPath))
             {
                 Directory.CreateDirectory(_logFolderPath);
             }
 
-            _mainLogPath = _logFolderPath + MainLogName;
-            _highFreqLogPath = _logFolderPath + HighFreqLogName;
+            _mainLogPath = Path.Combine(_logFolderPath, MainLogName.TrimStart('\\'));
+            _highFreqLogPath = Path.Combine(_logFolderPath, HighFreqLogName.TrimStart('\\'));
 
             // Each log rolls daily and also once a file reaches 100000000 bytes (about 100 MB).
             // Only the 5 newest files are kept.
@@ -182,7 +182,7 @@ namespace BranelorLogger
         /// </summary>
         public void WriteBytes(string fileName, byte[] byteStream)
         {
-            using var writer = new StreamWriter(_logFolderPath + "\\" + fileName, false);
+            using var writer = new StreamWriter(Path.Combine(_logFolderPath, fileName), false);
             writer.BaseStream.Write(byteStream, 0, byteStream.Length);
             writer.Flush();
             writer.Close();

@@ -17,7 +17,26 @@ namespace API.ViewModelCommon
         TextboxUpdated = 2,
         NumericalUpdated = 3,
         ItemSelected = 4,
-        ToggleSwitched = 5
+        ToggleSwitched = 5,
+
+        /// <summary>
+        /// The names the view models, the server, the client and the UI use for the same actions.
+        /// </summary>
+        Connection = ViewModelRequest,
+        LoadComplete = ViewModelRequest,
+        PushButton = ButtonClicked,
+        Click = ButtonClicked,
+        ButtonPress = ButtonClicked,
+        TextBox = TextboxUpdated,
+        Input = TextboxUpdated,
+        SetText = TextboxUpdated,
+        NumericalUpdate = NumericalUpdated,
+        Change = NumericalUpdated,
+        SetValue = NumericalUpdated,
+        Select = ItemSelected,
+        SetItem = ItemSelected,
+        Toggle = ToggleSwitched,
+        ToggleOnOffValue = ToggleSwitched
     }
     
     public enum ValueType
@@ -28,6 +47,7 @@ namespace API.ViewModelCommon
         Integer = 0,
         Double = 1,
         Boolean = 2,
-        String = 3
+        String = 3,
+        Bool = Boolean
     }
 }
