@@ -99,6 +99,13 @@ namespace RenmeZa
             }
         }
 
-        public override Task StopAsync(CancellationToken cancellationToken) => base.StopAsync(cancellationToken);
+        public override Task StopAsync(CancellationToken cancellationToken)
+        {
+            // A host stop (Ctrl+C) stops the manager here; a stop the manager asked for has
+            // already stopped it on _stopThread.
+            if (_stopThread == null)
+                _viewModelManager.Stop();
+            return base.StopAsync(cancellationToken);
+        }
     }
 }

@@ -103,7 +103,7 @@ namespace Motion.Signal.Codemasters
             }
 
             // The header must fit before the packet id byte and the index byte are read. Both lie
-            // inside even the 24-byte header.
+            // inside the header.
             if (e.Data.Length < _headerOffset)
                 return;
 
@@ -112,7 +112,7 @@ namespace Motion.Signal.Codemasters
             {
                 // The car record starts after the header. Example: 2023 format, index 2, gives 29
                 // + 120 = 149.
-                int playerCarIndexOffset = _headerOffset + e.Data[22] * 60;
+                int playerCarIndexOffset = _headerOffset + e.Data[_headerOffset - 2] * 60;
                 // 18 bytes cover speed at +0, gear at +15 and RPM at +16..+17.
                 if (!HasBytes(e.Data, playerCarIndexOffset, 18))
                     return;
@@ -122,7 +122,7 @@ namespace Motion.Signal.Codemasters
                 _engineRPM = BitConverter.ToUInt16(e.Data, playerCarIndexOffset + 16);
             }
             // Motion
-            else if (e.Data[_packetId] == 0 && HasBytes(e.Data, _headerOffset + e.Data[22] * 60, 60)) // PacketId 
+            else if (e.Data[_packetId] == 0 && HasBytes(e.Data, _headerOffset + e.Data[_headerOffset - 2] * 60, 60)) // PacketId 
                 base.OnData(this, e);
         }
 
@@ -135,7 +135,7 @@ namespace Motion.Signal.Codemasters
         {
             // _headerOffset is set by the same datagram just before base.OnData, so it matches
             // this buffer.
-            int playerCarIndexOffset = _headerOffset + buffer[22] * 60;
+            int playerCarIndexOffset = _headerOffset + buffer[_headerOffset - 2] * 60;
 
             double surge = BitConverter.ToSingle(buffer, playerCarIndexOffset + 40);
             double sway = -BitConverter.ToSingle(buffer, playerCarIndexOffset + 36);

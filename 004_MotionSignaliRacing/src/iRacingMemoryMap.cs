@@ -199,7 +199,8 @@ namespace Motion.Signal.iRacing
 
                 // This throws when the map does not exist; the catch turns that into a not-ready
                 // result so the loop can retry.
-                _mmf = MemoryMappedFile.OpenExisting(MemMapFileName);
+                _mmf = OperatingSystem.IsWindows() ? MemoryMappedFile.OpenExisting(MemMapFileName)
+                    : MemoryMappedFile.CreateFromFile(new System.IO.FileStream("/dev/shm/" + MemMapFileName.Replace(@"Local\", ""), System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite), null, 0, MemoryMappedFileAccess.ReadWrite, System.IO.HandleInheritability.None, false);
                 if (_mmf != null)
                 {
                     _mmva = _mmf.CreateViewAccessor();
@@ -213,7 +214,7 @@ namespace Motion.Signal.iRacing
             }
             catch
             {
-                BranelorLog.Log.HighFreqLog.Debug("iRacing memory map not ready");
+                BranelorLog.HighFreqLog.Debug("iRacing memory map not ready");
             }
 
             return result;

@@ -8,7 +8,7 @@ using Motion.Signal.Common.Plugins;
 
 namespace Motion.Signal.RF2
 {
-    public class RF2 : Common.DataStream.MemoryMappedMotion
+    public class RF2 : Common.DataStream.MemoryMappedMotion, Common.IMotionSignal, IPlugin
     {
         readonly Common.MotionDataEventArgs _motionData;
         readonly PluginLoader _pluginLoader;

@@ -1,8 +1,6 @@
 using Motion.Signal.Common;
 using Motion.Signal.Common.Algorithms;
-using Motion.Signal.Common.INIParser;
 using Motion.Signal.Common.Plugins;
-using Motion.Signal.Common.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO.MemoryMappedFiles;
@@ -108,9 +106,9 @@ namespace Motion.Signal.XPlane
 
         protected override void AddMotionData(byte[] buffer, int idIncrement)
         {
-            // The shared-memory time field is in seconds. Multiplying by 1000 gives ms, so 1.5 s
-            // becomes 1500.
-            double time = BitConverter.ToSingle(buffer, 4) * 1000.0;
+            // The frame's delta time counts the id steps at the game rate: 2 steps at 100 Hz give
+            // 20 ms.
+            double time = idIncrement * 1000.0 / GameFrequency;
             
             float _groundspeedPitch = BitConverter.ToSingle(buffer, 56);
             double pitch = BitConverter.ToSingle(buffer, 8);
@@ -127,7 +125,6 @@ namespace Motion.Signal.XPlane
             MotionAlgorithms.AddSpeedMps(_groundspeedPitch);
             MotionAlgorithms.Calculate(time, IsFirstMotionData);
 
-            // The time in ms is cast to ushort, so it wraps every 65536 ms; 70000 ms becomes 4464.
             // Heave is scaled by 39.3701, converting metres to inches.
             _motionData.SetData((ushort)time,
                                 MotionAlgorithms.Heave * 39.3701,

@@ -103,7 +103,7 @@ namespace Motion.Platform
         private void OnRequestEmbedCommand(object sender, EmbedCommandEventArgs e)
         {
             // Only a software reset is acted on; any other command is ignored.
-            if (e.Command == SrtaCommands.SWRESET)
+            if (e.Command == SrtaCommands.ResetBoard)
             {
                 _srtaProcessor.ResetBoard();
                 return;

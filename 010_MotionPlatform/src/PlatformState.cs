@@ -119,8 +119,9 @@ namespace Motion.Platform
                 lock (_waitLocker)
                 {
                     // Blocks until a request or shutdown; spurious wakeups also start a timed
-                    // check.
-                    System.Threading.Monitor.Wait(_waitLocker);
+                    // check. The flag is checked first, so a Stop while the thread was busy is not missed.
+                    if (!_waitShutdownRequest)
+                        System.Threading.Monitor.Wait(_waitLocker);
                     if (_waitShutdownRequest)
                         break;
                 }
@@ -230,27 +231,27 @@ namespace Motion.Platform
             switch (currentState)
             {
                 case PlatformStates.TurningOn:
-                    if(embedState == SRTA.EmbedMotionStates.PRE_STANDBY)
-                        RequestState(SRTA.EmbedMotionStates.PRE_ACTIVE);
-                    else if(embedState == SRTA.EmbedMotionStates.ALARM_LANDED || embedState == SRTA.EmbedMotionStates.RESET_ALARM)
-                        RequestState(SRTA.EmbedMotionStates.LOW_PRESSURE);
+                    if(embedState == SRTA.EmbedMotionStates.Homed)
+                        RequestState(SRTA.EmbedMotionStates.Stancing);
+                    else if(embedState == SRTA.EmbedMotionStates.Shutdown || embedState == SRTA.EmbedMotionStates.Initialize)
+                        RequestState(SRTA.EmbedMotionStates.Homing);
                     break;
                 case PlatformStates.TurningOff:
-                    if(embedState == SRTA.EmbedMotionStates.STOPPING || embedState == SRTA.EmbedMotionStates.ACTIVE)
-                        RequestState(SRTA.EmbedMotionStates.PRE_READY);
-                    else if(embedState == SRTA.EmbedMotionStates.ALARM_LANDED || embedState == SRTA.EmbedMotionStates.ERROR)
-                        RequestState(SRTA.EmbedMotionStates.LOW_PRESSURE);
+                    if(embedState == SRTA.EmbedMotionStates.Motion || embedState == SRTA.EmbedMotionStates.Stanced)
+                        RequestState(SRTA.EmbedMotionStates.Landing);
+                    else if(embedState == SRTA.EmbedMotionStates.Shutdown || embedState == SRTA.EmbedMotionStates.Fault)
+                        RequestState(SRTA.EmbedMotionStates.Homing);
                     break;
                 case PlatformStates.Rebooting:
-                    RequestCommand(SRTA.SrtaCommands.SWRESET);
+                    RequestCommand(SRTA.SrtaCommands.ResetBoard);
                     break;
             }
         }
 
         internal override void OnEmbedConnectState(object sender, SRTA.SrtaProcessorEventArgs e)        {
-            // TIMEOUT is ignored while rebooting or already in update error, since the board is
+            // EmbedDisconnected is ignored while rebooting or already in update error, since the board is
             // expected to drop out then.
-            if (e.State == SRTA.SrtaProcessorState.TIMEOUT && State != PlatformStates.Rebooting && State != PlatformStates.FirmwareUpdateError)
+            if (e.State == SRTA.SrtaProcessorState.EmbedDisconnected && State != PlatformStates.Rebooting && State != PlatformStates.FirmwareUpdateError)
             {
                 if(State == PlatformStates.FirmwareUpdating)
                     State = PlatformStates.FirmwareUpdateError;
@@ -269,54 +270,54 @@ namespace Motion.Platform
             EmbedMotionState = state;
             switch (state)
             {
-                case SRTA.EmbedMotionStates.ALARM:
+                case SRTA.EmbedMotionStates.Alarm:
                     State = PlatformStates.Alarm;
                     break;
-                case SRTA.EmbedMotionStates.ERROR:
+                case SRTA.EmbedMotionStates.Fault:
                     State = PlatformStates.EmbedFault;
                     break;
-                case SRTA.EmbedMotionStates.PRE_ACTIVE:
+                case SRTA.EmbedMotionStates.Stancing:
                     State = PlatformStates.TurningOn;
                     break;
-                case SRTA.EmbedMotionStates.ACTIVE:
-                case SRTA.EmbedMotionStates.STOPPING:
+                case SRTA.EmbedMotionStates.Stanced:
+                case SRTA.EmbedMotionStates.Motion:
                     State = PlatformStates.On;
                     break;
-                case SRTA.EmbedMotionStates.PRE_READY:
-                    // PRE_READY only becomes TurningOff from On or Disconnected; otherwise the
+                case SRTA.EmbedMotionStates.Landing:
+                    // Landing only becomes TurningOff from On or Disconnected; otherwise the
                     // platform state is kept.
                     if (State == PlatformStates.On || State == PlatformStates.Disconnected)
                         State = PlatformStates.TurningOff;
                     break;
-                case SRTA.EmbedMotionStates.READY:
-                case SRTA.EmbedMotionStates.RESET_ALARM:
+                case SRTA.EmbedMotionStates.Landed:
+                case SRTA.EmbedMotionStates.Initialize:
                     State = PlatformStates.Off;
                     break;
-                case SRTA.EmbedMotionStates.ALARM_LANDED:
+                case SRTA.EmbedMotionStates.Shutdown:
                     if (State == PlatformStates.Alarm)
                         State = PlatformStates.AlarmLanded;
                     else
                         State = PlatformStates.Off;
                     break;
-                case SRTA.EmbedMotionStates.LOW_PRESSURE:
+                case SRTA.EmbedMotionStates.Homing:
                     if(State == PlatformStates.Disconnected)
                         State = PlatformStates.Off;
                     break;
-                case SRTA.EmbedMotionStates.PRE_STANDBY:
-                    // Continues power-on by stepping the board on from PRE_STANDBY, without
+                case SRTA.EmbedMotionStates.Homed:
+                    // Continues power-on by stepping the board on from Homed, without
                     // changing the platform state.
                     if(State == PlatformStates.TurningOn)
-                        RequestState(SRTA.EmbedMotionStates.PRE_ACTIVE);
+                        RequestState(SRTA.EmbedMotionStates.Stancing);
                     else if(State == PlatformStates.TurningOff || State == PlatformStates.Disconnected)
                         State = PlatformStates.Off;
                     break;
-                case SRTA.EmbedMotionStates.PRESSURE_INITIALIZED:
+                case SRTA.EmbedMotionStates.FirmwareUpdateReady:
                     State = PlatformStates.FirmwareUpdating;
                     break;
-                case SRTA.EmbedMotionStates.DOWNGRADE_ERROR:
+                case SRTA.EmbedMotionStates.FirmwareUpdateError:
                     State = PlatformStates.FirmwareUpdateError;
                     break;
-                case SRTA.EmbedMotionStates.DONE_DOWNGRADE:
+                case SRTA.EmbedMotionStates.FirmwareUpdateActivated:
                     State = PlatformStates.Rebooting;
                     break;
             }

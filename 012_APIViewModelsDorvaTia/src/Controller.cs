@@ -12,7 +12,7 @@ using Motion.Signal.Common;
 
 namespace API.ViewModels.DorvaTia
 {
-    public class DorvaTia : SimpleUI
+    public class DorvaTia : SimpleUI.SimpleUI
     {
         readonly double[] _imuData;
         IMotionSignalImu? _motionSignal = null;
@@ -53,35 +53,23 @@ namespace API.ViewModels.DorvaTia
         {
             switch (state)
             {
-                case DisSystemStates.SettingUp:
-                case DisSystemStates.ShuttingDown:
-                case DisSystemStates.NoDisAvailable:
+                case DisSystemStates.TurningOn:
+                case DisSystemStates.TurningOff:
+                case DisSystemStates.Disconnected:
 				case DisSystemStates.SlowingDown:
                     Controls[DisButtonMain].IsEnabled = false;
                     break;
-                case DisSystemStates.ReadyToDrive:
+                case DisSystemStates.On:
                     // Sound is muted when the system is ready but idle, and unmuted only on
                     // entering Driving. The other states leave the mute state as it is.
                     _volumeControl.Mute();
                     Controls[DisButtonMain].IsEnabled = true;
                     Controls[DisButtonMain].Text = "Start driving";
                     break;
-                case DisSystemStates.Driving:
+                case DisSystemStates.Ready:
                     _volumeControl.UnMute();
                     Controls[DisButtonMain].IsEnabled = true;
                     Controls[DisButtonMain].Text = "Slow down and stop driving";
-                    break;
-                case DisSystemStates.Pausing:
-                    break;
-                case DisSystemStates.TemporaryPause:
-                    break;
-                case DisSystemStates.ExtendedPause:
-                    break;
-                case DisSystemStates.WaitingResume:
-                    break;
-                case DisSystemStates.ResumingFromPause:
-                    break;
-                case DisSystemStates.Calibrating:
                     break;
             }
 
@@ -189,7 +177,7 @@ namespace API.ViewModels.DorvaTia
         {
             // Motion data is fed only while driving or slowing down. In every other state the
             // readings are shown on the panel but never reach the motion system.
-            if (DisSystemState != DisSystemStates.Driving && DisSystemState != DisSystemStates.SlowingDown)
+            if (DisSystemState != DisSystemStates.Ready && DisSystemState != DisSystemStates.SlowingDown)
                 return;
 
             int raw = GetRawImuData(readbacks["ImuPitch"]);
@@ -401,10 +389,10 @@ namespace API.ViewModels.DorvaTia
                 //depending on the the current state, one of the following functions is executed:
                 switch (DisInstance.State)
                 {
-                    case DisSystemStates.ReadyToDrive:     // => DisStartDriving()
-                        DisInstance.State = DisSystemStates.StartingToDrive;
+                    case DisSystemStates.On:     // => DisStartDriving()
+                        DisInstance.State = DisSystemStates.GotoReady;
                         break;
-                    case DisSystemStates.Driving:          // => DisSlowDownAndStop()
+                    case DisSystemStates.Ready:          // => DisSlowDownAndStop()
                         DisInstance.State = DisSystemStates.SlowingDown;
                         break;
                 }
@@ -412,9 +400,9 @@ namespace API.ViewModels.DorvaTia
             }
             else if (controlKey == DisButtonZeroCal)
             {
-                // There is no return here, so after calibrating the click also falls through to
-                // the base handler.
+                // The click is handled here; the base handler does not know this key.
                 _zeroCal.Calibrate();
+                return true;
 
             }
 
@@ -466,9 +454,9 @@ namespace API.ViewModels.DorvaTia
         /// These send the media volume keys as simulated keystrokes, which affect the system volume
         /// and not just this process.
         /// </summary>
-        internal static void ToggleMute() { keybd_event(0xAD, 0, 0, 0); }
-        internal static void VolumeDown() { keybd_event(0xAE, 0, 0, 0); }
-        internal static void VolumeUp() { keybd_event(0xAF, 0, 0, 0); }
+        internal static void ToggleMute() { if (OperatingSystem.IsWindows()) keybd_event(0xAD, 0, 0, 0); }
+        internal static void VolumeDown() { if (OperatingSystem.IsWindows()) keybd_event(0xAE, 0, 0, 0); }
+        internal static void VolumeUp() { if (OperatingSystem.IsWindows()) keybd_event(0xAF, 0, 0, 0); }
 
         internal VolumeControl()
         {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Vortice.DirectInput;
-using BranelorLogger.BranelorLog;
+using static BranelorLogger.BranelorLog;
 
 namespace Controls.Common
 {
@@ -69,7 +69,9 @@ namespace Controls.Common
             {
                 if (device.SetDataFormat<RawJoystickState>().Success)
                 {
-                    _drivingDevices.Add(guid, device);
+                    // Replaces a device opened before, so a device opened again after a reader
+                    // Stop is stored.
+                    _drivingDevices[guid] = device;
                 }
             }
         }

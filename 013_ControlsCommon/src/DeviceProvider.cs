@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using BranelorLogger.DisLog;
+using static BranelorLogger.DisLog;
 
 namespace Controls.Common
 {
@@ -34,7 +34,7 @@ namespace Controls.Common
 
             foreach (var file in files)
             {
-                var assembly = Assembly.LoadFile($@"{directory}\{file.Name}");
+                var assembly = Assembly.LoadFile(Path.Combine(directory.FullName, file.Name));
                 steering.Add(assembly);
             }
 

@@ -233,7 +233,10 @@ namespace API.Profiles
 			// The default value is written with the invariant culture so a decimal comma never
 			// gets into the SQL; for example, 0.5 always becomes '0.5'.
 			command.CommandText =
-				$"ALTER TABLE TempTable ADD COLUMN \"{name}\" default '{defaultValue.ToString(CultureInfo.InvariantCulture)}';" +
+				$"ALTER TABLE TempTable ADD COLUMN \"{name}\" default '{defaultValue.ToString(CultureInfo.InvariantCulture)}';";
+			// Values are copied only from a column Config has; the bundled SQLite does not read a
+			// missing "column" as a string.
+			if (CheckColumn(column)) command.CommandText +=
 				$"INSERT INTO TempTable(Game, \"{name}\") SELECT Game, \"{name}\" FROM Config " +
 				$"WHERE true AND \"{name}\" != '{literal}' ON CONFLICT (Game) DO UPDATE SET \"{name}\"=excluded.\"{name}\";";
 			command.ExecuteNonQuery();

@@ -62,9 +62,9 @@ namespace API.Profiles
 			int index;
 			foreach (var directory in directories)
 			{
-				// Only the text after the last backslash is kept, so the lists hold bare names;
-				// paths without a backslash are dropped.
-				index = directory.LastIndexOf('\\');
+				// Only the text after the last separator is kept, so the lists hold bare names;
+				// paths without a separator are dropped.
+				index = directory.LastIndexOf(Path.DirectorySeparatorChar);
 				if (index >= 0)
 				{
 					Directories.Add(directory[(index + 1)..]);
@@ -78,7 +78,7 @@ namespace API.Profiles
 			int index;
 			foreach (var file in Directory.GetFiles(currentDirectoryPath))
 			{
-				index = file.LastIndexOf('\\');
+				index = file.LastIndexOf(Path.DirectorySeparatorChar);
 				if (index >= 0)
 				{
 					Files.Add(file[(index + 1)..]);
@@ -101,18 +101,18 @@ namespace API.Profiles
 						for (var i = 0; i < 10; i++)
 						{
 							newFolderName = i == 0 ? "New Folder" : $"New Folder ({i})";
-							if (!Directory.Exists(CurrentDirectoryPath + "\\" + newFolderName))
+							if (!Directory.Exists(Path.Combine(CurrentDirectoryPath, newFolderName)))
 							{
 								break;
 							}
 						}
 
-						if (Directory.Exists(CurrentDirectoryPath + "\\" + newFolderName))
+						if (Directory.Exists(Path.Combine(CurrentDirectoryPath, newFolderName)))
 						{
 							return false;
 						}
 
-						Directory.CreateDirectory(CurrentDirectoryPath + "\\" + newFolderName);
+						Directory.CreateDirectory(Path.Combine(CurrentDirectoryPath, newFolderName));
 						GetDirectories(CurrentDirectoryPath);
 						NewDirectory = newFolderName;
 						SelectedDirectory = newFolderName;
@@ -123,12 +123,12 @@ namespace API.Profiles
 						{
 							// The delete is recursive, so a selected folder is removed together
 							// with everything in it.
-							Directory.Delete(CurrentDirectoryPath + "\\" + SelectedDirectory, true);
+							Directory.Delete(Path.Combine(CurrentDirectoryPath, SelectedDirectory), true);
 							GetDirectories(CurrentDirectoryPath);
 						}
 						else if (SelectedFile != string.Empty)
 						{
-							File.Delete(CurrentDirectoryPath + "\\" + SelectedFile);
+							File.Delete(Path.Combine(CurrentDirectoryPath, SelectedFile));
 							GetFiles(CurrentDirectoryPath);
 						}
 
@@ -138,7 +138,7 @@ namespace API.Profiles
 					case Commands.Rename:
 						if (SelectedDirectory != string.Empty)
 						{
-							Directory.Move(CurrentDirectoryPath + "\\" + SelectedDirectory, CurrentDirectoryPath + "\\" + NewDirectory);
+							Directory.Move(Path.Combine(CurrentDirectoryPath, SelectedDirectory), Path.Combine(CurrentDirectoryPath, NewDirectory));
 							GetDirectories(CurrentDirectoryPath);
 							SelectedDirectory = NewDirectory;
 							SelectedFile = string.Empty;
@@ -147,7 +147,7 @@ namespace API.Profiles
 						{
 							try
 							{
-								File.Move(CurrentDirectoryPath + "\\" + SelectedFile, CurrentDirectoryPath + "\\" + NewFile);
+								File.Move(Path.Combine(CurrentDirectoryPath, SelectedFile), Path.Combine(CurrentDirectoryPath, NewFile));
 								GetFiles(CurrentDirectoryPath);
 								SelectedDirectory = string.Empty;
 								SelectedFile = NewFile;
@@ -161,16 +161,16 @@ namespace API.Profiles
 						}
 						break;
 					case Commands.UpDirectory:
-						// For example, C:\a\b becomes C:\a. A path with no backslash cannot go up,
+						// For example, C:\a\b becomes C:\a. A root has no parent to go up to,
 						// and the command returns false.
-						var index = CurrentDirectoryPath.LastIndexOf('\\');
-						if (index < 0)
+						var parent = Path.GetDirectoryName(CurrentDirectoryPath);
+						if (parent == null)
 						{
 							result = false;
 						}
 						else
 						{
-							CurrentDirectoryPath = CurrentDirectoryPath[..index];
+							CurrentDirectoryPath = parent;
 							GetDirectories(CurrentDirectoryPath);
 							GetFiles(CurrentDirectoryPath);
 							SelectedDirectory = string.Empty;
@@ -180,7 +180,7 @@ namespace API.Profiles
 					case Commands.GotoDirectory:
 						if (SelectedDirectory != string.Empty)
 						{
-							var newDirectory = CurrentDirectoryPath + "\\" + SelectedDirectory;
+							var newDirectory = Path.Combine(CurrentDirectoryPath, SelectedDirectory);
 							// The listings are read before CurrentDirectoryPath changes;
 							// GetDirectories sets it anyway, and an exception leaves the old
 							// listing in place.

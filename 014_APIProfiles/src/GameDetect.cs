@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace API.Profiles
 {

@@ -162,8 +162,7 @@ namespace API.Profiles
 
 		public bool Open()
 		{
-			// The path is built with a backslash separator, so it assumes Windows-style paths.
-			var filePath = CurrentDirectoryPath + "\\" + _browser.SelectedFile;
+			var filePath = Path.Combine(CurrentDirectoryPath, _browser.SelectedFile);
 			var result = _tuningProfiles.Open(filePath);
 			if (result)
 			{

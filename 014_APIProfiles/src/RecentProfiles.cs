@@ -227,13 +227,13 @@ namespace API.Profiles
 
 	internal class RecentSerializer
 	{
-		private const string RecentItemsFileName = @"\profileData.json";
+		private const string RecentItemsFileName = "profileData.json";
 
-		private const string RenmeZaFolder = @"\RenmeZa";
+		private const string RenmeZaFolder = "RenmeZa";
 
-		private const string UserInterfaceFolder = @"\UserInterface";
+		private const string UserInterfaceFolder = "UserInterface";
 
-		private const string DefaultProfile = @"\Default.sqlite3";
+		private const string DefaultProfile = "Default.sqlite3";
 
 		internal string FilePathItems { get; private set; }
 
@@ -243,21 +243,21 @@ namespace API.Profiles
 
 		internal RecentSerializer()
 		{
-			var myAppdata = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + RenmeZaFolder;
+			var myAppdata = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), RenmeZaFolder);
 			if (!Directory.Exists(myAppdata))
 			{
 				Directory.CreateDirectory(myAppdata);
 			}
 
-			var useriface = myAppdata + UserInterfaceFolder;
+			var useriface = Path.Combine(myAppdata, UserInterfaceFolder);
 			if (!Directory.Exists(useriface))
 			{
 				Directory.CreateDirectory(useriface);
 			}
 
-			FilePathItems = useriface + RecentItemsFileName;
+			FilePathItems = Path.Combine(useriface, RecentItemsFileName);
 			DirectoryPathDefaultProfile = useriface;
-			FilePathDefaultProfile = useriface + DefaultProfile;
+			FilePathDefaultProfile = Path.Combine(useriface, DefaultProfile);
 		}
 
 		internal void Clear()

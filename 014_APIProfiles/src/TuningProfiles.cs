@@ -22,7 +22,7 @@ namespace API.Profiles
             ActiveGame = string.Empty;
 
             
-            _myDocumentsSaveFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\RenmeZa";
+            _myDocumentsSaveFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "RenmeZa");
 
         }
 
@@ -132,9 +132,9 @@ namespace API.Profiles
         internal string GetWorkingFolderPath()
         {
             var folderPath = _recent.GetMostRecentPath();
-            var i = folderPath.LastIndexOf(@"\");
+            var i = folderPath.LastIndexOf(Path.DirectorySeparatorChar);
 
-            // A path with no backslash, or one inside the default profile folder, falls back to
+            // A path with no separator, or one inside the default profile folder, falls back to
             // the RenmeZa folder in My Documents, creating it if absent.
             if(i == -1 || folderPath.Substring(0, i) == _recent.DirectoryPathDefaultProfile)
             {
@@ -158,7 +158,7 @@ namespace API.Profiles
             // Starts true so that, when no file needs deleting, the open step still runs.
             IsLoaded = true;
 
-            var path = folderPath + @"\" + name + ".sqlite3";
+            var path = Path.Combine(folderPath, name + ".sqlite3");
 
             if ((File.Exists(path)))
             {
@@ -200,9 +200,9 @@ namespace API.Profiles
                 IsLoaded = Database.Open(path);
             }
 
-            // Name parsing runs after the database is opened, so a path without a backslash or
+            // Name parsing runs after the database is opened, so a path without a separator or
             // extension returns false even though Open may have succeeded.
-            var i = path.LastIndexOf(@"\");
+            var i = path.LastIndexOf(Path.DirectorySeparatorChar);
             if (i < 0)
             {
                 return false;
@@ -249,7 +249,7 @@ namespace API.Profiles
         {
             IsLoaded = false;
 
-            var newPath = newFolderPath + @"\" + newName + ".sqlite3";
+            var newPath = Path.Combine(newFolderPath, newName + ".sqlite3");
 
             try
             {

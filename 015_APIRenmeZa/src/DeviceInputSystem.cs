@@ -134,9 +134,9 @@ namespace API.RenmeZa
         public DisSystemStates State
         {
             // Throws if read before Start has created the platform controller.
-            get => _platform.State;
+            get => (DisSystemStates)_platform.State;
 
-            set => _platform.State = value;
+            set => _platform.State = (PlatformStates)value;
         }
 
         /// <summary>

@@ -143,8 +143,8 @@ namespace API.RenmeZa
         public SystemStates State
         {
             // Throws before Start and after Stop, because Stop sets the controller to null.
-            get => _platform.State;
-            set => _platform.State = value;
+            get => (SystemStates)_platform.State;
+            set => _platform.State = (PlatformStates)value;
         }
 
         /// <summary>
@@ -221,8 +221,7 @@ namespace API.RenmeZa
         /// </summary>
         public bool StartMotionAndClusterSignal()
         {
-            // Guard against repeated starts; state changes to Readiness and Running both call
-            // this.
+            // Guard against repeated starts; state changes to Off and On both call this.
             if (_isMotionSignalStarted)
                 return true;
 
@@ -396,42 +395,34 @@ namespace API.RenmeZa
         }
 
         // When SRTA platform state is changed do the following actions:
-        // If the state is Readiness or Running:
-        //   - Start motion signal.
-        // If the state is Clutches or AerialRebalancing:
-        //   - Send motion related configurations (compensation samples) to SRTA control unit.
-        // If the state is Rebalancing or Calibrating:
-        //   - Send motion related configurations to SRTA control unit,
-        //   - Stop motion signal.
-        // If the state is Idle:
+        // If the state is TurningOn:
+        //   - Send motion related configurations to SRTA control unit.
+        // If the state is On or Off:
+        //   - Start motion signal (while Off its first data can power the platform on).
+        // If the state is TurningOff, an alarm, a fault, a firmware update or Disconnected:
         //   - Stop motion signal.
         private void OnPlatformStateChanged(object? sender, PlatformStateEventArgs e)
         {
             switch (e.State)
             {
-                case PlatformStates.Rebalancing:
-                case PlatformStates.Calibrating:
-
-                    // Configuration is sent before stopping the signal, while the controller is
-                    // still in the new state.
-                    _platform.SendConfiguration(Settings.ConfigurationParameters);
-
-                    StopMotionAndClusterSignal();
-                    break;
-
-                case PlatformStates.Clutches:
-                case PlatformStates.AerialRebalancing:
+                case PlatformStates.TurningOn:
 
                     _platform.SendConfiguration(Settings.ConfigurationParameters);
                     break;
 
-                case PlatformStates.Readiness:
-                case PlatformStates.Running:
+                case PlatformStates.On:
+                case PlatformStates.Off:
 
                     StartMotionAndClusterSignal();
                     break;
 
-                case PlatformStates.Idle:
+                case PlatformStates.TurningOff:
+                case PlatformStates.Alarm:
+                case PlatformStates.AlarmLanded:
+                case PlatformStates.ControllerFault:
+                case PlatformStates.EmbedFault:
+                case PlatformStates.FirmwareUpdating:
+                case PlatformStates.Disconnected:
 
                     StopMotionAndClusterSignal();
                     break;

@@ -202,33 +202,33 @@ namespace API.RenmeZa
             // Try to read the specific Udp port.
             switch( ( MotionSignalSource ) source )
             {
-                // Only BeamNg returns two ports; every other source returns one.
-                case MotionSignalSource.BeamNg:
+                // Only BeamNG returns two ports; every other source returns one.
+                case MotionSignalSource.BeamNG:
                     return new int[]
                     {
             ( int ) MotionParameters.GetParameterDouble("MotionSignalBeamNgUdpPort1"),
             ( int ) MotionParameters.GetParameterDouble("MotionSignalBeamNgUdpPort2")
                     };
-                case MotionSignalSource.DakarRally:
+                case MotionSignalSource.DR2:
                     ports[ 0 ] =
                       ( int ) MotionParameters.GetParameterDouble("MotionSignalDr2UdpPort");
                     break;
-                // F1_2020 and F1_2021 share one port parameter, as do Fh5 and Fh5_2.
-                case MotionSignalSource.F1_2020:
+                // F1_22 and F1_2021 share one port parameter, as do FH5 and FH4.
+                case MotionSignalSource.F1_22:
                 case MotionSignalSource.F1_2021:
                     ports[ 0 ] =
                       ( int ) MotionParameters.GetParameterDouble("MotionSignalF12021UdpPort");
                     break;
-                case MotionSignalSource.F1_2023:
+                case MotionSignalSource.F1_23:
                     ports[ 0 ] = ( int ) MotionParameters.GetParameterDouble(
                       "MotionSignalF123UdpPort" );
                     break;
-                case MotionSignalSource.Fh5:
-                case MotionSignalSource.Fh5_2:
+                case MotionSignalSource.FH5:
+                case MotionSignalSource.FH4:
                     ports[ 0 ] =
                       ( int ) MotionParameters.GetParameterDouble("MotionSignalFH5UdpPort");
                     break;
-                case MotionSignalSource.Fm8:
+                case MotionSignalSource.FM8:
                     ports[ 0 ] =
                       ( int ) MotionParameters.GetParameterDouble("MotionSignalFM8UdpPort");
                     break;
@@ -236,11 +236,11 @@ namespace API.RenmeZa
                     ports[ 0 ] =
                       ( int ) MotionParameters.GetParameterDouble("MotionSignalKkUdpPort");
                     break;
-                case MotionSignalSource.Wreckfest:
+                case MotionSignalSource.WRC:
                     ports[ 0 ] =
                       ( int ) MotionParameters.GetParameterDouble("MotionSignalWrcUdpPort");
                     break;
-                case MotionSignalSource.Wrc9:
+                case MotionSignalSource.WRCG:
                     ports[ 0 ] =
                       ( int ) MotionParameters.GetParameterDouble("MotionSignalWrcgUdpPort");
                     break;

@@ -15,9 +15,9 @@ namespace API.RenmeZa
     {
         private readonly string _filePathActive;
         private readonly string _filePathDefault;
-        private const string FileName = @"\MotionParameters.xml";
-        private const string RenmeZaFolder = @"\RenmeZa";
-        private const string MotionProfilesFolder  = @"\MotionProfiles";
+        private const string FileName = "MotionParameters.xml";
+        private const string RenmeZaFolder = "RenmeZa";
+        private const string MotionProfilesFolder  = "MotionProfiles";
 
         private Dictionary<string, List<Direct>> _linksDirect;
 
@@ -29,9 +29,7 @@ namespace API.RenmeZa
         /// </summary>
         public MotionParametersSerializer(string motionProfileFolderName)
         {
-            // The path parts start with a backslash, so they are joined by plain string
-            // concatenation rather than Path.Combine.
-            string localFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + RenmeZaFolder;
+            string localFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), RenmeZaFolder);
             // Each level is created in turn so the later file copy and the writes always have an
             // existing target folder.
             if (!Directory.Exists(localFolder))
@@ -39,24 +37,23 @@ namespace API.RenmeZa
                 Directory.CreateDirectory(localFolder);
             }
 
-            string activeFilePath = localFolder + MotionProfilesFolder;
+            string activeFilePath = Path.Combine(localFolder, MotionProfilesFolder);
             if (!Directory.Exists(activeFilePath))
             {
                 Directory.CreateDirectory(activeFilePath);
             }
 
-            activeFilePath += "\\" + motionProfileFolderName;
+            activeFilePath = Path.Combine(activeFilePath, motionProfileFolderName);
             if (!Directory.Exists(activeFilePath))
             {
                 Directory.CreateDirectory(activeFilePath);
             }
 
-            _filePathActive = activeFilePath + FileName;
+            _filePathActive = Path.Combine(activeFilePath, FileName);
 
-            // The shipped defaults live beside the running executable, not in the working
-            // directory, so launching from another folder still finds them.
-            string defaultFilePath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-            _filePathDefault = $"{defaultFilePath}{MotionProfilesFolder}\\{motionProfileFolderName}{FileName}";
+            // The shipped defaults live beside the program, not in the working directory, so
+            // launching from another folder still finds them.
+            _filePathDefault = Path.Combine(AppContext.BaseDirectory, MotionProfilesFolder, motionProfileFolderName, FileName);
 
             // The defaults are copied only when the active file is missing, so user edits are
             // never overwritten. If no default exists, nothing is copied and reading the active

@@ -70,7 +70,7 @@ namespace API.RenmeZa
             {
                 case ParameterType.Double:
                     return Value;
-                case ParameterType.Int:
+                case ParameterType.Integer:
                     return Convert.ToInt32(Value);
                 case ParameterType.Boolean:
                     return Convert.ToBoolean(Value);

@@ -286,21 +286,21 @@ namespace API.RenmeZa
                     MotionParameters.SetParameterDouble("AlgorithmsBoostRoadVibrations", userValue);
                     break;
                 case SliderType.SmoothingEnvironment:
-                    // Environment smoothing is written to both the low and the high friction keys.
-                    UpdateAlgorithmParameter(SmoothingSettings.GetAlgorithmKey(SmoothingIndex.FrictionLow), userValue);
-                    UpdateAlgorithmParameter(SmoothingSettings.GetAlgorithmKey(SmoothingIndex.FrictionHigh), userValue);
+                    // Environment smoothing is written to both the environment pitch and roll keys.
+                    UpdateAlgorithmParameter(SmoothingSettings.GetAlgorithmKey(SmoothingIndex.EnvironmentPitch), userValue);
+                    UpdateAlgorithmParameter(SmoothingSettings.GetAlgorithmKey(SmoothingIndex.EnvironmentRoll), userValue);
                     MotionParameters.SetParameterDouble("AlgorithmsSmoothingEnvironment", userValue);
                     break;
                 case SliderType.SmoothingPitch:
-                    UpdateAlgorithmParameter(SmoothingSettings.GetAlgorithmKey(SmoothingIndex.Pitch), userValue);
+                    UpdateAlgorithmParameter(SmoothingSettings.GetAlgorithmKey(SmoothingIndex.SurgeToPitch), userValue);
                     MotionParameters.SetParameterDouble("AlgorithmsSmoothingPitch", userValue);
                     break;
                 case SliderType.SmoothingShift:
-                    UpdateAlgorithmParameter(SmoothingSettings.GetAlgorithmKey(SmoothingIndex.Shift), userValue);
+                    UpdateAlgorithmParameter(SmoothingSettings.GetAlgorithmKey(SmoothingIndex.SurgeToShift), userValue);
                     MotionParameters.SetParameterDouble("AlgorithmsSmoothingShift", userValue);
                     break;
                 case SliderType.SmoothingRoll:
-                    UpdateAlgorithmParameter(SmoothingSettings.GetAlgorithmKey(SmoothingIndex.Roll), userValue);
+                    UpdateAlgorithmParameter(SmoothingSettings.GetAlgorithmKey(SmoothingIndex.SwayToRoll), userValue);
                     MotionParameters.SetParameterDouble("AlgorithmsSmoothingRoll", userValue);
                     break;
                 case SliderType.SmoothingHeave:

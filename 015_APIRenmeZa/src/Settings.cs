@@ -681,6 +681,9 @@ namespace API.RenmeZa
         User,
         Advanced,
         Constant,
+        EndUser,
+        Service,
+        Configuration,
     }
 
     public enum DisSystemStates

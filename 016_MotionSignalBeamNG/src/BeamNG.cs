@@ -16,6 +16,7 @@ namespace Motion.Signal.BeamNG
         /// </summary>
         private volatile int _engineRpm3Fpd;
         private volatile int _speedMps3Fpd;
+        private volatile int _gear;
 
         const double GameFrequency = 300;
         public event EventHandler<MotionDataEventArgs> Data;
@@ -32,32 +33,32 @@ namespace Motion.Signal.BeamNG
             settings.MotionSettings.SampleRateHz = GameFrequency;
 
             // Bias filters start at zero and are limited to a 1000–2000 ms window.
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.PitchBias].UserValue = 0;
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.PitchBias].MinValueMs = 1000; // 1Hz
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.PitchBias].MaxValueMs = 2000; // 0.5Hz
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.BiasPitch].UserValue = 0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.BiasPitch].MinValueMs = 1000; // 1Hz
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.BiasPitch].MaxValueMs = 2000; // 0.5Hz
 
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.RollBias].UserValue = 0;
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.RollBias].MinValueMs = 1000; // 1Hz
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.RollBias].MaxValueMs = 2000; // 0.5Hz
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.BiasRoll].UserValue = 0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.BiasRoll].MinValueMs = 1000; // 1Hz
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.BiasRoll].MaxValueMs = 2000; // 0.5Hz
 
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.HeaveCutoff].MinValueMs = 0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.SurgeToPitch].MinValueMs = 0;
             // These frequency limits are capped at the game rate of 300 Hz.
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.HeaveCutoff].MaxValueMs = GameFrequency;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.SurgeToPitch].MaxValueMs = GameFrequency;
 
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.HeaveResetFrequency].MinValueMs = 0;
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.HeaveResetFrequency].MaxValueMs = 150;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.SurgeToShift].MinValueMs = 0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.SurgeToShift].MaxValueMs = 150;
 
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.PitchResetFrequency].MinValueMs = 0;
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.PitchResetFrequency].MaxValueMs = GameFrequency;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.SwayToRoll].MinValueMs = 0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.SwayToRoll].MaxValueMs = GameFrequency;
 
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.RollResetFrequency].MinValueMs = 0;
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.RollResetFrequency].MaxValueMs = GameFrequency;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.EnvironmentPitch].MinValueMs = 0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.EnvironmentPitch].MaxValueMs = GameFrequency;
 
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.RoadNoiseLowPassFrequency].MinValueMs = 0;
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.RoadNoiseLowPassFrequency].MaxValueMs = GameFrequency;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.EnvironmentRoll].MinValueMs = 0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.EnvironmentRoll].MaxValueMs = GameFrequency;
 
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.DynPitchResetNSWFrequency].MinValueMs = 0;
-            settings.SmoothingSettings.Values[(int)AlgorithmIndex.DynPitchResetNSWFrequency].MaxValueMs = GameFrequency;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.Heave].MinValueMs = 0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.Heave].MaxValueMs = GameFrequency;
 
             // Smoothing must be built after the ranges above are set, and before the algorithms
             // that take it as input.
@@ -105,8 +106,7 @@ namespace Motion.Signal.BeamNG
             var pitch = BitConverter.ToSingle(buffer, 56) / 1;
             // Roll is negated so its sign matches the platform's roll direction.
             var roll = -BitConverter.ToSingle(buffer, 52) / 1;
-            // Gear is a single raw byte, so only values 0–255 can be read.
-            var gear = (int)buffer[10];
+            var gear = _gear;
             var engineRpm = _engineRpm3Fpd / 1000d;
 
             // All inputs must be added before Calculate so that one calculation uses a single
@@ -159,6 +159,8 @@ namespace Motion.Signal.BeamNG
             // int range.
             _speedMps3Fpd = (int)(BitConverter.ToSingle(buffer, 12) * 1000);
             _engineRpm3Fpd = (int)(BitConverter.ToSingle(buffer, 16) * 1000);
+            // Gear is a single raw byte, so only values 0–255 can be read.
+            _gear = buffer[10];
         }
     }
 }

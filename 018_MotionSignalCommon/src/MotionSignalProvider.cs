@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using Motion.Signal.Common.Plugins;
 using BranelorLogger;
-using Motion.ATS.Common.MotionControlSystem.MotionSys;
 
 namespace Motion.Signal.Common
 {
@@ -46,7 +45,7 @@ namespace Motion.Signal.Common
                 if(info.Name == "Motion.Signal.Algorithms.dll") continue;
                 if(info.Name == "Motion.Signal.SimConnectMSFS.dll") continue;
                 
-                var assembly = Assembly.LoadFile($"{root}\\{info.Name}");
+                var assembly = Assembly.LoadFile(info.FullName);
                 // Keyed by module file name; Add throws if two files resolve to the same module
                 // name.
                 _allAssemblies.Add(assembly.ManifestModule.Name, assembly);

@@ -26,6 +26,14 @@ namespace Motion.Signal.Test
 
         public event EventHandler<MotionDataEventArgs> Data;
 
+        /// <summary>
+        /// The form MotionSignalProvider creates (key "MotionTest"): a 0.5 Hz pitch sine of 1 degree,
+        /// changed at run time through Algorithms["SignalGenerator"].
+        /// </summary>
+        public MotionTest(PlatformSettings settings) : this(settings, 0.5, 1, "Sine", "Pitch")
+        {
+        }
+
         public MotionTest(PlatformSettings settings, double signalFrequency, double amplitude, string signalType, string controlType)
         {
             SignalType ts = (SignalType)Enum.Parse(typeof(SignalType), signalType);

@@ -126,6 +126,7 @@ public class ETS : MemoryMappedMotion, IMotionSignal, IPlugin
     public override void Stop()
     {
         BranelorLog.Log.Debug("Stopping");
+        _pluginLoader.StopWaiting();
         // Unsubscribe before the base stops so no loader status is forwarded during shutdown.
         _pluginLoader.Status -= OnPluginStatus;
 

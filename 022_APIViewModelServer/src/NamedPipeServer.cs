@@ -90,7 +90,7 @@ namespace API.ViewModelServer
             {
                 try
                 {
-                    if (_pipeServerStream.IsConnected)
+                    if (_pipeServerStream.IsConnected && OperatingSystem.IsWindows())
                     {
                         _pipeServerStream.WaitForPipeDrain();
                     }

@@ -34,7 +34,7 @@ namespace API.ViewModelServer
         {
             _processName = processName;
             //  This gets the directory that this executable file is located in, which is bin/x64/Debug, probably.
-            string processPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            string processPath = Path.GetDirectoryName(AppContext.BaseDirectory);
 
             if (!processPath.Contains("bin\\x64"))
             {
@@ -48,7 +48,13 @@ namespace API.ViewModelServer
                 _path = debugPath;
             }
 
-            if (!File.Exists(_path + "\\" + _processName + ".exe"))
+            //  A build of this repository puts each UI in a folder of its name beside this program.
+            if (!File.Exists(Path.Combine(_path, _processName + (OperatingSystem.IsWindows() ? ".exe" : string.Empty))))
+            {
+                _path = Path.Combine(processPath, _processName);
+            }
+
+            if (!File.Exists(Path.Combine(_path, _processName + (OperatingSystem.IsWindows() ? ".exe" : string.Empty))))
             {
                 _path = string.Empty;
             }
@@ -56,7 +62,7 @@ namespace API.ViewModelServer
             //  Build the lauch command
             _startInfo = new ProcessStartInfo
             {
-                FileName = _path + "\\" + _processName + ".exe",
+                FileName = Path.Combine(_path, _processName + (OperatingSystem.IsWindows() ? ".exe" : string.Empty)),
                 WorkingDirectory = _path,
                 UseShellExecute = true,
                 WindowStyle = ProcessWindowStyle.Normal
@@ -70,7 +76,7 @@ namespace API.ViewModelServer
         /// <param name="isKill">flag that determines whether we kill the launched application if 2 or more the same names are launched.
         /// This comes handy if the previously running process becomes stuck or doesn't respond for some reason.
         /// </param>
-        public void Start(ProcessWindowStyle windowStyle, bool isKill)
+        public void Start(ProcessWindowStyle windowStyle, bool isKill = false)
         {
             if (_path == string.Empty)
             {

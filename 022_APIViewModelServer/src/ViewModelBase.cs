@@ -259,7 +259,7 @@ namespace API.ViewModelServer
         {
             if (!Controls.ContainsKey(controlKey))
                 return false;
-            var control = (ControlNumerical)Controls[controlKey];
+            var control = Controls[controlKey] as ControlNumerical;
             if (control is null)
                 return false;
             if (value > control.Maximum)
@@ -294,7 +294,7 @@ namespace API.ViewModelServer
         {
             if (!Controls.ContainsKey(controlKey))
                 return false;
-            var control = (ControlSelection)Controls[controlKey];
+            var control = Controls[controlKey] as ControlSelection;
             if (control is null)
                 return false;
             var itemMatch = control.Items.Contains(itemSelected);
@@ -310,7 +310,7 @@ namespace API.ViewModelServer
         {
             if (!Controls.ContainsKey(controlKey))
                 return false;
-            var control = (ControlToggle)Controls[controlKey];
+            var control = Controls[controlKey] as ControlToggle;
             if (control is null)
                 return false;
             if (control.IsEnabled)

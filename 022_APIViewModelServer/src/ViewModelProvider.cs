@@ -32,7 +32,7 @@ namespace API.ViewModelServer
             var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             foreach (var fileInfo in directory.GetFiles(ViewModelsSearchPattern, SearchOption.TopDirectoryOnly))
             {
-                var assembly = Assembly.LoadFile($"{directory}\\{fileInfo.Name}");
+                var assembly = Assembly.LoadFrom(fileInfo.FullName);
                 viewModels.Add(assembly);
             }
             return viewModels;

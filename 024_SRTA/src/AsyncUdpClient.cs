@@ -108,8 +108,10 @@ namespace SRTA
                 catch(Exception e)
                 {
                     BranelorLog.Log.Debug(e, "Called await _client.ReceiveAsync");
-                    // Forces a fresh bind and connect on the next pass of the outer loop.
+                    // Forces a fresh bind and connect on the next pass of the outer loop; the old
+                    // socket is closed so the same local end point can be bound again.
                     _connected = false;
+                    _client?.Close();
                 }
             } while (_receive);
         }

@@ -16,6 +16,25 @@ namespace SRTA
 
         private const ushort VelocityTrapEntrySize = 368;
         private const byte   SizeOfInt             = 4;
+        private const ushort HistorySeconds        = 10;
+        private const byte   InputPeriodMs         = 4;
+
+        /// <summary>
+        /// Text entries go to the embedded log (looked up when written, so EmbedLog may be
+        /// initialized later); errors and fatals also save the velocity-trap history.
+        /// </summary>
+        internal DiagnosticsDecoder()
+        {
+            _logHandler = new Dictionary<SrtaDiagnostics, SrtaLogType>
+            {
+                { SrtaDiagnostics.Debug, message => EmbedLog.Log.Debug(message) },
+                { SrtaDiagnostics.Information, message => EmbedLog.Log.Information(message) },
+                { SrtaDiagnostics.Warning, message => EmbedLog.Log.Warning(message) },
+                { SrtaDiagnostics.Error, ErrorLog },
+                { SrtaDiagnostics.Fatal, FatalLog },
+            };
+            _velocityTrap = new VelocityTrapDiagnostics(VelocityTrapEntrySize, HistorySeconds, InputPeriodMs);
+        }
 
         internal bool PublishDiagnostics
         {

@@ -31,4 +31,13 @@ namespace SRTA
         FirmwareUpdateError,
         HomingAlmostDone
     }
+
+    /// <summary>
+    /// State requests sent to the device: the number of the requested EmbedMotionStates state.
+    /// </summary>
+    public static class SrtaMotionStateRequests
+    {
+        public const int Shutdown = (int)EmbedMotionStates.Shutdown;
+        public const int FirmwareUpdateStarted = (int)EmbedMotionStates.FirmwareUpdateReady;
+    }
 }

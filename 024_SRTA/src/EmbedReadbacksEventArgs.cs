@@ -18,7 +18,13 @@ namespace SRTA
         HLFBServoDriveFR,
         HLFBServoDriveRR,
         HLFBServoDriveRL,
-        MotionFPS
+        MotionFPS,
+        HardwareIdAndFirmwareVersion = Info,
+        MotionRateAndProcessingTime = MotionFPS,
+        HLFBInputAxis1 = HLFBServoDriveFL,
+        HLFBInputAxis2 = HLFBServoDriveFR,
+        HLFBInputAxis3 = HLFBServoDriveRR,
+        HLFBInputAxis4 = HLFBServoDriveRL
     }
 
     /// <summary>

@@ -15,10 +15,7 @@ namespace SRTA
         private readonly object                  _updateLocker        = new object();
         private          SrtaEncoder             _encoder;
         private          Thread                  _thread;
-        /// <summary>
-        /// Paths are joined with backslashes, so this assumes Windows paths.
-        /// </summary>
-        private const    string                  FirmwareFolder            = "\\Firmware";
+        private const    string                  FirmwareFolder            = "Firmware";
         private const    string                  FirmwareNamePrefix        = "sifw_";
         private const    string                  DevFirmwareName           = "devfw";
         private const    string                  DevHardwareNamePrefix     = "devhw_";
@@ -155,8 +152,7 @@ namespace SRTA
             // The last matching file wins for each prefix; a devfw file sets the target version to
             // ushort.MaxValue, which then triggers an update whenever the controller reports a
             // different version.
-            string rootFolder = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-            _folderPath = rootFolder + FirmwareFolder;
+            _folderPath = Path.Combine(AppContext.BaseDirectory, FirmwareFolder);
             if (!Directory.Exists(_folderPath))
             {
                 BranelorLog.Log.Error($"Firmware folder at {_folderPath} is missing");
@@ -177,7 +173,7 @@ namespace SRTA
             {
                 if (file.Contains(DevFirmwareName))
                 {
-                    _fileName              = Path.GetFileNameWithoutExtension(file);
+                    _fileName              = Path.GetFileName(file);
                     _firmwareVersionWithInstaller = ushort.MaxValue;
                     BranelorLog.Log.Debug($"Development FW detected.");
                     continue;
@@ -187,7 +183,7 @@ namespace SRTA
                 if (file.Contains(FirmwareNamePrefix))
                 {
                     wasFwFileFound = true;
-                    fwFile    = Path.GetFileNameWithoutExtension(file);
+                    fwFile    = Path.GetFileName(file);
                     continue;
                 }
 
@@ -203,7 +199,7 @@ namespace SRTA
 
             if (wasFwFileFound)
             {
-                string strFileName       = fwFile;
+                string strFileName       = Path.GetFileNameWithoutExtension(fwFile);
                 int    fileNamePrefixLen = FirmwareNamePrefix.Length;
                 if (!ushort.TryParse(strFileName.Substring(fileNamePrefixLen, strFileName.Length - fileNamePrefixLen),
                                      out _firmwareVersionWithInstaller))
@@ -237,8 +233,7 @@ namespace SRTA
         /// </summary>
         internal void OnSrtaProcessorState(object sender, SrtaProcessorEventArgs e)
         {
-            var state = (SrtaProcessorStates)e.State;
-            if (state != SrtaProcessorStates.Active) return;
+            if (e.State != SrtaProcessorState.EmbedConnected) return;
             FwUpdateSarted = false;
         }
 
@@ -365,7 +360,7 @@ namespace SRTA
         {
             // The whole file is loaded into memory so chunks can be taken by offset; if the read
             // is short, no size is sent.
-            string fileName     = $"{_folderPath}\\{_fileName}";
+            string fileName     = Path.Combine(_folderPath, _fileName);
             var fileInfo = new FileInfo(fileName);
             _fileSize = Convert.ToUInt32(fileInfo.Length);
             BranelorLog.Log.Debug($"Size of file {_fileName} is {_fileSize}");

@@ -144,7 +144,23 @@ namespace SRTA
         EvMultipleFL,
         EvMultipleFR,
         EvMultipleRR,
-        EvMultipleRL
+        EvMultipleRL,
+        PlatformFreqLimitEvensePitch,
+        PlatformFreqLimitEvenseRoll,
+        PlatformFreqLimitOddsePitch,
+        PlatformFreqLimitOddseRoll,
+        PlatformPostConfiguration = PostConfiguration,
+        PlatformWheelbase = Wheelbase,
+        PlatformTrack = Track,
+        PlatformPitchPercent = PitchPercent,
+        PlatformRollPercent = RollPercent,
+        PlatformPitchRollPercent = PitchRollPercent,
+        PlatformHeavePercent = HeavePercent,
+        PlatformHfEvenPitchFl = EvIntensityFL,
+        PlatformHfEvenPitchFr = EvIntensityFR,
+        PlatformHfOddRollLeft = EvIntensityRL,
+        PlatformHfOddRollRight = EvIntensityRR,
+        Unknown = 0xFFFF
     }
 
     /// <summary>

@@ -290,7 +290,7 @@ namespace Controls.Platform
 		{
 			// Rebooting and FirmwareUpdateError survive a connection loss; during FirmwareUpdating
 			// the loss counts as an update error.
-			if(e.State == SrtaProcessorState.Disconnected)
+			if(e.State == SrtaProcessorState.EmbedDisconnected)
 				if (State != PlatformStates.Rebooting && State != PlatformStates.FirmwareUpdateError)
 					State = State == PlatformStates.FirmwareUpdating ? PlatformStates.FirmwareUpdateError : PlatformStates.Disconnected;
 		}

@@ -132,7 +132,7 @@ namespace Motion.Signal.Forza
                 MotionAlgorithms.Roll, MotionAlgorithms.PitchBias, MotionAlgorithms.RollBias, scale, 0, 0);
             _motionData.AddRoadVibrationsWithFreqBoost(HighFreqDataCount, MotionAlgorithms.RoadVibrations);
             
-            PublishDataAndMeasureTime(_motionData);
+            PublishDataAndMeasureTime(_motionData, 1);
             Data?.Invoke(this, _motionData);
         }
 

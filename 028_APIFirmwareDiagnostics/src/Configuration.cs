@@ -78,8 +78,11 @@ namespace API.FirmwareDiagnostics
             try
             {
                 // Opens the region read-only, so it must already exist. If it does not, this
-                // throws and the reader thread retries every second.
-                _memoryMappedFile = MemoryMappedFile.OpenExisting(_mmfName, MemoryMappedFileRights.Read);
+                // throws and the reader thread retries every second. Elsewhere than on Windows the
+                // region is the file /dev/shm/<name without "Local\">.
+                _memoryMappedFile = OperatingSystem.IsWindows()
+                    ? MemoryMappedFile.OpenExisting(_mmfName, MemoryMappedFileRights.Read)
+                    : MemoryMappedFile.CreateFromFile(System.IO.Path.Combine("/dev/shm", _mmfName.Replace("Local\\", "")), System.IO.FileMode.Open, null, 0, MemoryMappedFileAccess.Read);
 
                 if (_memoryMappedFile != null)
                 {

@@ -3,7 +3,7 @@ using System.IO.MemoryMappedFiles;
 using Motion.Signal.Common;
 using Motion.Signal.Common.Algorithms;
 using Motion.Signal.Common.DataStream;
-using BranelorLogger.BranelorLog;
+using static BranelorLogger.BranelorLog;
 
 namespace Motion.Signal.AC
 {

@@ -37,24 +37,24 @@ namespace Motion.Signal.DCS
             // Running averages for lateral acceleration and bumps start at 0 within a 500 to 2000
             // ms range; the pitch and roll windows below only get new bounds and keep their user
             // values.
-            settings.SmoothingSettings.Values[(int)Channel.LatAccelRunningAverage].UserValue = 0.0;
-            settings.SmoothingSettings.Values[(int)Channel.LatAccelRunningAverage].MinValueMs = 500.0;
-            settings.SmoothingSettings.Values[(int)Channel.LatAccelRunningAverage].MaxValueMs = 2000.0;
-            settings.SmoothingSettings.Values[(int)Channel.BumpRunningAverage].UserValue = 0.0;
-            settings.SmoothingSettings.Values[(int)Channel.BumpRunningAverage].MinValueMs = 500.0;
-            settings.SmoothingSettings.Values[(int)Channel.BumpRunningAverage].MaxValueMs = 2000.0;
-            settings.SmoothingSettings.Values[(int)Channel.PitchAccelAvgPos].MinValueMs = 0.0;
-            settings.SmoothingSettings.Values[(int)Channel.PitchAccelAvgPos].MaxValueMs = 300.0;
-            settings.SmoothingSettings.Values[(int)Channel.RollAccelAvgPos].MinValueMs = 0.0;
-            settings.SmoothingSettings.Values[(int)Channel.RollAccelAvgPos].MaxValueMs = 150.0;
-            settings.SmoothingSettings.Values[(int)Channel.PitchAccelAvgNeg].MinValueMs = 0.0;
-            settings.SmoothingSettings.Values[(int)Channel.PitchAccelAvgNeg].MaxValueMs = 300.0;
-            settings.SmoothingSettings.Values[(int)Channel.RollAccelAvgNeg].MinValueMs = 0.0;
-            settings.SmoothingSettings.Values[(int)Channel.RollAccelAvgNeg].MaxValueMs = 1000.0;
-            settings.SmoothingSettings.Values[(int)Channel.PitchTurnRateRunningAverage].MinValueMs = 0.0;
-            settings.SmoothingSettings.Values[(int)Channel.PitchTurnRateRunningAverage].MaxValueMs = 1000.0;
-            settings.SmoothingSettings.Values[(int)Channel.RollTurnRateRunningAverage].MinValueMs = 0.0;
-            settings.SmoothingSettings.Values[(int)Channel.RollTurnRateRunningAverage].MaxValueMs = 300.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.BiasPitch].UserValue = 0.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.BiasPitch].MinValueMs = 500.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.BiasPitch].MaxValueMs = 2000.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.BiasRoll].UserValue = 0.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.BiasRoll].MinValueMs = 500.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.BiasRoll].MaxValueMs = 2000.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.SurgeToPitch].MinValueMs = 0.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.SurgeToPitch].MaxValueMs = 300.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.SurgeToShift].MinValueMs = 0.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.SurgeToShift].MaxValueMs = 150.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.SwayToRoll].MinValueMs = 0.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.SwayToRoll].MaxValueMs = 300.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.EnvironmentPitch].MinValueMs = 0.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.EnvironmentPitch].MaxValueMs = 1000.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.EnvironmentRoll].MinValueMs = 0.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.EnvironmentRoll].MaxValueMs = 1000.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.Heave].MinValueMs = 0.0;
+            settings.SmoothingSettings.Values[(int)SmoothingIndex.Heave].MaxValueMs = 300.0;
 
             MotionSmoothing = new MotionSmoothing(settings.SmoothingSettings, GameFrequency);
             MotionAlgorithms = new MotionAlgorithms(settings, MotionSmoothing, GameFrequency, 0);
@@ -100,7 +100,7 @@ namespace Motion.Signal.DCS
         {
             // Offsets into the 56-byte view: 0 id (int), 4 time in seconds, 8 and 12 pitch and
             // roll, 28 vertical g, 32 vibrations, 52 speed, all 4-byte values.
-            double timeStampMs = BitConverter.ToSingle(buffer, 4) * 1000.0;
+            double timeStampMs = idIncrement * 1000.0 / GameFrequency;
             float speedInMetersPerSecond = BitConverter.ToSingle(buffer, 52);
             // Subtracting 1 g removes gravity, so level unaccelerated flight gives 0 heave rather
             // than 1.

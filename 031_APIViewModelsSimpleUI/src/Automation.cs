@@ -114,12 +114,12 @@ namespace API.ViewModels.SimpleUI
         internal void EvaluateState(SystemStates state)
         {
             // Automatic full system reset when alarm or error.
-            if (state == SystemStates.AlarmState && !MotionControlSystem.Instance.Settings.IsAutoReset)
+            if (state == SystemStates.AlarmLanded && !MotionControlSystem.Instance.Settings.IsAutoReset)
             {
                 return;
             }
 
-            if (state == SystemStates.AlarmState || state == SystemStates.ErrorState)
+            if (state == SystemStates.AlarmLanded || state == SystemStates.FirmwareUpdateError)
             {
                 _alarmErrorArgs.State = state;
                 // Restarts a running countdown at the full 5 seconds. The event raised right away
@@ -150,7 +150,7 @@ namespace API.ViewModels.SimpleUI
         internal void MotionFpsUpdate(string fps, SystemStates state)
         {
             if (!MotionControlSystem.Instance.Settings.IsAutoPowerOff ||
-                state != SystemStates.Motion)
+                state != SystemStates.On)
             {
                 return;
             }

@@ -237,7 +237,7 @@ namespace API.ViewModels.SimpleUI
             var publish = false;
             switch (command)
             {
-                case Commands.Create:
+                case Commands.NewProfile:
                     publish = _profiles.Create();
                     // Commands that change the set of profiles refresh the recent list. Directory
                     // navigation only resyncs the browser.
@@ -255,7 +255,7 @@ namespace API.ViewModels.SimpleUI
                     publish = _profiles.SaveAs();
                     if (publish) ProfilesRefreshRecent();
                     break;
-                case Commands.CreateNewDirectory:
+                case Commands.NewFolder:
                     publish = _profiles.CreateNewDirectory();
                     break;
                 case Commands.Delete:
@@ -341,7 +341,7 @@ namespace API.ViewModels.SimpleUI
             {
                 case ToggleGasPitch:
                     ((ControlToggle)Controls[ToggleGasPitch]).IsOn = value == 1;
-                    BranelorInstance.Settings.UpdateSlider(SliderType.GasPitch, value);
+                    BranelorInstance.Settings.UpdateSlider(SliderType.GasPitchEnabled, value);
                     break;
             }
         }
@@ -352,30 +352,30 @@ namespace API.ViewModels.SimpleUI
         /// </summary>
         private readonly Dictionary<Games, string> _gameDictionary = new Dictionary<Games, string>
         {
-            {Games.AssettoCorsa, "Assetto Corsa" },
-            {Games.AssettoCorsaCompetizione, "Assetto Corsa Competizione"},
-            {Games.Automobilista2, "Automobilista 2"},
-            {Games.AmericanTruckSimulator, "American Truck Simulator"},
-            {Games.BeamNgDrive, "BeamNG.drive"},
-            {Games.Dcs, "DCS"},
-            {Games.DirtRally2, "DiRT Rally 2.0"},
-            {Games.EaSportsWrc, "EA SPORTS™ WRC"},
-            {Games.EuroTruckSimulator2, "Euro Truck Simulator 2"},
-            {Games.F12021, "F1 2021"},
-            {Games.F122, "F1 22"},
-            {Games.F123, "F1 23"},
-            {Games.ForzaHorizon4, "Forza Horizon 4"},
-            {Games.ForzaHorizon5, "Forza Horizon 5"},
-            {Games.ForzaMotorsport, "Forza Motorsport"},
-            {Games.Iracing, "iRacing.com Simulator"},
+            {Games.AC, "Assetto Corsa" },
+            {Games.ACC, "Assetto Corsa Competizione"},
+            {Games.AMS2, "Automobilista 2"},
+            {Games.ATS, "American Truck Simulator"},
+            {Games.BeamNG, "BeamNG.drive"},
+            {Games.DCS, "DCS"},
+            {Games.DR2, "DiRT Rally 2.0"},
+            {Games.WRC, "EA SPORTS™ WRC"},
+            {Games.ETS, "Euro Truck Simulator 2"},
+            {Games.F1_2021, "F1 2021"},
+            {Games.F1_22, "F1 22"},
+            {Games.F1_23, "F1 23"},
+            {Games.FH4, "Forza Horizon 4"},
+            {Games.FH5, "Forza Horizon 5"},
+            {Games.FM8, "Forza Motorsport"},
+            {Games.iRacing, "iRacing.com Simulator"},
             {Games.KartKraft, "KartKraft"},
-            {Games.MicrosoftFlightSimulator, "Microsoft Flight Simulator"},
-            {Games.ProjectCars2, "Project CARS 2"},
-            {Games.ProjectCars3, "Project CARS 3"},
-            {Games.RaceRoomRacingExperience, "RaceRoom Racing Experience" },
-            {Games.RFactor2, "rFactor 2"},
-            {Games.WrcGenerations, "WRC Generations" },
-            {Games.Xplane11, "X-Plane 11"}
+            {Games.MSFS, "Microsoft Flight Simulator"},
+            {Games.PCars2, "Project CARS 2"},
+            {Games.PCars3, "Project CARS 3"},
+            {Games.R3E, "RaceRoom Racing Experience" },
+            {Games.RF2, "rFactor 2"},
+            {Games.WRCG, "WRC Generations" },
+            {Games.XPlane, "X-Plane 11"}
         };
 
         #region Constructors
@@ -444,7 +444,7 @@ namespace API.ViewModels.SimpleUI
             _alarmProcessed = false;
 
             _labelSwVersion = $"Software: {SwVersion}";
-            _gameDetected = Games.NotRunning;
+            _gameDetected = Games.None;
 
             // Subscribed last, so a first-data event cannot arrive before the controls and the
             // state exist.
@@ -1021,9 +1021,9 @@ namespace API.ViewModels.SimpleUI
             var gameKey = GetGameKey(gameSelected);
             switch(gameKey)
             {
-                case Games.Dcs:
-                case Games.MicrosoftFlightSimulator:
-                case Games.Xplane11:
+                case Games.DCS:
+                case Games.MSFS:
+                case Games.XPlane:
                     isFlight = true;
                     break;
             }
@@ -1056,7 +1056,7 @@ namespace API.ViewModels.SimpleUI
         private Games GetGameKey(string gameSelected)
         {
             // If the game is not found, OnUserAction ignores the request.
-            var gameKey = Games.NotRunning;
+            var gameKey = Games.None;
             foreach (var index in _gameDictionary)
             {
                 if (index.Value != gameSelected) continue;
@@ -1092,7 +1092,7 @@ namespace API.ViewModels.SimpleUI
             var extraSettingsForLog = string.Empty;
             switch (gameKey)
             {
-                case Games.BeamNgDrive:
+                case Games.BeamNG:
                     message = CheckUdpPort(gameSelected, "MotionSignalBeamNgUdpPort1");
                     var gauges = CheckUdpPort(gameSelected, "MotionSignalBeamNgUdpPort2");
                     // BeamNG needs both the motion and the gauges port. Either error is shown, and
@@ -1100,25 +1100,25 @@ namespace API.ViewModels.SimpleUI
                     message = (message == string.Empty) ? gauges : message + "\n" + gauges;
                     extraSettingsForLog = extraSettings;
                     break;
-                case Games.DirtRally2:
+                case Games.DR2:
                     message = CheckUdpPort(gameSelected, "MotionSignalDr2UdpPort");
                     extraSettingsForLog = extraSettings;
                     break;
-                case Games.F12021:
-                case Games.F122:
+                case Games.F1_2021:
+                case Games.F1_22:
                     message = CheckUdpPort(gameSelected, "MotionSignalF12021UdpPort");
                     extraSettingsForLog = extraSettings;
                     break;
-                case Games.F123:
+                case Games.F1_23:
                     message = CheckUdpPort(gameSelected, "MotionSignalF123UdpPort");
                     extraSettingsForLog = extraSettings;
                     break;
-                case Games.ForzaHorizon4:
-                case Games.ForzaHorizon5:
+                case Games.FH4:
+                case Games.FH5:
                     message = CheckUdpPort(gameSelected, "MotionSignalFH5UdpPort");
                     extraSettingsForLog = extraSettings;
                     break;
-                case Games.ForzaMotorsport:
+                case Games.FM8:
                     message = CheckUdpPort(gameSelected, "MotionSignalFM8UdpPort");
                     extraSettingsForLog = extraSettings;
                     break;
@@ -1126,11 +1126,11 @@ namespace API.ViewModels.SimpleUI
                     message = CheckUdpPort(gameSelected, "MotionSignalKkUdpPort");
                     extraSettingsForLog = extraSettings;
                     break;
-                case Games.EaSportsWrc:
+                case Games.WRC:
                     message = CheckUdpPort(gameSelected, "MotionSignalWrcUdpPort");
                     extraSettingsForLog = extraSettings;
                     break;
-                case Games.WrcGenerations:
+                case Games.WRCG:
                     message = CheckUdpPort(gameSelected, "MotionSignalWrcgUdpPort");
                     extraSettingsForLog = extraSettings;
                     break;
@@ -1681,7 +1681,7 @@ namespace API.ViewModels.SimpleUI
 
             // If the saved source is not a Games name, Assetto Corsa is used.
             if (!Enum.TryParse(BranelorInstance.MotionParameters.GetParameterString("MotionSignalSource", AccessLevel.EndUser),
-                                out Games gameKey)) gameKey = Games.AssettoCorsa;
+                                out Games gameKey)) gameKey = Games.AC;
 
             // The first dictionary value is the fallback title. The insertion order of
             // _gameDictionary therefore decides the default.
@@ -2024,7 +2024,7 @@ namespace API.ViewModels.SimpleUI
             // The DK2 hardware maximum is stored in a field before the slider is built, because
             // the slider's tooltip and every later tooltip refresh in ProcessNumericalUpdate read
             // that field.
-            BranelorInstance.MotionParameters.GetHWParameterLimits(ParameterGroup.DK2, "AlgorithmsPitch2Target", ref hwMinimum, ref _roadIncAllocDK2HwMax);
+            BranelorInstance.MotionParameters.GetHWParameterLimits(ParameterGroup.DK2, "AlgorithmsPitch2Target", out hwMinimum, out _roadIncAllocDK2HwMax);
             BranelorInstance.MotionParameters.GetLimits("AlgorithmsMotionRoadIncAllocDK2", out minimum, out maximum, AccessLevel.EndUser);
             value = BranelorInstance.MotionParameters.GetParameterDouble("AlgorithmsMotionRoadIncAllocDK2", AccessLevel.EndUser);
             Controls.Add(new ControlNumerical(SliderRoadIncAllocDK2)
@@ -2041,7 +2041,7 @@ namespace API.ViewModels.SimpleUI
 
             // Same lookup as for DK2, but against the DK6 parameter group. Each inclination slider
             // shows degrees against its own hardware range.
-            BranelorInstance.MotionParameters.GetHWParameterLimits(ParameterGroup.DK6, "AlgorithmsPitch2Target", ref hwMinimum, ref _roadIncAllocDK6HwMax);
+            BranelorInstance.MotionParameters.GetHWParameterLimits(ParameterGroup.DK6, "AlgorithmsPitch2Target", out hwMinimum, out _roadIncAllocDK6HwMax);
             BranelorInstance.MotionParameters.GetLimits("AlgorithmsMotionRoadIncAllocDK6", out minimum, out maximum, AccessLevel.EndUser);
             value = BranelorInstance.MotionParameters.GetParameterDouble("AlgorithmsMotionRoadIncAllocDK6", AccessLevel.EndUser);
             Controls.Add(new ControlNumerical(SliderRoadIncAllocDK6)
@@ -2791,42 +2791,42 @@ namespace API.ViewModels.SimpleUI
                 case NumericalBngUdpPortMotion:
                     ((ControlToggle)Controls[ToggleUdpBngMotion]).IsOn = BranelorInstance.Settings.SetUdpPort("MotionSignalBeamNgUdpPort1", (int)value);
                     CheckUdpPortOverallStatus();
-                    CheckRestartMotionSignal(Games.BeamNgDrive);
+                    CheckRestartMotionSignal(Games.BeamNG);
                     break;
                 case NumericalBngUdpPortGauges:
                     ((ControlToggle)Controls[ToggleUdpBngGauges]).IsOn = BranelorInstance.Settings.SetUdpPort("MotionSignalBeamNgUdpPort2", (int)value);
                     CheckUdpPortOverallStatus();
-                    CheckRestartMotionSignal(Games.BeamNgDrive);
+                    CheckRestartMotionSignal(Games.BeamNG);
                     break;
                 case NumericalDr2UdpPort:
                     ((ControlToggle)Controls[ToggleUdpDr2]).IsOn = BranelorInstance.Settings.SetUdpPort("MotionSignalDr2UdpPort", (int)value);
                     CheckUdpPortOverallStatus();
-                    CheckRestartMotionSignal(Games.DirtRally2);
+                    CheckRestartMotionSignal(Games.DR2);
                     break;
                 case NumericalF12021UdpPort:
                     ((ControlToggle)Controls[ToggleUdpF1]).IsOn = BranelorInstance.Settings.SetUdpPort("MotionSignalF12021UdpPort", (int)value);
                     CheckUdpPortOverallStatus();
-                    CheckRestartMotionSignal(Games.F12021);
+                    CheckRestartMotionSignal(Games.F1_2021);
                     // F1 2021 and F1 22 share one port parameter, so both titles are checked for a
                     // restart.
-                    CheckRestartMotionSignal(Games.F122);
+                    CheckRestartMotionSignal(Games.F1_22);
                     break;
                 case NumericalF123UdpPort:
                     ((ControlToggle)Controls[ToggleUdpF123]).IsOn = BranelorInstance.Settings.SetUdpPort("MotionSignalF123UdpPort", (int)value);
                     CheckUdpPortOverallStatus();
-                    CheckRestartMotionSignal(Games.F123);
+                    CheckRestartMotionSignal(Games.F1_23);
                     break;
                 case NumericalFH5UdpPort:
                     ((ControlToggle)Controls[ToggleUdpFH5]).IsOn = BranelorInstance.Settings.SetUdpPort("MotionSignalFH5UdpPort", (int)value);
                     CheckUdpPortOverallStatus();
                     // Forza Horizon 4 and 5 share the FH5 port parameter.
-                    CheckRestartMotionSignal(Games.ForzaHorizon4);
-                    CheckRestartMotionSignal(Games.ForzaHorizon5);
+                    CheckRestartMotionSignal(Games.FH4);
+                    CheckRestartMotionSignal(Games.FH5);
                     break;
                 case NumericalFM8UdpPort:
                     ((ControlToggle)Controls[ToggleUdpFM8]).IsOn = BranelorInstance.Settings.SetUdpPort("MotionSignalFM8UdpPort", (int)value);
                     CheckUdpPortOverallStatus();
-                    CheckRestartMotionSignal(Games.ForzaMotorsport);
+                    CheckRestartMotionSignal(Games.FM8);
                     break;
                 case NumericalKkUdpPort:
                     ((ControlToggle)Controls[ToggleUdpKk]).IsOn = BranelorInstance.Settings.SetUdpPort("MotionSignalKkUdpPort", (int)value);
@@ -2836,12 +2836,12 @@ namespace API.ViewModels.SimpleUI
                 case NumericalWrcUdpPort:
                     ((ControlToggle)Controls[ToggleUdpWrc]).IsOn = BranelorInstance.Settings.SetUdpPort("MotionSignalWrcUdpPort", (int)value);
                     CheckUdpPortOverallStatus();
-                    CheckRestartMotionSignal(Games.EaSportsWrc);
+                    CheckRestartMotionSignal(Games.WRC);
                     break;
                 case NumericalWrcgUdpPort:
                     ((ControlToggle)Controls[ToggleUdpWrcg]).IsOn = BranelorInstance.Settings.SetUdpPort("MotionSignalWrcgUdpPort", (int)value);
                     CheckUdpPortOverallStatus();
-                    CheckRestartMotionSignal(Games.WrcGenerations);
+                    CheckRestartMotionSignal(Games.WRCG);
                     break;
                 // The delay is truncated to whole minutes and copied to automation, so the next
                 // countdown uses it.
@@ -2934,7 +2934,7 @@ namespace API.ViewModels.SimpleUI
                 var control = (ControlSelection)Controls[SelectionGame];
                 // When no game is running, the selector is re-enabled and the current selection is
                 // kept.
-                if (e.Game == Games.NotRunning)
+                if (e.Game == Games.None)
                 {
                     // All games are off so a user can select a game from the pulldown menu.
                     control.IsEnabled = true;

@@ -42,9 +42,9 @@ public class SteeringAxisX : IDevice
     {
         if (joystickState == null)
         {
-            // On null, only the raw slot is set to center; CalculatedData keeps its previous
-            // value.
-            _axisData[0] = 1500;
+            // On null, the output falls back to the neutral centre; the axis value stays as it
+            // was.
+            _calculatedData[0] = 1500;
             return;
         }
 

@@ -59,8 +59,8 @@ namespace API.ViewModelCommon
                 // leave its loop.
                 Monitor.Pulse(_listenLocker);
             }
-            // Waits at most 3 seconds; a listener in the middle of its signal wait needs up to the
-            // full timeout (2500 ms by default) before it checks the flag again.
+            // Wakes a listener in the middle of its signal wait, so it checks the flag at once.
+            _listenSignal.Set();
             _listenThread.Join(3000);
             
             _pulseTimer.Elapsed -= OnPulse;
@@ -98,7 +98,9 @@ namespace API.ViewModelCommon
             {
                 lock (_listenLocker)
                 {
-                    while (!_isListenRunning)
+                    // A Stop that came while the listener was in its signal wait is seen here, before
+                    // waiting again.
+                    while (!_isListenRunning && !_listenShutdownRequest)
                     {
                         Monitor.Wait(_listenLocker);
                         // Shutdown is checked after each wake so Stop works even while listening

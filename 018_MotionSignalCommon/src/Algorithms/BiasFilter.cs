@@ -1,5 +1,3 @@
-using Motion.Signal.Common.Configuration;
-
 namespace Motion.Signal.Common.Algorithms;
 
 /// <summary>

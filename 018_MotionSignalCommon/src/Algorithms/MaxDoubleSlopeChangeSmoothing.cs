@@ -1,5 +1,3 @@
-using Motion.Signal.Common.Calculator.Original;
-
 namespace Motion.Signal.Common.Algorithms;
 
 /// <summary>

@@ -3,8 +3,8 @@ using System;
 namespace Motion.Signal.Common.Algorithms
 {
     /// <summary>
-    /// Turns pitch and roll into actuator vertical accelerations; both converters share one
-    /// running-average stream, so Clear resets the shared positions.
+    /// Turns pitch and roll into actuator vertical accelerations; each converter keeps its
+    /// position in its own running-average stream, and Clear resets both.
     /// </summary>
     public class RoadVibrations
     {
@@ -30,10 +30,10 @@ namespace Motion.Signal.Common.Algorithms
         {
             // Two seconds of samples at the game rate, e.g. 60 Hz gives a buffer of 120.
             var bufferLength = (int) (2 * gameFrequency);
-            // Only stream 0 of this smoothing is read or written by the converters.
+            // Streams 0 and 1 of this smoothing hold the pitch and roll positions.
             _angularPositions = new RunningAverageSmoothing(numberOfDofs, bufferLength);
-            _pitch = new AngularConversion(_angularPositions);
-            _roll = new AngularConversion(_angularPositions);
+            _pitch = new AngularConversion(_angularPositions, (int) RvDofs.Pitch);
+            _roll = new AngularConversion(_angularPositions, (int) RvDofs.Roll);
             // Sized by numberOfDofs, so it must be at least 2 for the Pitch and Roll slots; the
             // returned array is reused on every call.
             _result = new double[numberOfDofs];
@@ -67,18 +67,20 @@ namespace Motion.Signal.Common.Algorithms
             private double _area;
             private double _result;
             private readonly RunningAverageSmoothing _angularPositions;
+            private readonly int _stream;
             /// <summary>
             /// Sine of the angle times this half wheel base gives the actuator displacement; at 1
             /// it drops out of the formula.
             /// </summary>
             private const double HalfHypothehus = 1; //We assume that the rig half wheel base is 1 meter like in rFactor.
 
-            public AngularConversion(RunningAverageSmoothing angularPositions)
+            public AngularConversion(RunningAverageSmoothing angularPositions, int stream)
             {
                 // Clear touches only this object's own fields, so it can run before
                 // _angularPositions is set.
                 Clear();
                 _angularPositions = angularPositions;
+                _stream = stream;
             }
 
             public double Position { get; set; }
@@ -93,14 +95,13 @@ namespace Motion.Signal.Common.Algorithms
                 // Trapezoid-like step: previous 1 and current 1 over 20 ms give (1 + 1) * 20 /
                 // 2000 = 0.02.
                 _area = (PrevVelocity + angularVelocity) * deltaTimeMs / RunningAverageMs;
-                // The integrated position is kept in the shared buffer, so pitch and roll read and
-                // write the same stored value.
-                Position = _angularPositions.Peek(0) + _area;
-                // Fills the whole buffer with the new position so Peek(0) returns it exactly.
-                _angularPositions.DragTo(0, Position);
+                // The integrated position is kept in this converter's stream of the buffer.
+                Position = _angularPositions.Peek(_stream) + _area;
+                // Fills the whole buffer with the new position so Peek returns it exactly.
+                _angularPositions.DragTo(_stream, Position);
                 // Pushing 0 moves the average off Position by Position divided by the buffer
                 // length.
-                _angularPositions.Calculate(0, 0); // Not related, just update the buffer so Peek(0) give the same value
+                _angularPositions.Calculate(_stream, 0); // Not related, just update the buffer so Peek(0) give the same value
                 PrevVelocity = angularVelocity;
                 //Using the triangle formula, the actuator vertical displacement is determine as follow:
                 ActuatorPosition = Math.Sin(Position);

@@ -105,6 +105,13 @@ namespace Motion.Signal.Common.DataStream
                     {
                         BranelorLogger.BranelorLog.Log.Debug(ex, "Anyc receive from socket failed. Exception: " + ex.Message);
                         _receive = false;
+                        // The failed socket stays bound until it is closed, so the outer loop
+                        // binds a new one.
+                        _server?.Close();
+                        if (_runServer)
+                        {
+                            _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                        }
                         break;
                     }
                 }

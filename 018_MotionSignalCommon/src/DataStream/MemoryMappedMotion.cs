@@ -136,7 +136,11 @@ namespace Motion.Signal.Common.DataStream
             // every second.
             try // If application is not loaded yet (plug-in needs to wait and start with the game) an exception will fire.
             {
-                _memoryMappedFile = MemoryMappedFile.OpenExisting(_mmfName, MemoryMappedFileRights.Read);
+                // Named blocks exist on Windows only; elsewhere the same block is the file
+                // /dev/shm/<name without "Local\">.
+                _memoryMappedFile = OperatingSystem.IsWindows()
+                    ? MemoryMappedFile.OpenExisting(_mmfName, MemoryMappedFileRights.Read)
+                    : MemoryMappedFile.CreateFromFile(Path.Combine("/dev/shm", _mmfName.Replace(@"Local\", "")), FileMode.Open, null, 0, MemoryMappedFileAccess.Read);
                 if (_memoryMappedFile != null)
                     _viewStream = _memoryMappedFile.CreateViewStream(0, _mmfViewSize, MemoryMappedFileAccess.Read);
 

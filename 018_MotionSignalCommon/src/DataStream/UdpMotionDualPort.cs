@@ -1,5 +1,3 @@
-using Motion.Signal.Common.Configuration;
-
 using BranelorLogger;
 using System.Diagnostics;
 using System.Net.Sockets;

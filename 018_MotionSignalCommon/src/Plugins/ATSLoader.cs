@@ -13,9 +13,9 @@ public class ATSLoader : PluginLoader
 {
     private const string ApplicationName = "American Truck Simulator";
     private const string ApplicationExeName = "amtrucks";
-    private const string PluginsFolder = "\\plugins";
-    private const string PluginDll = "\\NorneLiaCSC.dll";
-    private const string DortanexPluginsFolder = "\\Plugins";
+    private const string PluginsFolder = "plugins";
+    private const string PluginDll = "NorneLiaCSC.dll";
+    private const string DortanexPluginsFolder = "Plugins";
     private string _pluginDllSource;
     private int _majorVersionExpected;
     private int _minorVersionExpected;
@@ -30,8 +30,8 @@ public class ATSLoader : PluginLoader
     protected override void GetPluginSourcesAndExpectedVersion()
     {
         // The source DLL sits in the Plugins folder next to the running executable.
-        var executableFolder = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-        _pluginDllSource = executableFolder + DortanexPluginsFolder + PluginDll;
+        var executableFolder = AppContext.BaseDirectory;
+        _pluginDllSource = Path.Combine(executableFolder, DortanexPluginsFolder, PluginDll);
 
         var dllVersion = FileVersionInfo.GetVersionInfo(_pluginDllSource);
         _majorVersionExpected = dllVersion.FileMajorPart;
@@ -43,7 +43,7 @@ public class ATSLoader : PluginLoader
     {
         // A missing DLL or a version differing in major or minor part requests an install; build
         // and revision are ignored.
-        var pluginDLLDestination = _pluginFolderFinalPath + PluginDll;
+        var pluginDLLDestination = Path.Combine(_pluginFolderFinalPath, PluginDll);
         if (File.Exists(pluginDLLDestination))
         {
             var dllVersion = FileVersionInfo.GetVersionInfo(pluginDLLDestination);
@@ -60,7 +60,7 @@ public class ATSLoader : PluginLoader
 
     protected override string Install()
     {
-        var pluginDLLDestination = _pluginFolderFinalPath + PluginDll;
+        var pluginDLLDestination = Path.Combine(_pluginFolderFinalPath, PluginDll);
         // Overwrites the existing file; this fails if the game holds the DLL open.
         File.Copy(_pluginDllSource, pluginDLLDestination, true);
 

@@ -11,12 +11,12 @@ namespace Motion.Signal.Common.Plugins;
 public class DCSLoader : PluginLoader
 {
     private const string ApplicationName = "DCS";
-    private const string SavedGamesDCSFolder = "\\Saved Games\\DCS";
-    private const string ScriptsFolder = "\\Scripts";
-    private const string HooksFolder = "\\Hooks";
-    private const string PluginScript = "\\NorneLia.lua";
-    private const string PluginDll = "\\NorneLiaDCS.dll";
-    private const string PluginsFolder = "\\Plugins";
+    private static readonly string SavedGamesDCSFolder = Path.Combine("Saved Games", "DCS");
+    private const string ScriptsFolder = "Scripts";
+    private const string HooksFolder = "Hooks";
+    private const string PluginScript = "NorneLia.lua";
+    private const string PluginDll = "NorneLiaDCS.dll";
+    private const string PluginsFolder = "Plugins";
     private string _pluginScriptSource;
     private string _pluginDllSource;
     private int _majorVersionExpected;
@@ -30,14 +30,14 @@ public class DCSLoader : PluginLoader
 
         var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         // Location is fixed under the user profile rather than found per install.
-        Location = userProfile + SavedGamesDCSFolder;
+        Location = Path.Combine(userProfile, SavedGamesDCSFolder);
     }
 
     protected override void GetPluginSourcesAndExpectedVersion()
     {
-        var executableFolder = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-        _pluginScriptSource = executableFolder + PluginsFolder + PluginScript;
-        _pluginDllSource = executableFolder + PluginsFolder + PluginDll;
+        var executableFolder = AppContext.BaseDirectory;
+        _pluginScriptSource = Path.Combine(executableFolder, PluginsFolder, PluginScript);
+        _pluginDllSource = Path.Combine(executableFolder, PluginsFolder, PluginDll);
 
         var dllVersion = FileVersionInfo.GetVersionInfo(_pluginDllSource);
         _majorVersionExpected = dllVersion.FileMajorPart;
@@ -48,7 +48,7 @@ public class DCSLoader : PluginLoader
     protected override bool CheckIfInstallRequired()
     {
         // Only the DLL version is compared, so a changed script alone does not trigger an install.
-        var pluginDLLDestination = _pluginFolderFinalPath + PluginDll;
+        var pluginDLLDestination = Path.Combine(_pluginFolderFinalPath, PluginDll);
         if (File.Exists(pluginDLLDestination))
         {
             var dllVersion = FileVersionInfo.GetVersionInfo(pluginDLLDestination);
@@ -65,8 +65,8 @@ public class DCSLoader : PluginLoader
 
     protected override string Install()
     {
-        var pluginScriptDestination = _pluginFolderFinalPath + PluginScript;
-        var pluginDLLDestination = _pluginFolderFinalPath + PluginDll;
+        var pluginScriptDestination = Path.Combine(_pluginFolderFinalPath, PluginScript);
+        var pluginDLLDestination = Path.Combine(_pluginFolderFinalPath, PluginDll);
 
         // The script is copied before the DLL; if the second copy fails, the script is already
         // replaced.

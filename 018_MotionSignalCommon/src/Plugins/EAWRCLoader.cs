@@ -12,12 +12,12 @@ public class EAWRCLoader : PluginLoader
 {
     private const string ApplicationName = "EA SPORTS™ WRC";
     private const string ApplicationExeName = "WRC";
-    private const string MyGamesFolder = "\\My Games";
-    private const string WRCFolder = "\\WRC\\telemetry";
-    private const string ConfigFile = "\\config.json";
-    private const string PacketStructure = "\\udp\\nornelia.json";
-    private const string PluginFile = "\\nornelia.json";
-    private const string DortanexPluginsFolder = "\\Plugins";
+    private const string MyGamesFolder = "My Games";
+    private static readonly string WRCFolder = Path.Combine("WRC", "telemetry");
+    private const string ConfigFile = "config.json";
+    private static readonly string PacketStructure = Path.Combine("udp", "nornelia.json");
+    private const string PluginFile = "nornelia.json";
+    private const string DortanexPluginsFolder = "Plugins";
     private readonly EAWRCConfig _config;
     private readonly int _udpPort;
     private bool _isStructureUpdate;
@@ -35,15 +35,15 @@ public class EAWRCLoader : PluginLoader
         _folders = new List<string> { WRCFolder };
         
         var myDocuments = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-        Location = myDocuments + MyGamesFolder;
+        Location = Path.Combine(myDocuments, MyGamesFolder);
 
-        _config = new EAWRCConfig(Location + WRCFolder + ConfigFile);
+        _config = new EAWRCConfig(Path.Combine(Location, WRCFolder, ConfigFile));
     }
     
     protected override void GetPluginSourcesAndExpectedVersion()
     {
-        var executableFolder = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-        _pluginDllSource = executableFolder + DortanexPluginsFolder + PluginFile;
+        var executableFolder = AppContext.BaseDirectory;
+        _pluginDllSource = Path.Combine(executableFolder, DortanexPluginsFolder, PluginFile);
 
         // The structure file's schema version serves as the major version; minor is always 0.
         _majorVersionExpected = EAWRCConfig.GetDortanexStructureVersion(_pluginDllSource);
@@ -57,7 +57,7 @@ public class EAWRCLoader : PluginLoader
         // changing.
         _log = _config.UpdateUdpPort(_udpPort, out var isUpdate);
 
-        var structureVersion = EAWRCConfig.GetDortanexStructureVersion(_pluginFolderFinalPath + PacketStructure);
+        var structureVersion = EAWRCConfig.GetDortanexStructureVersion(Path.Combine(_pluginFolderFinalPath, PacketStructure));
         _isStructureUpdate = structureVersion != _majorVersionExpected;
 
         return isUpdate || _isStructureUpdate;
@@ -70,7 +70,7 @@ public class EAWRCLoader : PluginLoader
     {
         if (_isStructureUpdate)
         {
-            var pluginFileDestination = _pluginFolderFinalPath + PacketStructure;
+            var pluginFileDestination = Path.Combine(_pluginFolderFinalPath, PacketStructure);
             File.Copy(_pluginDllSource, pluginFileDestination, true);
             _log = $" {NewInstallLog()} {_log}";
         }

@@ -13,9 +13,9 @@ namespace Motion.Signal.Common.Plugins
         private const string ApplicationName = "Euro Truck Simulator 2";
         private const string ApplicationExeName = "eurotrucks2";
 
-        private const string PluginsFolder = "\\plugins";
-        private const string PluginDll = "\\DortanexMotionCSC.dll";
-        private const string DortanexPluginsFolder = "\\Plugins";
+        private const string PluginsFolder = "plugins";
+        private const string PluginDll = "DortanexMotionCSC.dll";
+        private const string DortanexPluginsFolder = "Plugins";
 
         private string _pluginDllSource;
 
@@ -33,10 +33,10 @@ namespace Motion.Signal.Common.Plugins
         #region Overrides
         protected override void GetPluginSourcesAndExpectedVersion()
         {
-            var startupPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            var startupPath = AppContext.BaseDirectory;
             // The bundled DLL is expected beside this executable under Plugins; a missing file
             // makes the version read below throw.
-            _pluginDllSource = $"{startupPath}{DortanexPluginsFolder}{PluginDll}";
+            _pluginDllSource = Path.Combine(startupPath, DortanexPluginsFolder, PluginDll);
 
             var versionInfo = FileVersionInfo.GetVersionInfo(_pluginDllSource);
             _majorVersionExpected = versionInfo.FileMajorPart;
@@ -49,7 +49,7 @@ namespace Motion.Signal.Common.Plugins
         {
             // _pluginFolderFinalPath is set by LoadPlugin before this runs, so it must not be
             // called on its own.
-            var pluginDllPath = _pluginFolderFinalPath + PluginDll;
+            var pluginDllPath = Path.Combine(_pluginFolderFinalPath, PluginDll);
 
             if (File.Exists(pluginDllPath))
             {
@@ -67,7 +67,7 @@ namespace Motion.Signal.Common.Plugins
 
         protected override string Install()
         {
-            var pluginDllPath = _pluginFolderFinalPath + PluginDll;
+            var pluginDllPath = Path.Combine(_pluginFolderFinalPath, PluginDll);
             // Overwrites any existing DLL; the game process has already been killed by LoadPlugin
             // if it was running.
             System.IO.File.Copy(_pluginDllSource, pluginDllPath, true);

@@ -160,9 +160,9 @@ namespace Motion.Signal.Common.Plugins
             // Iterate and build the plugin path
             foreach (var folder in _folders)
             {
-                // Folders append in list order, each created if absent, e.g. Location + \Resources
-                // + \plugins + ...
-                pluginFolderTemp += folder;
+                // Folders append in list order, each created if absent, e.g. Location, Resources,
+                // plugins, ...
+                pluginFolderTemp = Path.Combine(pluginFolderTemp, folder);
                 if (!Directory.Exists(pluginFolderTemp))
                 {
                     Directory.CreateDirectory(pluginFolderTemp);

@@ -29,9 +29,9 @@ namespace Motion.Signal.Common.Plugins
     {
         private readonly string _filePathActive;
 
-        private const string FileName = @"\PluginSettings.xml";
-        private const string RenmeZaFolder = @"\RenmeZa";
-        private const string PluginsFolder = @"\Plugins";
+        private const string FileName = "PluginSettings.xml";
+        private const string RenmeZaFolder = "RenmeZa";
+        private const string PluginsFolder = "Plugins";
 
         private readonly XmlSerializer _serializer;
 
@@ -39,19 +39,19 @@ namespace Motion.Signal.Common.Plugins
         {
             // Files are stored in the %LocalApplicationData%\RenmeZa\Plugins directory
 
-            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + RenmeZaFolder;
+            var localAppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), RenmeZaFolder);
             if (!Directory.Exists(localAppData))
             {
                 _ = Directory.CreateDirectory(localAppData);
             }
 
-            var filesPath = localAppData + PluginsFolder;
+            var filesPath = Path.Combine(localAppData, PluginsFolder);
             if (!Directory.Exists(filesPath))
             {
                 _ = Directory.CreateDirectory(filesPath);
             }
 
-            _filePathActive = filesPath + FileName;
+            _filePathActive = Path.Combine(filesPath, FileName);
 
             BranelorLogger.BranelorLog.Log.Debug("Plugin settings path: " + _filePathActive);
 

@@ -13,9 +13,9 @@ namespace Motion.Signal.Common.Plugins
         private const string ApplicationName = "rFactor 2";
         private const string ApplicationExeName = "rFactor2";
 
-        private const string PluginsFolder = "\\Plugins";
-        private const string PluginDll = "\\DortanexMotionRF2.dll";
-        private const string DortanexPluginsFolder = "\\Plugins";
+        private const string PluginsFolder = "Plugins";
+        private const string PluginDll = "DortanexMotionRF2.dll";
+        private const string DortanexPluginsFolder = "Plugins";
 
         private string _pluginDllSource;
 
@@ -33,10 +33,10 @@ namespace Motion.Signal.Common.Plugins
         #region Overrides
         protected override void GetPluginSourcesAndExpectedVersion()
         {
-            var startupPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            var startupPath = AppContext.BaseDirectory;
             // The bundled DLL must exist beside this executable under Plugins, or the version read
             // throws.
-            _pluginDllSource = $"{startupPath}{DortanexPluginsFolder}{PluginDll}";
+            _pluginDllSource = Path.Combine(startupPath, DortanexPluginsFolder, PluginDll);
 
             var versionInfo = FileVersionInfo.GetVersionInfo(_pluginDllSource);
             _majorVersionExpected = versionInfo.FileMajorPart;
@@ -48,7 +48,7 @@ namespace Motion.Signal.Common.Plugins
         protected override bool CheckIfInstallRequired()
         {
             // Depends on _pluginFolderFinalPath having been set by LoadPlugin.
-            var pluginDllPath = _pluginFolderFinalPath + PluginDll;
+            var pluginDllPath = Path.Combine(_pluginFolderFinalPath, PluginDll);
 
             if (File.Exists(pluginDllPath))
             {
@@ -65,7 +65,7 @@ namespace Motion.Signal.Common.Plugins
 
         protected override string Install()
         {
-            var pluginDllPath = _pluginFolderFinalPath + PluginDll;
+            var pluginDllPath = Path.Combine(_pluginFolderFinalPath, PluginDll);
             // Overwrites the existing DLL after any running game was closed.
             System.IO.File.Copy(_pluginDllSource, pluginDllPath, true);
 

@@ -11,9 +11,9 @@ namespace Motion.Signal.Common.Plugins
     {
         private const string ApplicationName = "WRCG";
 
-        private const string MyGamesFolder = "\\Documents\\My Games";
-        private const string WRCGFolder = "\\WRCG";
-        private const string ConfigFile = "\\UserSettings.cfg";
+        private static readonly string MyGamesFolder = Path.Combine("Documents", "My Games");
+        private const string WRCGFolder = "WRCG";
+        private const string ConfigFile = "UserSettings.cfg";
 
         private const string Telemetry1 = "WRC.Telemetry.TelemetryRate = 60;";     // Rate [Hz]
         private const string Telemetry2 = "WRC.Telemetry.TelemetryAdress = \"127.0.1.1\";";        // Used when remote PC or loopback
@@ -41,7 +41,7 @@ namespace Motion.Signal.Common.Plugins
             var documentsFolder = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             // Location is fixed here, so no waiting for the game is needed; the setter also saves
             // it to settings.
-            Location = documentsFolder + MyGamesFolder;
+            Location = Path.Combine(documentsFolder, MyGamesFolder);
             _udpTelemetry = $"WRC.Telemetry.TelemetryPort = {udpPort};";
             _configFileLines = new List<string>();
         }
@@ -54,7 +54,7 @@ namespace Motion.Signal.Common.Plugins
 
         protected override bool CheckIfInstallRequired()
         {
-            var filePath = _pluginFolderFinalPath + ConfigFile;
+            var filePath = Path.Combine(_pluginFolderFinalPath, ConfigFile);
             if (File.Exists(filePath))
             {
                 ReadLines(filePath);
@@ -72,7 +72,7 @@ namespace Motion.Signal.Common.Plugins
 
         protected override string Install()
         {
-            var filePath = _pluginFolderFinalPath + ConfigFile;
+            var filePath = Path.Combine(_pluginFolderFinalPath, ConfigFile);
 
             // A missing file leaves the line list empty, so only the telemetry lines are written.
             ReadLines(filePath);

@@ -13,13 +13,13 @@ namespace Motion.Signal.Common.Plugins
         private const string ApplicationName = "X-Plane 11";
         private const string ApplicationExeName = "X-Plane";
 
-        private const string ResourcesFolder = "\\Resources";
-        private const string PluginsFolder = "\\plugins";
-        private const string DortanexMotionFolder = "\\DortanexMotionXPlane";
-        private const string Plugin64Folder = "\\64";
+        private const string ResourcesFolder = "Resources";
+        private const string PluginsFolder = "plugins";
+        private const string DortanexMotionFolder = "DortanexMotionXPlane";
+        private const string Plugin64Folder = "64";
 
-        private const string PluginDll = "\\win.xpl";
-        private const string DortanexPluginsFolder = "\\Plugins";
+        private const string PluginDll = "win.xpl";
+        private const string DortanexPluginsFolder = "Plugins";
 
         private string _pluginDllSource;
 
@@ -38,9 +38,9 @@ namespace Motion.Signal.Common.Plugins
         #region Overrides
         protected override void GetPluginSourcesAndExpectedVersion()
         {
-            var startupPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            var startupPath = AppContext.BaseDirectory;
             // The source mirrors the target layout under this executable's Plugins folder.
-            _pluginDllSource = $"{startupPath}{DortanexPluginsFolder}{DortanexMotionFolder}{Plugin64Folder}{PluginDll}";
+            _pluginDllSource = Path.Combine(startupPath, DortanexPluginsFolder, DortanexMotionFolder, Plugin64Folder, PluginDll);
 
             var versionInfo = FileVersionInfo.GetVersionInfo(_pluginDllSource);
             _majorVersionExpected = versionInfo.FileMajorPart;
@@ -51,7 +51,7 @@ namespace Motion.Signal.Common.Plugins
 
         protected override bool CheckIfInstallRequired()
         {
-            var pluginDllPath = _pluginFolderFinalPath + PluginDll;
+            var pluginDllPath = Path.Combine(_pluginFolderFinalPath, PluginDll);
 
             if (File.Exists(pluginDllPath))
             {
@@ -68,7 +68,7 @@ namespace Motion.Signal.Common.Plugins
 
         protected override string Install()
         {
-            var pluginDllPath = _pluginFolderFinalPath + PluginDll;
+            var pluginDllPath = Path.Combine(_pluginFolderFinalPath, PluginDll);
             // Replaces any existing win.xpl after any running game was closed.
             System.IO.File.Copy(_pluginDllSource, pluginDllPath, true);
 

@@ -78,10 +78,6 @@ namespace SharedUI.Data
 
         public Navigation Navigation { get; private set; }
 
-        /// <summary>
-        /// The client is started before _status is set to Disconnected. A status event that arrives
-        /// during Start can therefore be overwritten by that assignment.
-        /// </summary>
         public ViewModelService(string pipeName, string viewModelId, bool isWebUi = false)
         {
             _isWebUi = isWebUi;
@@ -102,15 +98,15 @@ namespace SharedUI.Data
 
             _viewModel.StatusChanged += OnStatusChanged;
 
-            // Handlers are attached before Start so that no early update or status change is
-            // missed.
-            _viewModel.Start(viewModelId);
-
             _status = Status.Disconnected;
 
             Log = new Log(20);
 
             Navigation = new Navigation();
+
+            // Handlers are attached and the state is set before Start so that no early update or
+            // status change is missed or overwritten.
+            _viewModel.Start(viewModelId);
         }
 
         /// <summary>

@@ -79,7 +79,7 @@ namespace SharedUI.Pages
         {
             // Leaves for home when the service is already running, but initialization still goes
             // on, so timers and handlers are set up anyway and Dispose must release them.
-            if(VM.Status == Status.Running)
+            if(VM.Status == Status.Connected)
             {
                 Navigation.NavigateTo("/", false);
             }

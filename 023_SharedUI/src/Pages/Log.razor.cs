@@ -112,7 +112,7 @@ namespace SharedUI.Pages
             _entryBackground = Background.Secondary;
 
 
-            if (VM.Status == Status.Offline)
+            if (VM.Status == Status.Disconnected)
             {
                 Navigation.NavigateTo("/Disconnected", false, false);
             }

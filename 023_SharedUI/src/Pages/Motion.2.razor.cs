@@ -166,7 +166,7 @@ namespace SharedUI.Pages
         {
             VM.SetSelection("Selection6ProfilesRecent", name);
             // The command is sent as its integer value, not as the enum.
-            VM.SetSelection("Selection7ProfilesCommands", (int)DataReceived.ProfilesCommands.Load);
+            VM.SetSelection("Selection7ProfilesCommands", (int)ViewModelService.ProfileCommands.OpenRecent);
         }
         private Task OnChanged(FileChangedEventArgs e)
         {
@@ -187,7 +187,7 @@ namespace SharedUI.Pages
 
             // Checked after subscribing and after recording the current page, so the page is still
             // registered and unhooked through Dispose even when it redirects straight away.
-            if(VM.Status == Status.Not_Connected)
+            if(VM.Status == Status.Disconnected)
             {
                 Navigation.NavigateTo("/Disconnected");
             }

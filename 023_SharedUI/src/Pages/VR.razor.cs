@@ -45,7 +45,7 @@ namespace SharedUI.Pages
 
             // With no status the page cannot show data, so it leaves for the disconnected page
             // without adding a history entry.
-            if (VM.Status == Status.None)
+            if (VM.Status == Status.Disconnected)
                 Navigation.NavigateTo("/Disconnected", false, false);
         }
         /// <summary>

@@ -113,7 +113,7 @@ namespace SharedUI.Pages
 
             // Without a status the page redirects to the disconnected page, replacing nothing in
             // history.
-            if (VM.Status == Status.None)
+            if (VM.Status == Status.Disconnected)
                 Navigation.NavigateTo("/Disconnected", false, false);
         }
         /// <summary>

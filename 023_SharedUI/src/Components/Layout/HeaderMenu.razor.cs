@@ -246,12 +246,12 @@ public class HeaderMenu : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Every status event navigates: Online goes to the root page, any other status goes to the
-    /// disconnected page. Only the Online case also schedules a re-render.
+    /// Every status event navigates: Connected goes to the root page, any other status goes to the
+    /// disconnected page. Only the Connected case also schedules a re-render.
     /// </summary>
     private void OnStatusChanged()
     {
-        if (VM.Status == API.ViewModelCommon.Status.Online)
+        if (VM.Status == API.ViewModelCommon.Status.Connected)
         {
             _timer?.Change(0, -1);
             // The false argument keeps this client-side rather than forcing a full page reload.

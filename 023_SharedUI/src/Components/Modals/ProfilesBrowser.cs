@@ -151,7 +151,7 @@ namespace SharedUI.Components.Modals
                                 // Each toolbar button only writes a command number to the view
                                 // model. The view model carries out the navigation and repopulates
                                 // the directory and file lists.
-                                buttons.AddAttribute(28, "Clicked", EventCallback.Factory.Create<MouseEventArgs>(this, () => { VM!.SetSelection("Selection7ProfilesCommands", (int)ViewModelService.ProfileCommands.ParentDirectory); }));
+                                buttons.AddAttribute(28, "Clicked", EventCallback.Factory.Create<MouseEventArgs>(this, () => { VM!.SetSelection("Selection7ProfilesCommands", (int)ViewModelService.ProfileCommands.UpDirectory); }));
                                 buttons.AddAttribute(29, "ChildContent", (RenderFragment)(tip =>
                                 {
                                     tip.OpenComponent<Tooltip>(30);
@@ -170,7 +170,7 @@ namespace SharedUI.Components.Modals
                                 buttons.OpenComponent<Button>(37);
                                 buttons.AddAttribute(38, "Color", (object)Color.Light);
                                 buttons.AddAttribute(39, "Size", (object)Size.ExtraSmall);
-                                buttons.AddAttribute(40, "Clicked", EventCallback.Factory.Create<MouseEventArgs>(this, () => { VM!.SetSelection("Selection7ProfilesCommands", (int)ViewModelService.ProfileCommands.OpenDirectory); }));
+                                buttons.AddAttribute(40, "Clicked", EventCallback.Factory.Create<MouseEventArgs>(this, () => { VM!.SetSelection("Selection7ProfilesCommands", (int)ViewModelService.ProfileCommands.GotoDirectory); }));
                                 buttons.AddAttribute(41, "ChildContent", (RenderFragment)(tip =>
                                 {
                                     tip.OpenComponent<Tooltip>(42);
@@ -332,7 +332,7 @@ namespace SharedUI.Components.Modals
                                     // Double-clicking a directory opens it through the same
                                     // command as the toolbar button. The preceding click has
                                     // already made it the selection.
-                                    list.AddAttribute(125, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { VM!.SetSelection("Selection7ProfilesCommands", (int)ViewModelService.ProfileCommands.OpenDirectory); }));
+                                    list.AddAttribute(125, "ondblclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { VM!.SetSelection("Selection7ProfilesCommands", (int)ViewModelService.ProfileCommands.GotoDirectory); }));
                                     list.AddAttribute(126, "Color", (object)Color.Light);
                                     list.AddAttribute(127, "TextColor", (object)TextColor.Dark);
                                     list.AddAttribute(128, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ProfilesSelectedDirectory = directory; }));

@@ -1,0 +1,91 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using GameStandIn;
+using Motion.Signal.Common;
+using Tests.Signal;
+
+namespace Tests
+{
+    internal static class GamesSetup
+    {
+        /// <summary>
+        /// The shipped DK2 profile's motion settings on SignalSetup's rig, with unit global
+        /// intensity, listening on the given UDP ports.
+        /// </summary>
+        internal static PlatformSettings Settings(int[] ports)
+        {
+            var settings = SignalSetup.Platform();
+            settings.PitchPercent = 40;
+            settings.RollPercent = 30;
+            settings.PitchRollPercent = 70;
+            settings.HeavePercent = 30;
+            settings.MotionSettings = new MotionSettings(new[] { 5, 3, 2 }, new[] { settings.MaxPitch, settings.MaxRoll, settings.MaxDeltaHeave })
+            {
+                GlobalIntensity = 10
+            };
+            foreach (var calibrations in settings.MotionSettings.MotionCalibrations)
+            {
+                for (var motion = 0; motion < calibrations.NumberOfMotions; motion++)
+                {
+                    var values = new[] { 50, 1, 0.5, 20 };
+                    for (var parameter = 0; parameter < 4; parameter++)
+                    {
+                        calibrations.Calibrations[motion, parameter] = values[parameter];
+                    }
+                }
+            }
+            settings.SmoothingSettings = new SmoothingSettings();
+            for (var index = 2; index < 8; index++)
+            {
+                settings.SmoothingSettings.Values[index].UserValue = 5;
+            }
+            settings.HighFrequencySettings = new HighFrequencySettings
+            {
+                RoadEnabled = true, RoadAmplitudeMin = 0.1, RoadCalSlope = 1,
+                ImpactsEnabled = true, ImpactsAmplitudeMin = 0.1, ImpactsCalSlope = 1
+            };
+            settings.UdpPort = ports;
+            return settings;
+        }
+
+        internal static int[] FreePorts(int count)
+        {
+            var sockets = Enumerable.Range(0, count).Select(_ => new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))).ToList();
+            var ports = sockets.Select(s => ((IPEndPoint)s.Client.LocalEndPoint).Port).ToArray();
+            sockets.ForEach(s => s.Dispose());
+            return ports;
+        }
+
+        /// <summary>
+        /// Creates the game's class through the provider, plays the stand-in game at the given time
+        /// scale through its first braking and right corner, and returns the mean pitch, roll and frame
+        /// time of the frames in the second half of each phase.
+        /// </summary>
+        internal static Dictionary<Phase, (double Pitch, double Roll, double DeltaMs)> Play(string key, double timeScale, int portCount = 1)
+        {
+            var ports = FreePorts(portCount);
+            var settings = Settings(ports);
+            var signal = new MotionSignalProvider().CreateInstance(key, settings);
+            Assert.NotNull(signal);
+            using var game = new GamePlayer(key, ports, timeScale);
+            var frames = new List<(Phase Phase, double Pitch, double Roll, double DeltaMs)>();
+            signal.Data += (_, e) =>
+            {
+                if (game.Vehicle.Progress > 0.5)
+                {
+                    lock (frames) frames.Add((game.Vehicle.Phase, e.PitchPosition, e.RollPosition, e.DeltaTimeMs));
+                }
+            };
+            signal.Start();
+            game.Run(5 / timeScale, CancellationToken.None);
+            signal.Stop();
+            lock (frames)
+            {
+                return frames.GroupBy(f => f.Phase).ToDictionary(g => g.Key, g => (g.Average(f => f.Pitch), g.Average(f => f.Roll), g.Average(f => f.DeltaMs)));
+            }
+        }
+    }
+}
