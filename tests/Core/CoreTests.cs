@@ -115,7 +115,7 @@ namespace Tests.Core
         [Fact]
         public void RemoteUiOverUdpConnectsUpdatesAndDisconnects()
         {
-            var port = 47000 + Environment.ProcessId % 1000;
+            var port = 44000 + Environment.ProcessId % 1000;
             var (manager, _) = StartManager(xml => xml
                 .Replace("Key=\"RemoteUiIsEnabled\" Value=\"0\"", "Key=\"RemoteUiIsEnabled\" Value=\"1\"")
                 .Replace("Value=\"50010\"", $"Value=\"{port}\""));

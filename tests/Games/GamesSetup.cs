@@ -61,7 +61,7 @@ namespace Tests
 
         /// <summary>
         /// Creates the game's class through the provider, plays the stand-in game at the given time
-        /// scale through its first braking and right corner, and returns the mean pitch, roll and frame
+        /// scale through its first braking and right corner, and returns the median pitch, roll and frame
         /// time of the frames in the second half of each phase.
         /// </summary>
         internal static Dictionary<Phase, (double Pitch, double Roll, double DeltaMs)> Play(string key, double timeScale, int portCount = 1)
@@ -84,7 +84,8 @@ namespace Tests
             signal.Stop();
             lock (frames)
             {
-                return frames.GroupBy(f => f.Phase).ToDictionary(g => g.Key, g => (g.Average(f => f.Pitch), g.Average(f => f.Roll), g.Average(f => f.DeltaMs)));
+                double Median(IEnumerable<double> values) => values.OrderBy(v => v).ElementAt(values.Count() / 2);
+                return frames.GroupBy(f => f.Phase).ToDictionary(g => g.Key, g => (Median(g.Select(f => f.Pitch)), Median(g.Select(f => f.Roll)), Median(g.Select(f => f.DeltaMs))));
             }
         }
     }

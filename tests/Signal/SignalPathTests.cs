@@ -41,6 +41,30 @@ namespace Tests.Signal
         }
 
         /// <summary>
+        /// The key "VwRc" gives the RC car's IMU signal: the car's pitch (first value, as the
+        /// DorvaTia controller fills it) tilts the rig forward and leaves roll alone.
+        /// </summary>
+        [Fact]
+        public void VwRcKeyTurnsImuSamplesIntoFrames()
+        {
+            var settings = GamesSetup.Settings(new int[1]);
+            var signal = (IMotionSignalImu)new MotionSignalProvider().CreateInstance("VwRc", settings);
+            var frames = new List<(double Pitch, double Roll)>();
+            signal.Data += (_, e) => frames.Add((e.PitchPosition, e.RollPosition));
+            signal.Start();
+            for (int i = 0; i < 100; ++i)
+            {
+                signal.AddMotionData(new double[] { 3, 0, 9.80665, 0, 0, 5 });
+                Thread.Sleep(5);
+            }
+            signal.Stop();
+
+            Assert.Equal(100, frames.Count);
+            Assert.True(frames[^1].Pitch > 0.1);
+            Assert.Equal(0, frames[^1].Roll, 6);
+        }
+
+        /// <summary>
         /// Pitch and roll accelerations come from their own integrated positions: a pitch rate
         /// with no roll rate leaves roll at zero.
         /// </summary>
