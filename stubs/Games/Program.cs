@@ -18,6 +18,7 @@ using System.Text;
 
 namespace GameStandIn;
 
+/// <summary>For the plane, Brake and Accelerate are the nose going down and up, Right and Left its banks.</summary>
 public enum Phase { Cruise, Brake, Right, Accelerate, Left }
 
 /// <summary>

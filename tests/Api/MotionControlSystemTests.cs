@@ -5,6 +5,7 @@ using System.Net;
 using System.Threading;
 using API.RenmeZa;
 using ControlUnit;
+using SRTA;
 
 namespace Tests.Api
 {
@@ -14,7 +15,7 @@ namespace Tests.Api
     public class MotionControlSystemTests
     {
         [Fact]
-        public void MotionSignalRunsWhileOffOrOnAndStopsWhenTurningOff()
+        public void MotionSignalRunsWhileOffOrOnAndStopsWhenTurningOffOrFailing()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("api").FullName);
             var port = 53000 + Environment.ProcessId % 500;
@@ -32,11 +33,17 @@ namespace Tests.Api
             {
                 Assert.True(system.Start());
                 WaitFor(seen, (SystemStates.Off, true));
-                system.State = SystemStates.TurningOn;
+                // The board reports its states itself, so no state request is involved.
+                board.ForceState((int)EmbedMotionStates.Stancing);
+                WaitFor(seen, (SystemStates.TurningOn, true));
+                board.ForceState((int)EmbedMotionStates.Stanced);
                 WaitFor(seen, (SystemStates.On, true));
-                system.State = SystemStates.TurningOff;
+                board.ForceState((int)EmbedMotionStates.Landing);
                 WaitFor(seen, (SystemStates.TurningOff, false));
+                board.ForceState((int)EmbedMotionStates.Landed);
                 WaitFor(seen, (SystemStates.Off, true), 2);
+                board.Alarm(false);
+                WaitFor(seen, (SystemStates.Alarm, false));
             }
             finally
             {
