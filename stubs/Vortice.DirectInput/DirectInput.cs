@@ -3,9 +3,9 @@
 // Controls.Steering call are present.
 // The attached devices come from a plain text file whose path the environment variable
 // DIRECTINPUT_DEVICES names, one device a line:
-//     name|X|Y|Z|RotationX|RotationY|RotationZ[|DeviceType]
-// e.g. "Simucube 2 Pro|32768|0|0|0|0|0". Axis values are 0..65535; missing values are 0; the
-// device type defaults to Driving; empty lines and lines starting with '#' are skipped.
+//     name|X|Y|Z|RotationX|RotationY|RotationZ
+// e.g. "Simucube 2 Pro|32768|0|0|0|0|0". Axis values are 0..65535; missing values are 0; every
+// device is a driving device; empty lines and lines starting with '#' are skipped.
 // The file is read again on every call, so editing it moves the axes, adding a line plugs a device
 // in and removing it unplugs it. No variable or no file means no devices.
 using System.Security.Cryptography;
@@ -27,49 +27,30 @@ public readonly struct Result
 [Flags]
 public enum CooperativeLevel
 {
-    Exclusive = 1,
     NonExclusive = 2,
     Foreground = 4,
-    Background = 8,
-    NoWinKey = 16
+    Background = 8
 }
 
 public enum DeviceAxisMode
 {
-    Relative = 0,
     Absolute = 1
 }
 
 public enum DeviceClass
 {
-    All = 0,
-    Device = 1,
-    Pointer = 2,
-    Keyboard = 3,
-    GameControl = 4
+    All = 0
 }
 
 [Flags]
 public enum DeviceEnumerationFlags
 {
-    AllDevices = 0,
     AttachedOnly = 1
 }
 
 public enum DeviceType
 {
-    Device = 17,
-    Mouse,
-    Keyboard,
-    Joystick,
-    Gamepad,
-    Driving,
-    Flight,
-    FirstPerson,
-    ControlDevice,
-    ScreenPointer,
-    Remote,
-    Supplemental
+    Driving = 22
 }
 
 public struct RawJoystickState
@@ -195,18 +176,13 @@ internal static class DeviceFile
             }
 
             var name = fields[0].Trim();
-            var type = DeviceType.Driving;
-            if (fields.Length > 7)
-            {
-                Enum.TryParse(fields[7].Trim(), true, out type);
-            }
 
             devices.Add(new DeviceInstance
             {
                 // The Guid comes from the name, so a device keeps it across reads.
                 InstanceGuid = new Guid(MD5.HashData(Encoding.UTF8.GetBytes(name))),
                 InstanceName = name,
-                Type = type,
+                Type = DeviceType.Driving,
                 State = new JoystickState
                 {
                     X = axes[0], Y = axes[1], Z = axes[2], RotationX = axes[3], RotationY = axes[4], RotationZ = axes[5]

@@ -81,15 +81,12 @@ namespace Tests.Api
         [Fact]
         public void RenameToAnExistingNameKeepsBothFiles()
         {
-            var root = NewUserFolders();
+            NewUserFolders();
             var profiles = new ProfilesManager();
             profiles.Start(GameNames, Defaults(), false);
             var folder = profiles.CurrentDirectoryPath;
             File.WriteAllText(Path.Combine(folder, "A.sqlite3"), "a");
             File.WriteAllText(Path.Combine(folder, "B.sqlite3"), "b");
-            profiles.UpDirectory();
-            profiles.SelectedDirectory = "RenmeZa";
-            profiles.GotoDirectory();
 
             profiles.SelectedFile = "A.sqlite3";
             profiles.NewFile = "B.sqlite3";
