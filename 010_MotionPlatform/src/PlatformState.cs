@@ -31,9 +31,10 @@ namespace Motion.Platform
             }
             set {
                 lock (_embedStateLocker) { _embedMotionState = value; }
-                // Wakes the wait thread only after the lock is released; the event stays set until
-                // a wait consumes it or RequestState resets it.
-                _embedStateChanged.Set();
+                // Wakes the wait thread only for the requested state, after the lock is released; the
+                // event stays set until a wait consumes it or RequestState resets it.
+                if (value == _expectedState)
+                    _embedStateChanged.Set();
             }
         }
         private readonly object _embedStateLocker = new object();
@@ -99,11 +100,11 @@ namespace Motion.Platform
 
         private void RequestState(SRTA.EmbedMotionStates state)
         {
-            // The request is sent before the expected state is stored and the event reset, so a
-            // very fast board reply can be discarded by the reset and reported as a timeout.
-            RequestEmbedState?.Invoke(this, new EmbedStateEventArgs((int)state));
+            // The expected state is stored and the event reset before the request is sent, so a
+            // very fast board reply is not discarded.
             _expectedState = state;
             _embedStateChanged.Reset();
+            RequestEmbedState?.Invoke(this, new EmbedStateEventArgs((int)state));
             lock (_waitLocker)
             {
                 // Pulse is lost if the wait thread is not currently in Wait, in which case this
@@ -127,9 +128,9 @@ namespace Motion.Platform
                 }
 
                 var signaled = _embedStateChanged.WaitOne(WaitTimeoutMs);
-                // Success needs both a signal within WaitTimeoutMs and the latest board state
-                // matching the request; an intermediate state counts as failure.
-                if (signaled && EmbedMotionState == _expectedState)
+                // Success needs the requested board state reported within WaitTimeoutMs, even if
+                // the board has moved on since.
+                if (signaled)
                     continue;
 
                 // ControllerFault is refused while Disconnected, so in that state a failure is

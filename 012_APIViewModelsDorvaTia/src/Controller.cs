@@ -18,6 +18,7 @@ namespace API.ViewModels.DorvaTia
         IMotionSignalImu? _motionSignal = null;
         readonly ZeroCalibration _zeroCal;
         VolumeControl _volumeControl;
+        string _previousMotionSignalSource;
 
         internal const string DisButtonMain = "DisButton1Main";
         internal const string DisButtonZeroCal = "DisButton2ZeroCal";
@@ -203,10 +204,9 @@ namespace API.ViewModels.DorvaTia
             _imuData[5] = raw / 10000.0;
 		
 
-            // The signal is looked up lazily and cached once found. If the motion system's signal
-            // does not implement IMotionSignalImu, the lookup is retried on every readback and
-            // nothing is sent.
-            _motionSignal ??= MotionControlSystem.Instance.MotionSignal as IMotionSignalImu;
+            // The signal is looked up on every readback, since the motion system creates a new one
+            // whenever it restarts. If it does not implement IMotionSignalImu, nothing is sent.
+            _motionSignal = MotionControlSystem.Instance.MotionSignal as IMotionSignalImu;
 			// The same _imuData array is passed on every call and overwritten by the next
 			// readback.
 			_motionSignal?.AddMotionData(_imuData);
@@ -250,6 +250,7 @@ namespace API.ViewModels.DorvaTia
 		public override List<ViewBasic> Initialize()
         {
             DisInstance.Start();
+            _previousMotionSignalSource = SetMotionSignalSource("VwRc");
             var result = base.Initialize();
             EvaluateDisState(DisInstance.State, false);
 
@@ -260,7 +261,22 @@ namespace API.ViewModels.DorvaTia
         {
             // The DIS is stopped before the base class disposes.
             DisInstance.Stop();
+            SetMotionSignalSource(_previousMotionSignalSource);
             base.Dispose();
+        }
+
+        /// <summary>
+        /// While DorvaTia runs the rig follows the car's IMU, so the motion signal is VwRc. The
+        /// signal is restarted on the new source the way a game selection does it.
+        /// </summary>
+        string SetMotionSignalSource(string source)
+        {
+            var previous = BranelorInstance.MotionParameters.GetParameterString("MotionSignalSource", AccessLevel.Advanced);
+            BranelorInstance.StopMotionAndClusterSignal();
+            BranelorInstance.MotionParameters.SetParameterString("MotionSignalSource", source, AccessLevel.Advanced);
+            if (BranelorInstance.State == SystemStates.On || BranelorInstance.State == SystemStates.Off)
+                BranelorInstance.StartMotionAndClusterSignal();
+            return previous;
         }
         #endregion
 

@@ -23,6 +23,8 @@ namespace ControlUnit
         private int _sequence;
         private byte[] _firmware;
         public byte[] Firmware => _firmware;
+        /// <summary>The latest value received for each configuration key.</summary>
+        public readonly System.Collections.Concurrent.ConcurrentDictionary<int, double> Configuration = new();
         private int _firmwareReceived;
         private int _firmwareReport;
         private Timer _heartbeatTimer;
@@ -262,6 +264,7 @@ namespace ControlUnit
                 int key = payload[offset] | payload[offset + 1] << 8;
                 int value = BitConverter.ToInt32(payload, offset + 2);
                 text.Append($" {ConfigurationName(key)}={value / 1000.0}");
+                Configuration[key] = value / 1000.0;
             }
             Print(text.ToString());
         }

@@ -109,12 +109,13 @@ namespace ControlUnit
 
             if (!Connected) return;
             // Pitch and roll in hundredths of a degree (the car pitches back when it speeds up,
-            // rolls out of a turn), accelerations in hundredths of m/s2, speed in 1/10000 m/s.
+            // rolls out of a turn), accelerations in hundredths of m/s2 (heave holds gravity, as a
+            // resting IMU reads it), speed in 1/10000 m/s.
             Send((SrtaPayloadTypes.Readbacks, Readbacks(
                 ((int)SrtaDisReadbacks.InputFPS, _fps),
                 ((int)SrtaDisReadbacks.ImuPitch, (int)(-_surge * 0.5 * 100)),
                 ((int)SrtaDisReadbacks.ImuRoll, (int)(_sway * 0.5 * 100)),
-                ((int)SrtaDisReadbacks.ImuHeave, 0),
+                ((int)SrtaDisReadbacks.ImuHeave, 981),
                 ((int)SrtaDisReadbacks.ImuSurge, (int)(_surge * 100)),
                 ((int)SrtaDisReadbacks.ImuSway, (int)(_sway * 100)),
                 ((int)SrtaDisReadbacks.ImuSpeed, (int)(_speed * 10000)),

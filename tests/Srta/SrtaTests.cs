@@ -76,7 +76,15 @@ namespace Tests.Srta
             // Hardware id and firmware version come in the Info readback.
             WaitFor(() => Readback(0, v => v >> 16 == 42 && (v & 0xFF) == 5));
 
+            // Values go out as thousandths.
+            _controller.SendConfiguration(new Dictionary<SrtaConfiguration, double> { { SrtaConfiguration.PlatformWheelbase, 1200 }, { SrtaConfiguration.PlatformHfEvenPitchFl, 0.0035 } });
+            WaitFor(() => _board.Configuration.Count == 2);
+            Assert.Equal(1200, _board.Configuration[(int)SrtaConfiguration.PlatformWheelbase]);
+            Assert.Equal(0.004, _board.Configuration[(int)SrtaConfiguration.PlatformHfEvenPitchFl]);
+
             _controller.State = PlatformStates.TurningOn;
+            // A repeated report of the old board state while the request waits is not a failure.
+            _board.ForceState((int)EmbedMotionStates.Homed);
             WaitFor(() => _controller.State == PlatformStates.On);
             var frame = new MotionDataEventArgs(1);
             frame.SetData(3, 0.1, 0.2, -0.3, 0, 0, 850);

@@ -1,0 +1,198 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using API.RenmeZa;
+using API.ViewModelClient;
+using API.ViewModelCommon;
+using API.ViewModelServer;
+using ControlUnit;
+using GameStandIn;
+
+namespace Tests.Tuning
+{
+    // The SimpleUI view model served over a pipe, as the web UI uses it, against the real
+    // MotionControlSystem and the control unit stand-in.
+    [Collection("MotionControlSystem")]
+    public class TuningTests : IDisposable
+    {
+        private readonly List<ViewUpdates> _updates = new();
+        private readonly int _dr2Port = FreePort();
+        private readonly int _f123Port = FreePort();
+        private MotionBoard _board;
+        private ViewModelManager _manager;
+        private ViewModelClient _client;
+        private string _dataHome;
+
+        [Fact]
+        public void SliderDrivesTheRunningAlgorithmAndIsKeptPerGame()
+        {
+            Start(xml => xml);
+            Select("Selection1Game", "F1 23");
+            Wait(() => GlobalInAlgorithm() != null);
+            var stored = GlobalInAlgorithm();
+
+            Send("Slider12Global", UserActions.SetValue, 77);
+            Wait(() => GlobalInAlgorithm() == 77);
+            Assert.Contains("Key=\"AlgorithmsMotionGlobal\" Value=\"77\"", File.ReadAllText(Path.Combine(_dataHome, "RenmeZa", "MotionProfiles", "DK2", "MotionParameters.xml")));
+
+            Select("Selection1Game", "DiRT Rally 2.0");
+            Wait(() => GlobalInAlgorithm() == stored && LastNumerical("Slider12Global") == stored);
+
+            Select("Selection1Game", "F1 23");
+            Wait(() => GlobalInAlgorithm() == 77 && LastNumerical("Slider12Global") == 77);
+        }
+
+        [Fact]
+        public void UdpPortInUseIsMarkedUnavailable()
+        {
+            Start(xml => xml);
+            using var busy = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            var busyPort = ((IPEndPoint)busy.Client.LocalEndPoint).Port;
+            Send("Numerical3Dr2UdpPort", UserActions.SetValue, busyPort);
+            Wait(() => Last(u => u.Toggle, "Toggle4UdpDr2")?.IsOn == false);
+            Assert.Contains(busyPort.ToString(), Last(u => u.Basic, "Label12VisualLog").Text);
+
+            Send("Numerical3Dr2UdpPort", UserActions.SetValue, _dr2Port);
+            Wait(() => Last(u => u.Toggle, "Toggle4UdpDr2")?.IsOn == true);
+            Assert.Equal(_dr2Port, MotionControlSystem.Instance.MotionParameters.GetParameterDouble("MotionSignalDr2UdpPort"));
+        }
+
+        [Fact]
+        public void AutomationPowersOnAtFirstDataAndOffWhenTheGameStops()
+        {
+            Start(xml => xml);
+            // The profile allows whole minutes only: a zero delay makes the countdown end on its first tick.
+            var viewModel = typeof(ViewModelManager).GetField("_viewModel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_manager);
+            var automation = viewModel.GetType().GetField("_automation", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(viewModel);
+            automation.GetType().GetProperty("PowerOffTimeMin", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(automation, 0);
+            Select("Selection1Game", "DiRT Rally 2.0");
+            Send("Toggle3AutoPower", UserActions.ToggleOnOffValue, 1);
+            Send("Toggle7AutoPowerOff", UserActions.ToggleOnOffValue, 1);
+            WaitForState(SystemStates.Off);
+
+            using (var game = new GamePlayer("DR2", new[] { _dr2Port }))
+            {
+                using var stop = new CancellationTokenSource();
+                var play = new Thread(() => game.Run(30, stop.Token));
+                play.Start();
+                WaitForState(SystemStates.On);
+                stop.Cancel();
+                play.Join();
+            }
+
+            WaitForState(SystemStates.Off);
+        }
+
+        [Fact]
+        public void AlarmIsResetAutomatically()
+        {
+            Start(xml => xml);
+            Send("Toggle2AutoReset", UserActions.ToggleOnOffValue, 1);
+            WaitForState(SystemStates.Off);
+            _board.Alarm(false);
+            WaitForState(SystemStates.AlarmLanded);
+            WaitForState(SystemStates.Off);
+        }
+
+        [Fact]
+        public void RunningGameProcessIsSelected()
+        {
+            Start(xml => xml);
+            var game = Path.Combine(_dataHome, "F1_23");
+            File.Copy("/bin/sleep", game);
+            File.SetUnixFileMode(game, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            using var process = Process.Start(game, "30");
+            try
+            {
+                Wait(() => Last(u => u.Selection, "Selection1Game") is { ItemSelected: "F1 23", IsDisabled: true });
+                Assert.Equal("F1_23", MotionControlSystem.Instance.MotionParameters.GetParameterString("MotionSignalSource"));
+            }
+            finally
+            {
+                process.Kill();
+            }
+        }
+
+        private void Start(Func<string, string> editProfile)
+        {
+            _dataHome = Directory.CreateTempSubdirectory("tuning").FullName;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(_dataHome, "docs"));
+            var boardPort = FreePort();
+            var active = Path.Combine(_dataHome, "RenmeZa", "MotionProfiles", "DK2");
+            Directory.CreateDirectory(active);
+            var xml = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "MotionProfiles", "DK2", "MotionParameters.xml"))
+                .Replace("Value=\"50000\"", $"Value=\"{boardPort}\"")
+                .Replace("Value=\"20777\"", $"Value=\"{_dr2Port}\"")
+                .Replace("Value=\"20779\"", $"Value=\"{_f123Port}\"");
+            File.WriteAllText(Path.Combine(active, "MotionParameters.xml"), editProfile(xml));
+
+            _board = new MotionBoard(new IPEndPoint(IPAddress.Parse("127.0.0.2"), boardPort), new IPEndPoint(IPAddress.Loopback, boardPort), 42, 5, 6);
+            _board.Start();
+            _manager = new ViewModelManager();
+            var servers = (IList)typeof(ViewModelManager).GetField("_servers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_manager);
+            var pipe = $"Tuning{Environment.ProcessId}_{Guid.NewGuid():N}";
+            for (var i = 0; i < servers.Count; i++)
+            {
+                servers[i] = Activator.CreateInstance(servers[i].GetType(), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { pipe + i }, null);
+            }
+
+            _manager.Start("DK2");
+            _client = new ViewModelClient(pipe + 0);
+            _client.ViewUpdates += (_, e) => { lock (_updates) _updates.Add(e.Updates); };
+            _client.Start("SimpleUI");
+            Wait(() => Last(u => u.Selection, "Selection1Game") != null);
+        }
+
+        public void Dispose()
+        {
+            _client?.Stop();
+            _manager?.Stop();
+            _board?.Stop();
+        }
+
+        private static int FreePort()
+        {
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            return ((IPEndPoint)udp.Client.LocalEndPoint).Port;
+        }
+
+        private void Send(string key, UserActions action, double value) =>
+            _client.SendToServer(new UserAction { Key = key, Action = action, Type = action == UserActions.SetValue ? API.ViewModelCommon.ValueType.Double : API.ViewModelCommon.ValueType.Bool, Value = value });
+
+        private void Select(string key, string item)
+        {
+            _client.SendToServer(new UserAction { Key = key, Action = UserActions.SetItem, Type = API.ViewModelCommon.ValueType.String, StringValue = item });
+            Wait(() => Last(u => u.Selection, key)?.ItemSelected == item);
+        }
+
+        private static double? GlobalInAlgorithm()
+        {
+            var algorithms = MotionControlSystem.Instance.Algorithms;
+            return algorithms?.Values.FirstOrDefault(a => a.Parameters?.ContainsKey("AlgorithmsMotionGlobal") == true)?.Parameters["AlgorithmsMotionGlobal"];
+        }
+
+        private double? LastNumerical(string key) => Last(u => u.Numerical, key)?.Value;
+
+        private T Last<T>(Func<ViewUpdates, IEnumerable<T>> list, string key) where T : ViewBasic
+        {
+            lock (_updates) return _updates.SelectMany(list).LastOrDefault(c => c.Key == key);
+        }
+
+        private void WaitForState(SystemStates state) => Wait(() => MotionControlSystem.Instance.State == state);
+
+        private void Wait(Func<bool> done)
+        {
+            for (var i = 0; i < 750 && !done(); i++) Thread.Sleep(20);
+            lock (_updates) Assert.DoesNotContain(_updates, u => u.Selection.Any(s => s.Key == ViewModelBase.ModalMessageBox && s.IsVisible));
+            Assert.True(done(), $"state {MotionControlSystem.Instance.State} global {GlobalInAlgorithm()} algs {MotionControlSystem.Instance.Algorithms?.Count} signal {MotionControlSystem.Instance.MotionSignal} src {MotionControlSystem.Instance.MotionParameters.GetParameterString("MotionSignalSource")} sel {Last(u => u.Selection, "Selection1Game")?.ItemSelected}/{Last(u => u.Selection, "Selection1Game")?.IsDisabled} fps {Last(u => u.Basic, "Label4Fps")?.Text} button {Last(u => u.Basic, "Button1Main")?.Text} log {Last(u => u.Basic, "Label12VisualLog")?.Text}");
+        }
+    }
+}
