@@ -2538,11 +2538,11 @@ namespace API.ViewModels.SimpleUI
             // unchanged.
             BranelorInstance.MotionParameters.Save();
 
-            if (BranelorInstance.State == SystemStates.On || BranelorInstance.State == SystemStates.Off)
-                BranelorInstance.StartMotionAndClusterSignal();
-
             // Check if all other UDP ports are good for the selected game.
             CheckReminderGameSettings(itemSelected);
+
+            if (BranelorInstance.State == SystemStates.On || BranelorInstance.State == SystemStates.Off)
+                BranelorInstance.StartMotionAndClusterSignal();
 
             return valid;
         }

@@ -63,9 +63,9 @@ namespace Tests.RcCar
             Wait(() => MotionControlSystem.Instance.State == SystemStates.Off && MotionControlSystem.Instance.MotionSignal != null);
             var restarted = MotionControlSystem.Instance.MotionSignal;
             Assert.NotSame(signal, restarted);
-            frames = 0;
-            restarted.Data += (_, _) => Interlocked.Increment(ref frames);
-            Wait(() => frames > 0);
+            var restartedFrames = 0;
+            restarted.Data += (_, _) => Interlocked.Increment(ref restartedFrames);
+            Wait(() => restartedFrames > 0);
         }
 
         private void Start()
@@ -95,17 +95,18 @@ namespace Tests.RcCar
             DeviceInputSystem.Instance.Data += OnSent;
             _client = new ViewModelClient(pipe + 0);
             _client.Start("DorvaTia");
-            Wait(() => _manager.GetType().GetField("_viewModel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_manager)?.GetType().Name == "DorvaTia");
 
             // Game detection would switch the signal if another test ran a game process meanwhile.
-            var viewModel = _manager.GetType().GetField("_viewModel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_manager);
-            var profiles = viewModel.GetType().BaseType.GetField("_profiles", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(viewModel);
-            var detect = profiles.GetType().GetField("_gameDetect", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(profiles);
-            detect.GetType().GetMethod("Stop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(detect, null);
+            object Field(object o, string name) => o?.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(o)
+                ?? o?.GetType().BaseType.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(o);
+            object Detect() => Field(Field(Field(_manager, "_viewModel"), "_profiles"), "_gameDetect");
+            Wait(() => Detect() != null);
+            Detect().GetType().GetMethod("Stop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Detect(), null);
 
             // The car's board homes itself when it is switched on and then waits in standby.
             Wait(() => DeviceInputSystem.Instance.State == DisSystemStates.Off);
             _car.ForceState(1);
+            Wait(() => DeviceInputSystem.Instance.State == DisSystemStates.TurningOn);
             _car.ForceState(2);
             Wait(() => DeviceInputSystem.Instance.State == DisSystemStates.On);
         }
