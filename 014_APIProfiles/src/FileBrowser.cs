@@ -157,6 +157,7 @@ namespace API.Profiles
 								// If the move fails, NewFile is reset to the current name so the
 								// edit box no longer shows a name that was not applied.
 								NewFile = SelectedFile;
+								result = false;
 							}
 						}
 						break;

@@ -55,7 +55,8 @@ namespace API.Profiles
 		public List<string> DirectoriesFiles { get; private set; }
 		#endregion
 
-		public List<string> RecentNames => _tuningProfiles.GetRecentNames();
+		// Free recent slots have empty names; they are not listed.
+		public List<string> RecentNames => _tuningProfiles.GetRecentNames().FindAll(name => name != string.Empty);
 
 		public ProfilesManager()
 		{

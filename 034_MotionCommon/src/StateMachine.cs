@@ -5,7 +5,8 @@ namespace Motion.Common
     /// <summary>
     /// A state holder where setting the state is only a request: subscribers of NewStateRequested
     /// acknowledge it (AcknowledgeStateRquest) from inside the callback, and only then the state
-    /// changes and StateChanged is raised. Request, acknowledge and change run under one lock.
+    /// changes and StateChanged is raised. Request, acknowledge and change run under one lock; StateChanged
+    /// is raised after it.
     /// </summary>
     public class StateMachine<T> where T : struct, Enum
     {
@@ -25,12 +26,13 @@ namespace Motion.Common
             }
             set
             {
+                T previous;
                 lock (_locker)
                 {
                     if (!_running)
                         return;
 
-                    var previous = _state;
+                    previous = _state;
                     _acknowledged = false;
                     NewStateRequested?.Invoke(this, new StateRequestEventArgs<T>(value, previous));
                     if (!_acknowledged)
@@ -38,8 +40,11 @@ namespace Motion.Common
 
                     _acknowledged = false;
                     _state = value;
-                    StateChanged?.Invoke(this, new StateChangedEventArgs<T>(value, previous));
                 }
+
+                // Raised outside the lock: handlers take their own locks (a view model's controls
+                // lock), and threads holding those read State.
+                StateChanged?.Invoke(this, new StateChangedEventArgs<T>(value, previous));
             }
         }
 

@@ -40,7 +40,7 @@ namespace Tests.Tuning
 
             Send("Slider12Global", UserActions.SetValue, 77);
             Wait(() => GlobalInAlgorithm() == 77);
-            Assert.Contains("Key=\"AlgorithmsMotionGlobal\" Value=\"77\"", File.ReadAllText(Path.Combine(_dataHome, "RenmeZa", "MotionProfiles", "DK2", "MotionParameters.xml")));
+            Wait(() => File.ReadAllText(Path.Combine(_dataHome, "RenmeZa", "MotionProfiles", "DK2", "MotionParameters.xml")).Contains("Key=\"AlgorithmsMotionGlobal\" Value=\"77\""));
 
             Select("Selection1Game", "DiRT Rally 2.0");
             Wait(() => GlobalInAlgorithm() == stored && LastNumerical("Slider12Global") == stored);
@@ -117,7 +117,54 @@ namespace Tests.Tuning
             finally
             {
                 process.Kill();
+                process.WaitForExit();
+                // The detection timers of every view model made so far see the game end before the next test.
+                Thread.Sleep(1500);
             }
+        }
+
+        [Fact]
+        public void RenameToAnExistingProfileShowsTheErrorPrompt()
+        {
+            Start(xml => xml);
+            foreach (var name in new[] { "A", "B" })
+            {
+                _client.SendToServer(new UserAction { Key = "Label15ProfilesFile", Action = UserActions.SetText, Type = API.ViewModelCommon.ValueType.String, StringValue = name });
+                Select("Selection7ProfilesCommands", "NewProfile");
+            }
+
+            Select("Selection5ProfilesFile", "A.sqlite3");
+            _client.SendToServer(new UserAction { Key = "Label15ProfilesFile", Action = UserActions.SetText, Type = API.ViewModelCommon.ValueType.String, StringValue = "B" });
+            _client.SendToServer(new UserAction { Key = "Selection7ProfilesCommands", Action = UserActions.SetItem, Type = API.ViewModelCommon.ValueType.String, StringValue = "Rename" });
+            Wait(() => Last(u => u.Selection, ViewModelBase.ModalMessageBox)?.IsVisible == true);
+            Assert.True(File.Exists(Path.Combine(_dataHome, "docs", "RenmeZa", "A.sqlite3")));
+        }
+
+        [Fact]
+        public void RigDimensionsAndPostConfigurationReachTheControlUnitAtPowerOn()
+        {
+            Start(xml => xml);
+            // The rig controls are enabled once the control unit reports Off.
+            Wait(() => Last(u => u.Numerical, "Numerical1Wheelbase")?.IsDisabled == false);
+            var board = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(board));
+            try
+            {
+                Send("Numerical1Wheelbase", UserActions.SetValue, 1500);
+                Send("Numerical2TrackWidth", UserActions.SetValue, 700);
+                Select("Selection2PostConfiguration", "Three Post");
+                Wait(() => Last(u => u.Basic, "Button1Main")?.IsDisabled == false);
+                _client.SendToServer(new UserAction { Key = "Button1Main", Action = UserActions.ButtonPress });
+                WaitForState(SystemStates.On);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            // A three-post rig gets the distance from the front posts' middle to the rear post.
+            Assert.Contains("PlatformPostConfiguration=3 PlatformWheelbase=1458.595 Track=700", board.ToString());
         }
 
         private void Start(Func<string, string> editProfile)
@@ -191,8 +238,9 @@ namespace Tests.Tuning
         private void Wait(Func<bool> done)
         {
             for (var i = 0; i < 750 && !done(); i++) Thread.Sleep(20);
+            if (done()) return;
             lock (_updates) Assert.DoesNotContain(_updates, u => u.Selection.Any(s => s.Key == ViewModelBase.ModalMessageBox && s.IsVisible));
-            Assert.True(done(), $"state {MotionControlSystem.Instance.State} global {GlobalInAlgorithm()} algs {MotionControlSystem.Instance.Algorithms?.Count} signal {MotionControlSystem.Instance.MotionSignal} src {MotionControlSystem.Instance.MotionParameters.GetParameterString("MotionSignalSource")} sel {Last(u => u.Selection, "Selection1Game")?.ItemSelected}/{Last(u => u.Selection, "Selection1Game")?.IsDisabled} fps {Last(u => u.Basic, "Label4Fps")?.Text} button {Last(u => u.Basic, "Button1Main")?.Text} log {Last(u => u.Basic, "Label12VisualLog")?.Text}");
+            Assert.Fail($"state {MotionControlSystem.Instance.State}, {_updates.Count} updates");
         }
     }
 }
