@@ -109,7 +109,7 @@ namespace BranelorLogger
         public void Initialize(bool isHighFreqLogging)
         {
             // Get Local%\AppData folder and create log folder under RenmeZa company folder
-            var logFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), RenmeZaFolder.TrimStart('\\'));
+            var logFolderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), RenmeZaFolder.TrimStart('\\'));
             if (!Directory.Exists(logFolderPath))
             {
                 Directory.CreateDirectory(logFolderPath);

@@ -39,7 +39,7 @@ namespace Motion.Signal.Common.Plugins
         {
             // Files are stored in the %LocalApplicationData%\RenmeZa\Plugins directory
 
-            var localAppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), RenmeZaFolder);
+            var localAppData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), RenmeZaFolder);
             if (!Directory.Exists(localAppData))
             {
                 _ = Directory.CreateDirectory(localAppData);
