@@ -60,9 +60,8 @@ namespace Tests.RcCar
             MotionControlSystem.Instance.State = SystemStates.TurningOn;
             Wait(() => MotionControlSystem.Instance.State == SystemStates.On);
             MotionControlSystem.Instance.State = SystemStates.TurningOff;
-            Wait(() => MotionControlSystem.Instance.State == SystemStates.Off && MotionControlSystem.Instance.MotionSignal != null);
+            Wait(() => MotionControlSystem.Instance.State == SystemStates.Off && MotionControlSystem.Instance.MotionSignal is { } s && s != signal);
             var restarted = MotionControlSystem.Instance.MotionSignal;
-            Assert.NotSame(signal, restarted);
             var restartedFrames = 0;
             restarted.Data += (_, _) => Interlocked.Increment(ref restartedFrames);
             Wait(() => restartedFrames > 0);
