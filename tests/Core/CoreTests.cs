@@ -159,15 +159,25 @@ namespace Tests.Core
             }
 
             var manager = new ViewModelManager();
+            var pipe = UsePrivatePipes(manager, "CoreTests");
+
+            manager.Start("DK2");
+            return (manager, pipe + 0);
+        }
+
+        /// <summary>
+        /// Swaps the manager's pipe servers for servers on a pipe name of this run; returns the name's stem.
+        /// </summary>
+        internal static string UsePrivatePipes(ViewModelManager manager, string prefix)
+        {
             var servers = Servers(manager);
-            var pipe = $"CoreTests{Environment.ProcessId}_{Guid.NewGuid():N}";
+            var pipe = $"{prefix}{Environment.ProcessId}_{Guid.NewGuid():N}";
             for (var i = 0; i < servers.Count; i++)
             {
                 servers[i] = Activator.CreateInstance(servers[i].GetType(), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { pipe + i }, null);
             }
 
-            manager.Start("DK2");
-            return (manager, pipe + 0);
+            return pipe;
         }
 
         private static IList Servers(ViewModelManager manager) =>

@@ -83,12 +83,7 @@ namespace Tests.RcCar
             _rig.Start();
             _car.Start();
             _manager = new ViewModelManager();
-            var servers = (IList)typeof(ViewModelManager).GetField("_servers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_manager);
-            var pipe = $"RcCar{Environment.ProcessId}_{Guid.NewGuid():N}";
-            for (var i = 0; i < servers.Count; i++)
-            {
-                servers[i] = Activator.CreateInstance(servers[i].GetType(), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { pipe + i }, null);
-            }
+            var pipe = Core.CoreTests.UsePrivatePipes(_manager, "RcCar");
 
             _manager.Start("DK2");
             DeviceInputSystem.Instance.Data += OnSent;

@@ -184,12 +184,7 @@ namespace Tests.Tuning
             _board = new MotionBoard(new IPEndPoint(IPAddress.Parse("127.0.0.2"), boardPort), new IPEndPoint(IPAddress.Loopback, boardPort), 42, 5, 6);
             _board.Start();
             _manager = new ViewModelManager();
-            var servers = (IList)typeof(ViewModelManager).GetField("_servers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(_manager);
-            var pipe = $"Tuning{Environment.ProcessId}_{Guid.NewGuid():N}";
-            for (var i = 0; i < servers.Count; i++)
-            {
-                servers[i] = Activator.CreateInstance(servers[i].GetType(), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { pipe + i }, null);
-            }
+            var pipe = Core.CoreTests.UsePrivatePipes(_manager, "Tuning");
 
             _manager.Start("DK2");
             _client = new ViewModelClient(pipe + 0);
