@@ -7,11 +7,13 @@
  * roll: environment, bias, sway; heave: car, flight). Each component has four calibration columns
  * in CalibrationIndex order:
  *   Percent      share of the axis range this component may use,
- *   Hard         slope above the knee,
- *   Soft         slope up to the knee,
+ *   Hard         input at which the output reaches the component range,
+ *   Soft         input at which the output reaches the knee,
  *   SoftPercent  knee height as a percent of the component range.
- * These follow RealTimeSliders.CalculateSettings, which derives Soft from the knee ("intercept")
- * reached at the user value and Hard as the steeper slope that carries on to the component maximum.
+ * These follow RealTimeSliders.CalculateSettings: Soft is the knee ("intercept") over the user
+ * value, and Hard carries on from there at the final slope (the user value times Slope2 / Slope1)
+ * to the component maximum. So a higher slider value gives more output for the same input, 0
+ * gives none, and the output stays at the component range beyond Hard.
  *
  * Vibrations: three channels (pitch and roll actuator accelerations for a 1 m lever, heave in
  * m/s²) are split into an impacts band ("Med", below SplitHz) and a road band ("High", above it).
@@ -46,6 +48,12 @@
 
 /* Slot of the bias-filter value in the pitch and roll arrays (MotionAlgorithms.PitchRollBias). */
 #define MotionBias 1
+/*
+ * Slot of the flight heave in the heave array (MotionAlgorithms.HeaveFlight). The flight readers
+ * take that heave in metres and turn it into the heave axis unit, inches, themselves.
+ */
+#define MotionFlightHeave 1
+#define InchesPerMetre 39.3701
 
 #define BiasModeRest 0
 #define BiasModeBiasOnly 1
@@ -109,24 +117,27 @@ static double AxisPercent(int freedom)
 }
 
 /*
- * One component's contribution, in axis units. Example: axis range 10, Percent 50 gives a component
- * range of 5; SoftPercent 20 puts the knee at 1; Soft 2 reaches it at an input of 0.5, and Hard 4
- * then gives 1 + (2 - 0.5) * 4 = 7 at an input of 2, clipped to 5.
+ * One component's contribution, in axis units: straight lines from 0 to the knee at an input of
+ * Soft, from there to the component range at an input of Hard, and the range beyond. Example: axis
+ * range 10, Percent 50 gives a component range of 5; SoftPercent 20 puts the knee at 1; Soft 2
+ * gives 0.5 at an input of 1, and Hard 10 then gives 1 + (6 - 2) * 4 / 8 = 3 at an input of 6.
  */
 static double ShapeComponent(const Freedom *freedom, int motion, double axisRange, double value)
 {
     double range = axisRange * freedom->percent[motion] / 100.0;
     double knee = range * freedom->softPercent[motion] / 100.0;
+    double soft = freedom->soft[motion];
+    double hard = freedom->hard[motion];
     double input = fabs(value);
-    double magnitude = input * freedom->soft[motion];
+    double magnitude = range;
 
-    if (magnitude > knee)
+    if (input <= soft)
     {
-        magnitude = knee + (input - knee / freedom->soft[motion]) * freedom->hard[motion];
+        magnitude = soft > 0 ? input * knee / soft : 0.0;
     }
-    if (magnitude > range)
+    else if (input < hard)
     {
-        magnitude = range;
+        magnitude = knee + (input - soft) * (range - knee) / (hard - soft);
     }
     return value < 0 ? -magnitude : magnitude;
 }
@@ -191,8 +202,9 @@ EXPORT void CALL ChangeValue(int parameterIndex, int freedomIndex, int motionInd
  * Bias mode 0 holds the rig at rest, 1 moves it by the pitch and roll bias components only (the
  * start filter is holding), 2 uses every component. Each array holds at least count values; the
  * extra raw-environment slot after them is not read. The result is in axis units (degrees, heave
- * travel) within +-max * axis percent, and pitch and roll together use at most PitchRollPercent of
- * the travel. currentGear is not needed: the shift pitch arrives as its own component.
+ * travel; flight heave in metres) within +-max * axis percent, and pitch and roll together use at
+ * most PitchRollPercent of the travel. currentGear is not needed: the shift pitch arrives as its
+ * own component.
  */
 EXPORT double *CALL Calculate(int biasMode, double *pitchValues, double *rollValues, double *heaveValues, int currentGear)
 {
@@ -216,7 +228,8 @@ EXPORT double *CALL Calculate(int biasMode, double *pitchValues, double *rollVal
             {
                 continue;
             }
-            sum += ShapeComponent(freedom, m, axisRange, values[d][m]);
+            double component = ShapeComponent(freedom, m, axisRange, values[d][m]);
+            sum += d == FreedomHeave && m == MotionFlightHeave ? component / InchesPerMetre : component;
         }
 
         if (sum > axisRange)

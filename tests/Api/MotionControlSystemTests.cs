@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using API.RenmeZa;
 using ControlUnit;
+using Motion.Signal.Common.Algorithms;
 using SRTA;
 
 namespace Tests.Api
@@ -48,6 +50,53 @@ namespace Tests.Api
             finally
             {
                 system.StateChanged -= onState;
+                system.Stop();
+                board.Stop();
+            }
+        }
+
+        /// <summary>
+        /// The Turning Roll slider, through Settings and RealTimeSliders into the running game's
+        /// algorithms: at 0 a corner's sway gives no roll, and the roll rises with the slider up to
+        /// 10; the global intensity scales it.
+        /// </summary>
+        [Fact]
+        public void RollSliderRaisesTheCornerRollFromNoneAtZero()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("api").FullName);
+            var port = 53000 + Environment.ProcessId % 500;
+            var system = MotionControlSystem.Instance;
+            Assert.True(system.LoadMotionProfile("DK2"));
+            system.MotionParameters.SetParameterDouble("SrtaUdpPortBranelor", port);
+            system.MotionParameters.SetParameterDouble("MotionSignalDr2UdpPort", port + 1);
+            var board = new MotionBoard(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port), new IPEndPoint(IPAddress.Loopback, port), 42, 5, 6);
+            board.Start();
+            try
+            {
+                Assert.True(system.Start());
+                Assert.True(SpinWait.SpinUntil(() => system.Algorithms != null, 5000));
+                var algorithms = system.Algorithms.Values.OfType<MotionAlgorithms>().Single();
+                double Corner(double slider)
+                {
+                    system.Settings.RollSliderValue = slider;
+                    for (var frame = 0; frame < 500; frame++)
+                    {
+                        algorithms.AddPitchRollDegrees(0, 0);
+                        algorithms.AddSpeedMps(20);
+                        algorithms.AddSurgeSwayGForces(0, 0.6);
+                        algorithms.Calculate(10, frame == 0);
+                    }
+                    return algorithms.Roll;
+                }
+
+                var rolls = new double[] { 0, 1, 5, 10 }.Select(Corner).ToArray();
+                Assert.Equal(0, rolls[0], 3);
+                Assert.True(0 < rolls[1] && rolls[1] < rolls[2] && rolls[2] < rolls[3], string.Join(", ", rolls));
+                system.Settings.GlobalSliderValue = system.MotionParameters.GetParameterDouble("AlgorithmsMotionGlobal") / 2;
+                Assert.Equal(rolls[3] / 2, Corner(10), 6);
+            }
+            finally
+            {
                 system.Stop();
                 board.Stop();
             }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -62,22 +63,19 @@ namespace Tests
         /// <summary>
         /// Creates the game's class through the provider, plays the stand-in game at the given time
         /// scale through its first braking and right corner, and returns the median pitch, roll and frame
-        /// time of the frames in the second half of each phase.
+        /// time of the frames in the second half of each phase, and the heave farthest from zero in it.
         /// </summary>
-        internal static Dictionary<Phase, (double Pitch, double Roll, double DeltaMs)> Play(string key, double timeScale, int portCount = 1)
+        internal static Dictionary<Phase, (double Pitch, double Roll, double DeltaMs, double Heave)> Play(string key, double timeScale, int portCount = 1)
         {
             var ports = FreePorts(portCount);
             var settings = Settings(ports);
             var signal = new MotionSignalProvider().CreateInstance(key, settings);
             Assert.NotNull(signal);
             using var game = new GamePlayer(key, ports, timeScale);
-            var frames = new List<(Phase Phase, double Pitch, double Roll, double DeltaMs)>();
+            var frames = new List<(Phase Phase, double Progress, double Pitch, double Roll, double DeltaMs, double Heave)>();
             signal.Data += (_, e) =>
             {
-                if (game.Vehicle.Progress > 0.5)
-                {
-                    lock (frames) frames.Add((game.Vehicle.Phase, e.PitchPosition, e.RollPosition, e.DeltaTimeMs));
-                }
+                lock (frames) frames.Add((game.Vehicle.Phase, game.Vehicle.Progress, e.PitchPosition, e.RollPosition, e.DeltaTimeMs, e.Heave));
             };
             signal.Start();
             game.Run(5 / timeScale, CancellationToken.None);
@@ -85,7 +83,12 @@ namespace Tests
             lock (frames)
             {
                 double Median(IEnumerable<double> values) => values.OrderBy(v => v).ElementAt(values.Count() / 2);
-                return frames.GroupBy(f => f.Phase).ToDictionary(g => g.Key, g => (Median(g.Select(f => f.Pitch)), Median(g.Select(f => f.Roll)), Median(g.Select(f => f.DeltaMs))));
+                return frames.GroupBy(f => f.Phase).ToDictionary(g => g.Key, g =>
+                {
+                    var late = g.Where(f => f.Progress > 0.5).ToList();
+                    return (Median(late.Select(f => f.Pitch)), Median(late.Select(f => f.Roll)), Median(late.Select(f => f.DeltaMs)),
+                        g.Select(f => f.Heave).MaxBy(Math.Abs));
+                });
             }
         }
     }

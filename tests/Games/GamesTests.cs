@@ -41,5 +41,22 @@ namespace Tests
             Assert.True(phases[Phase.Right].Roll * rightRollSign > 0, $"{key} right corner roll {phases[Phase.Right].Roll}");
             Assert.InRange(phases[Phase.Right].DeltaMs, 1, 100);
         }
+
+        /// <summary>
+        /// A plane's heave follows its vertical acceleration (down as the nose drops, up as it comes
+        /// back) and stays within the rig's heave travel of 50: the flight readers turn the
+        /// library's metres into inches.
+        /// </summary>
+        [Theory]
+        [InlineData("XPlane")]
+        [InlineData("DCS")]
+        public void FlightHeaveFollowsThePlaneWithinTheRigsTravel(string key)
+        {
+            var phases = GamesSetup.Play(key, 8);
+
+            Assert.True(phases[Phase.Brake].Heave < -0.1, $"{key} heave as the nose drops {phases[Phase.Brake].Heave}");
+            Assert.True(phases[Phase.Right].Heave > 0.1, $"{key} heave as the nose comes up {phases[Phase.Right].Heave}");
+            Assert.All(phases.Values, phase => Assert.InRange(phase.Heave, -50, 50));
+        }
     }
 }

@@ -11,16 +11,16 @@ namespace Tests.Signal
     public class MotionCalculatorTests
     {
         /// <summary>
-        /// Pitch max 10 at 50 percent (range 5): component 0 uses all of it with a knee at 2.5
-        /// (soft slope 1, hard slope 2), component 1 has 40 percent (range 2). Roll max 20 and
-        /// heave max 4 at 100 percent with plain unit slopes.
+        /// Pitch max 10 at 50 percent (range 5): component 0 uses all of it, reaching its knee of 2.5
+        /// at an input of 2.5 (soft) and the range at 3.75 (hard), so slope 1 and then 2; component
+        /// 1 has 40 percent (range 2). Roll max 20 and heave max 4 at 100 percent with unit slopes.
         /// </summary>
         private static MotionCalculator Open(double intensity = 10)
         {
             var calculator = new MotionCalculator(3, 50, 100, 100, 100, 100, intensity);
-            calculator.AddMotion(0, 2, 10, new double[] { 100, 40 }, new double[] { 2, 1 }, new double[] { 1, 1 }, new double[] { 50, 100 });
-            calculator.AddMotion(1, 2, 20, new double[] { 100, 100 }, new double[] { 1, 1 }, new double[] { 1, 1 }, new double[] { 100, 100 });
-            calculator.AddMotion(2, 2, 4, new double[] { 100, 100 }, new double[] { 1, 1 }, new double[] { 1, 1 }, new double[] { 100, 100 });
+            calculator.AddMotion(0, 2, 10, new double[] { 100, 40 }, new double[] { 3.75, 2 }, new double[] { 2.5, 2 }, new double[] { 50, 100 });
+            calculator.AddMotion(1, 2, 20, new double[] { 100, 100 }, new double[] { 20, 20 }, new double[] { 20, 20 }, new double[] { 100, 100 });
+            calculator.AddMotion(2, 2, 4, new double[] { 100, 100 }, new double[] { 4, 4 }, new double[] { 4, 4 }, new double[] { 100, 100 });
             return calculator;
         }
 

@@ -38,15 +38,15 @@ namespace Tests.Tuning
             Wait(() => GlobalInAlgorithm() != null);
             var stored = GlobalInAlgorithm();
 
-            Send("Slider12Global", UserActions.SetValue, 77);
-            Wait(() => GlobalInAlgorithm() == 77);
-            Wait(() => File.ReadAllText(Path.Combine(_dataHome, "RenmeZa", "MotionProfiles", "DK2", "MotionParameters.xml")).Contains("Key=\"AlgorithmsMotionGlobal\" Value=\"77\""));
+            Send("Slider12Global", UserActions.SetValue, 7);
+            Wait(() => GlobalInAlgorithm() == 7);
+            Wait(() => File.ReadAllText(Path.Combine(_dataHome, "RenmeZa", "MotionProfiles", "DK2", "MotionParameters.xml")).Contains("Key=\"AlgorithmsMotionGlobal\" Value=\"7\""));
 
             Select("Selection1Game", "DiRT Rally 2.0");
             Wait(() => GlobalInAlgorithm() == stored && LastNumerical("Slider12Global") == stored);
 
             Select("Selection1Game", "F1 23");
-            Wait(() => GlobalInAlgorithm() == 77 && LastNumerical("Slider12Global") == 77);
+            Wait(() => GlobalInAlgorithm() == 7 && LastNumerical("Slider12Global") == 7);
         }
 
         [Fact]
