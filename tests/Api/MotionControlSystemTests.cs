@@ -19,18 +19,12 @@ namespace Tests.Api
         [Fact]
         public void MotionSignalRunsWhileOffOrOnAndStopsWhenTurningOffOrFailing()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("api").FullName);
-            var port = 53000 + Environment.ProcessId % 500;
-            var system = MotionControlSystem.Instance;
-            Assert.True(system.LoadMotionProfile("DK2"));
-            system.MotionParameters.SetParameterDouble("SrtaUdpPortBranelor", port);
+            var (system, board, _) = LoadWithBoard();
             system.MotionParameters.SetParameterString("MotionSignalSource", "MotionTest");
 
             var seen = new List<(SystemStates State, bool Signal)>();
             EventHandler<SystemStateEventArgs> onState = (_, e) => { lock (seen) seen.Add((e.State, system.MotionSignal != null)); };
             system.StateChanged += onState;
-            var board = new MotionBoard(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port), new IPEndPoint(IPAddress.Loopback, port), 42, 5, 6);
-            board.Start();
             try
             {
                 Assert.True(system.Start());
@@ -63,14 +57,8 @@ namespace Tests.Api
         [Fact]
         public void RollSliderRaisesTheCornerRollFromNoneAtZero()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("api").FullName);
-            var port = 53000 + Environment.ProcessId % 500;
-            var system = MotionControlSystem.Instance;
-            Assert.True(system.LoadMotionProfile("DK2"));
-            system.MotionParameters.SetParameterDouble("SrtaUdpPortBranelor", port);
+            var (system, board, port) = LoadWithBoard();
             system.MotionParameters.SetParameterDouble("MotionSignalDr2UdpPort", port + 1);
-            var board = new MotionBoard(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port), new IPEndPoint(IPAddress.Loopback, port), 42, 5, 6);
-            board.Start();
             try
             {
                 Assert.True(system.Start());
@@ -100,6 +88,22 @@ namespace Tests.Api
                 system.Stop();
                 board.Stop();
             }
+        }
+
+        /// <summary>
+        /// The DK2 profile in a fresh data folder, with the control unit stand-in running on a port of
+        /// this run.
+        /// </summary>
+        private static (MotionControlSystem System, MotionBoard Board, int Port) LoadWithBoard()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("api").FullName);
+            var port = 53000 + Environment.ProcessId % 500;
+            var system = MotionControlSystem.Instance;
+            Assert.True(system.LoadMotionProfile("DK2"));
+            system.MotionParameters.SetParameterDouble("SrtaUdpPortBranelor", port);
+            var board = new MotionBoard(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port), new IPEndPoint(IPAddress.Loopback, port), 42, 5, 6);
+            board.Start();
+            return (system, board, port);
         }
 
         private static void WaitFor(List<(SystemStates, bool)> seen, (SystemStates, bool) entry, int count = 1)
