@@ -82,12 +82,16 @@ namespace Motion.Signal.Codemasters
             // SwayBoostFactor. Example: 0.6 read becomes -1.0.
             double sway = -BitConverter.ToSingle(buffer, 136) * SwayBoostFactor;
             double heaveVelocity = BitConverter.ToSingle(buffer, 36);
+            if (IsFirstMotionData)
+            {
+                _prevHeaveVelocity = heaveVelocity;
+            }
             // Heave comes from the change in vertical velocity between packets, scaled from
             // per-millisecond to per-second. Example: 0.5 m/s change over 13 ms gives about 38.5
             // m/s². A deltaTimeMs of 0 yields infinity or NaN.
             double heav = (heaveVelocity - _prevHeaveVelocity) / deltaTimeMs * 1000;
             // Must be stored after the difference is taken; the first packet differences against
-            // 0, so its heave can spike.
+            // its own velocity, so its heave is 0.
             _prevHeaveVelocity = heaveVelocity;
 
             float wx = BitConverter.ToSingle(buffer, 56);
