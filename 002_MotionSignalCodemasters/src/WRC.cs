@@ -14,6 +14,9 @@ namespace Motion.Signal.Codemasters
 
         private readonly MotionDataEventArgs _motionData;
         private readonly PluginLoader _pluginLoader;
+        private double _lastVelocityX;
+        private double _lastVelocityY;
+        private double _lastVelocityZ;
 
         public event EventHandler<MotionDataEventArgs> Data;
 
@@ -121,12 +124,20 @@ namespace Motion.Signal.Codemasters
             float ay = BitConverter.ToSingle(buffer, 57);
             float az = BitConverter.ToSingle(buffer, 61);
 
-            // Surge, sway and heave are velocity projected onto the vectors read at 41, 29 and 53.
-            // The results are then passed in as accelerations.
-            double surge = ProjectVector1ToVector2(vx, vy, vz, wx, wy, wz);
+            // The velocity is differentiated over time to give the acceleration, which is then
+            // projected onto the vectors read at 41, 29 and 53 for surge, sway and heave.
+            double dtSeconds = deltaTimeMs / 1000.0;
+            bool differentiate = !IsFirstMotionData && dtSeconds > 0;
+            double accX = differentiate ? (vx - _lastVelocityX) / dtSeconds : 0;
+            double accY = differentiate ? (vy - _lastVelocityY) / dtSeconds : 0;
+            double accZ = differentiate ? (vz - _lastVelocityZ) / dtSeconds : 0;
+            _lastVelocityX = vx;
+            _lastVelocityY = vy;
+            _lastVelocityZ = vz;
+            double surge = ProjectVector1ToVector2(accX, accY, accZ, wx, wy, wz);
             // Sway is negated to match the platform's sign convention.
-            double sway = -ProjectVector1ToVector2(vx, vy, vz, ox, oy, oz);
-            double heave = ProjectVector1ToVector2(vx, vy, vz, ax, ay, az);
+            double sway = -ProjectVector1ToVector2(accX, accY, accZ, ox, oy, oz);
+            double heave = ProjectVector1ToVector2(accX, accY, accZ, ax, ay, az);
             // Pitch and roll use Asin of a single component directly, which assumes unit vectors.
             // Values beyond ±1 give NaN.
             double pitch = Math.Asin(wy);

@@ -293,17 +293,16 @@ public class GamePlayer : IDisposable
     }
 
     /// <summary>EA WRC's custom packet as the reader decodes it: the vectors are in a world with y up,
-    /// the vector at 17 is the world acceleration.</summary>
+    /// the vector at 17 is the world velocity.</summary>
     private static byte[] EaWrc(Vehicle v)
     {
         var b = new byte[69];
         var (forward, left, up) = v.Axes();
         double[] YUp(double[] a) => new[] { a[0], a[2], a[1] };
-        var acceleration = new double[3];
-        for (var i = 0; i < 3; i++) acceleration[i] = v.ALon * forward[i] - v.ALat * left[i] + v.AVert * up[i];
+        var velocity = new[] { v.Speed * Math.Cos(v.Yaw), v.Speed * Math.Sin(v.Yaw), v.VVert };
         BitConverter.TryWriteBytes(b.AsSpan(0), (ulong)(v.Time * 60));
         Put(b, 8, v.Time); b[12] = (byte)v.Gear; Put(b, 13, v.Speed);
-        Put(b, 17, YUp(acceleration)); Put(b, 29, YUp(left)); Put(b, 41, YUp(forward)); Put(b, 53, YUp(up));
+        Put(b, 17, YUp(velocity)); Put(b, 29, YUp(left)); Put(b, 41, YUp(forward)); Put(b, 53, YUp(up));
         Put(b, 65, v.Rpm);
         return b;
     }
