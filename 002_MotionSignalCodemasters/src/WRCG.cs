@@ -180,14 +180,14 @@ namespace Motion.Signal.Codemasters
             float wheelZ = BitConverter.ToSingle(buffer, 64);
             double wheelMagnitude = Math.Sqrt(wheelX * wheelX + wheelY * wheelY + wheelZ * wheelZ);
             // Both roll angles come from the lateral Z share of a direction vector. An all-zero
-            // vector gives NaN here because of the division by a zero magnitude.
-            double wheelRoll = -Math.Asin(wheelZ / wheelMagnitude);
+            // vector gives a roll of 0 rather than dividing by a zero magnitude.
+            double wheelRoll = wheelMagnitude < double.Epsilon ? 0.0 : -Math.Asin(wheelZ / wheelMagnitude);
             
             float bodyX = BitConverter.ToSingle(buffer, 44);
             float bodyY = BitConverter.ToSingle(buffer, 48);
             float bodyZ = BitConverter.ToSingle(buffer, 52);
             double bodyMagnitude = Math.Sqrt(bodyX * bodyX + bodyY * bodyY + bodyZ * bodyZ);
-            double bodyRoll = -Math.Asin(bodyZ / bodyMagnitude);
+            double bodyRoll = bodyMagnitude < double.Epsilon ? 0.0 : -Math.Asin(bodyZ / bodyMagnitude);
             
             int gear = (int)BitConverter.ToSingle(buffer, 132);
             // The field at 148 is scaled by 10 to give the kph value that is sent with the motion
