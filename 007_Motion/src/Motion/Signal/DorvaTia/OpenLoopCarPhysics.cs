@@ -227,9 +227,8 @@ namespace Motion.Signal.DorvaTia
             // A radius of 10 m at full lock; a smaller steering factor gives a larger radius.
             _turningRadius = 10 / steeringFactor;
 
-            // Mass times v² over r, so this is a force rather than an acceleration; it is negative
-            // when steering left.
-            _sway = Mass * Math.Pow(_speedMs, 2) / _turningRadius;
+            // Centripetal acceleration v² over r; it is negative when steering left.
+            _sway = Math.Pow(_speedMs, 2) / _turningRadius;
         }
 
         private void CalculateSpeed()
@@ -316,7 +315,7 @@ namespace Motion.Signal.DorvaTia
                 {
                     // Also woken by Stop, which pulses without setting _isDataReady; the shutdown
                     // flag is checked after each wake.
-                    while (!_isDataReady)
+                    while (!_isDataReady && !_physicsShutdownRequest)
                     {
                         Monitor.Wait(_physicsLocker);
 
