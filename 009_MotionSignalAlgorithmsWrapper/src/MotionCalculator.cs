@@ -127,14 +127,15 @@ public class MotionCalculator
 
     public void CalculateRoad()
     {
+        IntPtr roadPtr;
         lock (_roadLocker)
         {
-            _intPtr = BRANELORImport.CalculateVibrations();
+            roadPtr = BRANELORImport.CalculateVibrations();
         }
 
         // Reads the six shorts that CalculateVibrations pointed to; this copy runs after
         // _roadLocker has been released.
-        Marshal.Copy(_intPtr, _roadVibrations, 0, RoadVibrationsDataSize);
+        Marshal.Copy(roadPtr, _roadVibrations, 0, RoadVibrationsDataSize);
     }
 
     public void CloseVibrations()
