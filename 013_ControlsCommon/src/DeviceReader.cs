@@ -63,7 +63,10 @@ namespace Controls.Common
                 return false;
             }
 
-            _deviceGuids.Add(deviceKey, guid);
+            lock (_deviceGuids)
+            {
+                _deviceGuids.Add(deviceKey, guid);
+            }
 
             return true;
         }
@@ -96,7 +99,10 @@ namespace Controls.Common
             }
 
             // Clearing the keys means every device must be added again before the next Start.
-            _deviceGuids.Clear();
+            lock (_deviceGuids)
+            {
+                _deviceGuids.Clear();
+            }
         }
 
         private void ReadJoystickData()
@@ -104,7 +110,13 @@ namespace Controls.Common
             // Each pass polls every device, raises Data, then sleeps about 3 ms.
             while (!ShutdownRequest)
             {
-                foreach (var device in _deviceGuids)
+                List<KeyValuePair<string, Guid>> devices;
+                lock (_deviceGuids)
+                {
+                    devices = new List<KeyValuePair<string, Guid>>(_deviceGuids);
+                }
+
+                foreach (var device in devices)
                 {
                     _controlsData[device.Key] = _diDevices.GetDrivingUpdates(device.Value);
                 }
