@@ -247,20 +247,20 @@ namespace API.Profiles
 
         internal bool SaveAs(string newName, string newFolderPath)
         {
-            IsLoaded = false;
+            var copied = false;
 
             var newPath = Path.Combine(newFolderPath, newName + ".sqlite3");
 
             try
             {
                 var curPath = _recent.GetMostRecentPath();
-                // Saving onto the current file is refused, leaving IsLoaded false because the copy
-                // would overwrite the open source.
+                // Saving onto the current file is refused, leaving the current profile loaded as
+                // it was, because the copy would overwrite the open source.
                 if (curPath != newPath)
                 {
                     // An existing target file is overwritten.
                     File.Copy(curPath, newPath, true);
-                    IsLoaded = true;
+                    copied = true;
                 }
             }
             catch (Exception ex)
@@ -268,7 +268,7 @@ namespace API.Profiles
                 BranelorLogger.BranelorLog.Log.Debug("Exception: " + ex.Message);
             }
 
-            if (IsLoaded)
+            if (copied)
             {
                 IsLoaded = Database.Open(newPath);
 
@@ -279,7 +279,7 @@ namespace API.Profiles
                 }
             }
             BranelorLogger.BranelorLog.Log.Debug($"Save as profilem name: {newName}, path: {newPath}, loaded: {IsLoaded}");
-            return IsLoaded;
+            return copied && IsLoaded;
         }
 
         /// <summary>

@@ -62,6 +62,13 @@ namespace Tests.Api
             profiles.LoadParameters("F1 23");
             Assert.Equal(80, profiles.Parameters["Global"]);
 
+            // Saving onto the open file is refused, and that file stays open for tuning.
+            profiles.NewFile = "Race.sqlite3";
+            Assert.False(profiles.SaveAs());
+            profiles.UpdateParameter("Global", 60);
+            profiles.LoadParameters("F1 23");
+            Assert.Equal(60, profiles.Parameters["Global"]);
+
             profiles.SelectedFile = "Race.sqlite3";
             profiles.NewFile = "Rally.sqlite3";
             Assert.True(profiles.Rename());
