@@ -167,8 +167,14 @@ namespace API.RenmeZa
             // in order to support enable/disable purpose.
             SrtaSettings srtaSettings = MotionParametersHelper.BuildSrtaSettingsDeviceInput();
 
-            // A new controller is created on every call; a previous one is not stopped or
-            // unsubscribed here.
+            // A new controller is created on every call; a previous one is stopped and
+            // unsubscribed first.
+            if (_platform is not null)
+            {
+                _platform.StateChanged -= OnPlatformStateChanged;
+                _platform.Readbacks -= OnReadbacks;
+                _platform.Stop();
+            }
             _platform = new(srtaSettings);
             try
             {
@@ -191,6 +197,7 @@ namespace API.RenmeZa
             // the two device indices.
             _controlsData = new int[2];
             _axisData = new int[2];
+            _reader.Data -= OnReaderData;
             _reader.Data += OnReaderData;
 
             // Initializing after subscribing means the first reader data is already routed to
@@ -367,7 +374,10 @@ namespace API.RenmeZa
             {
                 // Updates the live pedal device first, then persists the value under the matching
                 // Dis-prefixed parameter.
-                _pedalsDevice.Parameters[parameterKey] = value;
+                if (_pedalsDevice is not null)
+                {
+                    _pedalsDevice.Parameters[parameterKey] = value;
+                }
 
                 if (parameterKey == "ThrottleMax")
                 {
