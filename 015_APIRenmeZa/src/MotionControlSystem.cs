@@ -50,7 +50,7 @@ namespace API.RenmeZa
         private bool _firmwareConfigurationStarted;
 
         /// <summary>
-        /// Hardware parameters load once per process; the flag is never reset, even by Stop.
+        /// Hardware parameters load once per motion profile; Stop does not reset the flag.
         /// </summary>
         private bool _isHardwareParametersLoaded;
 
@@ -353,6 +353,7 @@ namespace API.RenmeZa
 
             // Load motion control parameters
             MotionParameters = new MotionParameters();
+            _isHardwareParametersLoaded = false;
 
             // Cleared before loading so a failed load leaves Start refusing to run.
             IsMotionProfileLoaded = false;
@@ -495,7 +496,8 @@ namespace API.RenmeZa
                 _firmwareConfigurationStarted = false;
             }
 
-            Settings.Data -= OnConfigurationList;
+            if (Settings is not null)
+                Settings.Data -= OnConfigurationList;
         }
 
         private void OnConfigurationData(object? sender, ConfigurationEvent e)
