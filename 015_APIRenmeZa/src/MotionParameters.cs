@@ -76,6 +76,11 @@ namespace API.RenmeZa
                 return false;
             }
 
+            if( _motionParameters == null )
+            {
+                return false;
+            }
+
             // The merge runs before the hardware id is read, so a profile that lacks the key gets
             // the default id.
             AddNewParametersFromDefault();
@@ -544,7 +549,7 @@ namespace API.RenmeZa
         {
             // Only links whose source is this key run. A target's Value is not re-clamped to its
             // new limits.
-            if( !_linksDirect.ContainsKey( parameterKeyUpdated ) )
+            if( _linksDirect == null || !_linksDirect.ContainsKey( parameterKeyUpdated ) )
             {
                 return;
             }
