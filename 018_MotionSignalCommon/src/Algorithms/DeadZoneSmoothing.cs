@@ -21,12 +21,9 @@ public class DeadZoneSmoothing : IAlgorithm
     public double Calculate(double position)
     {
         double deadZone =  Parameters["A"] * 0.000001;
-        double fromFix = Math.Abs(position);
-        double toFix = Math.Abs(_fixedPosition);
-
-        // Compares magnitudes only, so a jump from +x to -x within the dead zone keeps the old
-        // sign.
-        if (fromFix <= toFix + deadZone && fromFix >= toFix - deadZone)
+        // Compares the distance to the held position, so a jump from +x to -x is tracked
+        // unless it lies within the dead zone.
+        if (Math.Abs(position - _fixedPosition) <= deadZone)
             return _fixedPosition; // Don't update the fixed position to make the weighted average
         
         _fixedPosition = position;
