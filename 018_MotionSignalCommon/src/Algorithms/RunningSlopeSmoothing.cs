@@ -43,7 +43,7 @@ namespace Motion.Signal.Common.Algorithms
             // Convert back to seconds
             var totalDeltaTimeInSeconds = totalDeltaTime / 1000.0;
             // Calculate slope
-            return deltaPosition / totalDeltaTimeInSeconds;
+            return totalDeltaTime == 0 ? 0.0 : deltaPosition / totalDeltaTimeInSeconds;
         }
     }
 }
