@@ -123,7 +123,7 @@ namespace Motion.Signal.Common.DataStream
             if (Publish)
             {
                 // Async check
-                _publisher.AddMotionData(data, idIncrement);
+                _publisher?.AddMotionData(data, idIncrement);
             }
 
             data.ProcessingTimeMs = _stopwatch.Elapsed.TotalMilliseconds;
