@@ -170,9 +170,12 @@ namespace Motion.Signal.Common.DataStream
             }
 
             _previousTimeMs = time;
-            // After a backward step this stores the negative delta, which the next backward step
-            // would reuse.
-            _previousDeltaTimeMs = deltaTime;
+            // Only a forward step updates the stored delta, so a backward step never stores a
+            // negative one.
+            if (deltaTime > 0)
+            {
+                _previousDeltaTimeMs = deltaTime;
+            }
         }
         #endregion
     }
