@@ -166,9 +166,11 @@ public abstract class UdpMotionDualPort
         }
 
         _previousTimeMs = currentTimeMs;
-        // Stores the raw delta, which may be negative, so a second backwards step in a row passes
-        // that negative value on.
-        _previousDeltaTimeMs = deltaTimeMs;
+        // Stores only a positive delta, so a backwards step in a row reuses the last forward delta.
+        if (deltaTimeMs > 0)
+        {
+            _previousDeltaTimeMs = deltaTimeMs;
+        }
     }
 
     public virtual void OnGaugesData(object sender, UdpEventArgs e)
