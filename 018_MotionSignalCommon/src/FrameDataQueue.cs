@@ -49,21 +49,23 @@ public class FrameDataQueue
             // Enqueue.
             lock (_getQueueSizeLock)
             {
-                _buffer[_emptySpot] = values[index];
-                _emptySpot++;
+                var nextSpot = _emptySpot + 1;
 
-                if (_emptySpot >= _buffer.Length)
+                if (nextSpot >= _buffer.Length)
                 {
-                    _emptySpot = 0;
+                    nextSpot = 0;
                 }
 
-                // Reaching the read index after a write means the ring is full; the characters
+                // Reaching the read index with the next write means the ring is full; the characters
                 // already written in this call stay in the buffer when the exception is thrown.
-                if (_emptySpot == _current)
+                if (nextSpot == _current)
                 {
                     BranelorLog.Log.Debug("Queue size reached its limit.");
                     throw new OverflowException("FrameDataQueue size reached its limit.");
                 }
+
+                _buffer[_emptySpot] = values[index];
+                _emptySpot = nextSpot;
             }
         }
     }
@@ -72,8 +74,8 @@ public class FrameDataQueue
     {
         var data = new char[numberOfData];
 
-        // A request larger than Count is only logged; the loop below still reads that many slots
-        // and moves past the write index.
+        // A request larger than Count is only logged; the loop below stops at the write index and
+        // leaves the remaining slots of the result empty.
         if (numberOfData > Count)
         {
             BranelorLog.Log.Debug($"FrameDataQueue::Dequeue, The size of the requested data for dequeue: {numberOfData}, is larger than the queue size: { Count}.");
@@ -81,7 +83,7 @@ public class FrameDataQueue
 
         lock (_getQueueSizeLock)
         {
-            for (var index = 0; index < numberOfData; index++)
+            for (var index = 0; index < numberOfData && _current != _emptySpot; index++)
             {
                 data[index] = _buffer[_current];
                 _current++;
