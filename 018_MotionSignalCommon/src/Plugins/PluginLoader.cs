@@ -195,6 +195,7 @@ namespace Motion.Signal.Common.Plugins
                 // Only the first matching process is killed, so the DLL is not locked while being
                 // replaced.
                 pname[0].Kill();
+                pname[0].WaitForExit();
                 _isGameClosed = true;
             }
 
@@ -242,6 +243,7 @@ namespace Motion.Signal.Common.Plugins
                 catch (Exception ex)
                 {
                     BranelorLogger.BranelorLog.Log.Error(ex, $"Trying to get process by name: {_applicationExeName}");
+                    Thread.Sleep(1000);
                 }
             }
 
