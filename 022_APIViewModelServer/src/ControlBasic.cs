@@ -128,7 +128,7 @@ namespace API.ViewModelServer
         /// </remarks>
         public string Text
         {
-            get { return ViewControl.Text; }
+            get { return _primaryText ?? ViewControl.Text; }
             set
             {
                 if (_primaryText != value)
