@@ -161,7 +161,12 @@ namespace API.ViewModelServer
         /// </exception>
         public bool Remove(string key)
         {
-            _controls[key].PropertyChanged -= OnPropertyChanged;
+            ControlBasic control;
+            if (!_controls.TryGetValue(key, out control))
+            {
+                return false;
+            }
+            control.PropertyChanged -= OnPropertyChanged;
             return _controls.Remove(key);
         }
 
