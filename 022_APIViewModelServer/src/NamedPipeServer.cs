@@ -236,7 +236,15 @@ namespace API.ViewModelServer
                     byte[] data = new byte[messageSize];
 
                     // Get the rest of the message using the messageSize
-                    if (_pipeServerStream.Read(data, 0, messageSize) == 0)
+                    int totalRead = 0;
+                    int bytesRead;
+                    do
+                    {
+                        bytesRead = _pipeServerStream.Read(data, totalRead, messageSize - totalRead);
+                        totalRead += bytesRead;
+                    } while (bytesRead > 0 && totalRead < messageSize);
+
+                    if (bytesRead == 0)
                     {
                         BranelorLog.Log.Debug($"NamedPipeServer::ReceiveData, Bytes read is zero.");
                         break;
