@@ -208,9 +208,11 @@ namespace API.ViewModelServer
                     BranelorLog.HighFreqLog.Debug($"UdpServer::Send, bytes {sentSize}");
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                BranelorLog.Log.Debug(ex, "Called _serverSocket.SendTo");
                 _serverSocket.Close();
+                _binded = false;
             }
         }
 
