@@ -45,8 +45,8 @@ namespace SharedUI.Data
         }
 
         /// <summary>
-        /// The copy is rebuilt only after a new entry. Callers share the same list instance, so
-        /// they must not change it or read it while another call rebuilds it.
+        /// The copy is rebuilt only after a new entry. Callers between rebuilds share the same list
+        /// instance, so they must not change it.
         /// </summary>
         public List<LogEntry> GetCopy()
         {
@@ -56,7 +56,7 @@ namespace SharedUI.Data
                 {
                     _isNewLog = false;
 
-                    _logEntriesCopy.Clear();
+                    _logEntriesCopy = new List<LogEntry>();
 
                     foreach (LogEntry entry in _logEntries)
                     {
