@@ -994,7 +994,14 @@ namespace SharedUI.Pages
             // once the page has been torn down.
             if (_timer != null) // Validate connection
             {
-                await JsRuntime!.InvokeVoidAsync("OnLogScrollBottom");
+                try
+                {
+                    await JsRuntime!.InvokeVoidAsync("OnLogScrollBottom");
+                }
+                catch (Exception)
+                {
+                    // The scroll is cosmetic; a lost circuit or failed script call is ignored.
+                }
             }
         }
     }
