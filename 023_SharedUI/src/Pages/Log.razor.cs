@@ -172,7 +172,14 @@ namespace SharedUI.Pages
             // skips the JavaScript call.
             if (_timer != null)
             {
-                await JsRuntime.InvokeVoidAsync("OnLogScrollBottom");
+                try
+                {
+                    await JsRuntime.InvokeVoidAsync("OnLogScrollBottom");
+                }
+                catch (JSDisconnectedException)
+                {
+                    // The client circuit is gone, so there is no view left to scroll.
+                }
             }
         }
     }
