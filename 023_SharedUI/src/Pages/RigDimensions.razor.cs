@@ -23,16 +23,20 @@ namespace SharedUI.Pages
         [Inject] ViewModelService VM { get; set; }
         [Inject] IVersionProvider VersionProvider { get; set; }
 
+        private string _rigLengthText;
+        private string _rigWidthText;
+
         /// <summary>
-        /// Reads format the view model value to two decimals, so 48.5 shows as "48.50". Text that
-        /// double.TryParse rejects under the current culture is dropped, and the next render shows
-        /// the stored value again.
+        /// While the user is typing, reads return the typed text. Otherwise they format the view
+        /// model value to two decimals, so 48.5 shows as "48.50". Text that double.TryParse
+        /// rejects under the current culture is not stored, and the field shows the stored value
+        /// again once it loses focus.
         /// </summary>
-        private string RigLength { get => VM.GetValue("Numerical1Wheelbase").ToString("0.00") ?? ""; set { if (double.TryParse(value, out double temp)) VM.SetValue("Numerical1Wheelbase", temp); } }
+        private string RigLength { get => _rigLengthText ?? VM.GetValue("Numerical1Wheelbase").ToString("0.00") ?? ""; set { _rigLengthText = value; if (double.TryParse(value, out double temp)) VM.SetValue("Numerical1Wheelbase", temp); } }
         /// <summary>
         /// Same rule as RigLength, for the width key.
         /// </summary>
-        private string RigWidth { get => VM.GetValue("Numerical2TrackWidth").ToString("0.00") ?? ""; set { if (double.TryParse(value, out double temp)) VM.SetValue("Numerical2TrackWidth", temp); } }
+        private string RigWidth { get => _rigWidthText ?? VM.GetValue("Numerical2TrackWidth").ToString("0.00") ?? ""; set { _rigWidthText = value; if (double.TryParse(value, out double temp)) VM.SetValue("Numerical2TrackWidth", temp); } }
 
         /// <summary>
         /// Both length and width in this sentence come from the length key's limits. The per-field
@@ -402,6 +406,7 @@ namespace SharedUI.Pages
 
         private Task OnLengthFocusOut()
         {
+            _rigLengthText = null;
             _lengthBackground = Background.Primary;
             _lengthBorder = Border.Is2.Dark.OnBottom.Rounded;
             return Task.CompletedTask;
@@ -416,6 +421,7 @@ namespace SharedUI.Pages
 
         private Task OnWidthFocusOut()
         {
+            _rigWidthText = null;
             _widthBackground = Background.Primary;
             _widthBorder = Border.Is2.Dark.OnBottom.Rounded;
             return Task.CompletedTask;
