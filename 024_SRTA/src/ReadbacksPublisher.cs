@@ -138,7 +138,7 @@ namespace SRTA
                 lock (_publishLocker)
                 {
                     // A loop rather than a single wait guards against wakeups with no data.
-                    while (!_isDataReady && _queue.IsEmpty == true)
+                    while (!_publishShutdownRequest && !_isDataReady && _queue.IsEmpty == true)
                     {
                         Monitor.Wait(_publishLocker);
 
