@@ -132,9 +132,10 @@ namespace SRTA
         /// </summary>
         internal void Save()
         {
-            // Read outside the lock, so an Add in progress may make this size one entry short of
-            // the history copied below.
-            int dataSize = _actualHistorySize * _entrySizeBytes;
+            // Read outside the lock; only this many entries are copied below, even if an Add
+            // lands in the meantime.
+            int entryCount = _actualHistorySize;
+            int dataSize = entryCount * _entrySizeBytes;
 
             if (dataSize <= 0)
             {
@@ -160,7 +161,7 @@ namespace SRTA
                 int j = _actualHistorySize >= _historySize ? index : 0;
 
                 // Flatten the data
-                for (int i = 0; i < _actualHistorySize; i++)
+                for (int i = 0; i < entryCount; i++)
                 {
                     for (int n = 0; n < _entrySizeBytes; n++)
                     {
