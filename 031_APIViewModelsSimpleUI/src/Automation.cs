@@ -126,6 +126,7 @@ namespace API.ViewModels.SimpleUI
                 // reports that value before the first tick.
                 _alarmErrorArgs.TimeRemainingSeconds = AlarmErrorTimeSec;
                 _alarmErrorArgs.IsReady = false;
+                _alarmErrorArgs.Cancel = false;
                 
                 _alarmErrorTimer.Start();
                 AlarmErrorReset?.Invoke(this, _alarmErrorArgs);
