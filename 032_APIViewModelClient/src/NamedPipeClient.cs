@@ -68,7 +68,7 @@ public class NamedPipeClient : ITransportClient
 
     public void Send(byte[] data)
     {
-        if (!_pipeClientStream.IsConnected) return;
+        if (_pipeClientStream?.IsConnected != true) return;
 
         var lenArray = BitConverter.GetBytes(data.Length);
         var buffer = new byte[lenArray.Length + data.Length];
@@ -86,7 +86,7 @@ public class NamedPipeClient : ITransportClient
         {
             lock (_sendLocker)
             {
-                _pipeClientStream.WriteAsync(buffer, 0, buffer.Length);
+                _pipeClientStream.Write(buffer, 0, buffer.Length);
             }
         }
         catch
