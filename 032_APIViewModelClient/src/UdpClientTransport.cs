@@ -125,6 +125,7 @@ public class UdpClientTransport : ITransportClient
             // Any send failure closes the socket, which makes the pending ReceiveAsync throw and
             // drives the receive loop into its disconnect path.
             _connected = false;
+            _binded = false;
             _client.Close();
             Console.WriteLine(e.Message);
         }
@@ -187,9 +188,16 @@ public class UdpClientTransport : ITransportClient
         if (!_binded)
             return;
         _ackData[0] = 222;
-        lock (_sendLocker)
+        try
         {
-            _client.Send(_ackData, 1);
+            lock (_sendLocker)
+            {
+                _client.Send(_ackData, 1);
+            }
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine(e.Message);
         }
     }
 
