@@ -184,9 +184,9 @@ public class ETS : MemoryMappedMotion, IMotionSignal, IPlugin
 
     protected override int GetId(byte[] buffer)
     {
-        // ElapsedMilliseconds is a whole number, so "more than 10" means at least 11 ms since the
-        // last advance; reads inside that window keep the same id.
-        if (buffer[0] == 1 && _timer.ElapsedMilliseconds > PeriodMs)
+        // ElapsedMilliseconds is a whole number, so the id advances once at least 10 ms have passed
+        // since the last advance; reads inside that window keep the same id.
+        if (buffer[0] == 1 && _timer.ElapsedMilliseconds >= PeriodMs)
         {
             _timer.Restart();
             // At most one step per call, even if several periods passed, so gaps longer than one
