@@ -99,8 +99,8 @@ namespace Motion.Signal.Codemasters
             float wz = BitConverter.ToSingle(buffer, 64);
             double wl = Math.Sqrt((wx * wx) + (wy * wy) + (wz * wz));
             // Pitch is the angle of the vector read at 56 against the horizontal, after
-            // normalising by its length. A zero vector gives 0/0, which is NaN.
-            double pitch = Math.Asin(wy / wl);
+            // normalising by its length. A zero vector gives a pitch of 0 rather than 0/0.
+            double pitch = wl < double.Epsilon ? 0.0 : Math.Asin(wy / wl);
 
             float ax = BitConverter.ToSingle(buffer, 44);
             float ay = BitConverter.ToSingle(buffer, 48);
@@ -108,7 +108,7 @@ namespace Motion.Signal.Codemasters
             double al = Math.Sqrt((ax * ax) + (ay * ay) + (az * az));
             // Roll uses the same normalise-then-Asin step on the vector read at 44, so the Asin
             // input stays in [-1, 1] for non-zero input.
-            double roll = Math.Asin(ay / al);
+            double roll = al < double.Epsilon ? 0.0 : Math.Asin(ay / al);
 
             int gear = (int) BitConverter.ToSingle(buffer, 132);
             // Vibration intensity is multiplied by ten and then sent in the slot the other games
