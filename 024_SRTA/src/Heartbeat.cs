@@ -126,8 +126,9 @@ namespace SRTA
             {
                 lock (_listenLocker)
                 {
-                    // Waits here while paused; Stop pulses the lock so a paused listener can exit.
-                    while (!_isListenRunning)
+                    // Waits here while paused; Stop pulses the lock so a paused listener can exit,
+                    // and a Stop that came while the listener was busy is seen before waiting.
+                    while (!_isListenRunning && !_listenShutdownRequest)
                     {
                         Monitor.Wait(_listenLocker);
                         if (_listenShutdownRequest)
