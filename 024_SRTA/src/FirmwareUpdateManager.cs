@@ -330,7 +330,8 @@ namespace SRTA
             {
                 lock (_updateLocker)
                 {
-                    Monitor.Wait(_updateLocker);
+                    // A Stop that came while the thread was busy is seen before waiting again.
+                    if(!_shutdownRequest) Monitor.Wait(_updateLocker);
                     if(_shutdownRequest) return;
                 }
                 switch (EmbedMotionState)
