@@ -89,7 +89,7 @@ namespace Motion.Signal.Codemasters
             // Heave comes from the change in vertical velocity between packets, scaled from
             // per-millisecond to per-second. Example: 0.5 m/s change over 13 ms gives about 38.5
             // m/s². A deltaTimeMs of 0 yields infinity or NaN.
-            double heav = (heaveVelocity - _prevHeaveVelocity) / deltaTimeMs * 1000;
+            double heaveAcceleration = (heaveVelocity - _prevHeaveVelocity) / deltaTimeMs * 1000;
             // Must be stored after the difference is taken; the first packet differences against
             // its own velocity, so its heave is 0.
             _prevHeaveVelocity = heaveVelocity;
@@ -117,7 +117,7 @@ namespace Motion.Signal.Codemasters
 
             MotionAlgorithms.AddPitchRollRadians(pitch, roll);
             MotionAlgorithms.AddSurgeSwayGForces(surge, sway);
-            MotionAlgorithms.AddHeaveAccSI(heav);
+            MotionAlgorithms.AddHeaveAccSI(heaveAcceleration);
             MotionAlgorithms.AddGear(gear);
             MotionAlgorithms.AddSpeedMps(speed); // car speed
             MotionAlgorithms.Calculate(deltaTimeMs, IsFirstMotionData); // pass IsFirstMotionData to bypass smoothing in the first iteration

@@ -124,7 +124,7 @@ namespace Motion.Signal.Codemasters
         
         protected override void AddMotionData(byte[] buffer, float deltaTimeMs)
         {
-            double heaveVelocity = BitConverter.ToSingle(buffer, 28);
+            double speed = BitConverter.ToSingle(buffer, 28);
             double surgeAcceleration = -BitConverter.ToSingle(buffer, 140);
             double swayJerk = BitConverter.ToSingle(buffer, 136);
             
@@ -179,28 +179,28 @@ namespace Motion.Signal.Codemasters
             float wheelY = BitConverter.ToSingle(buffer, 60);
             float wheelZ = BitConverter.ToSingle(buffer, 64);
             double wheelMagnitude = Math.Sqrt(wheelX * wheelX + wheelY * wheelY + wheelZ * wheelZ);
-            // Both roll angles come from the lateral Z share of a direction vector. An all-zero
-            // vector gives a roll of 0 rather than dividing by a zero magnitude.
-            double wheelRoll = wheelMagnitude < double.Epsilon ? 0.0 : -Math.Asin(wheelZ / wheelMagnitude);
+            // Pitch and roll come from the Z share of a direction vector each. An all-zero
+            // vector gives an angle of 0 rather than dividing by a zero magnitude.
+            double pitch = wheelMagnitude < double.Epsilon ? 0.0 : -Math.Asin(wheelZ / wheelMagnitude);
             
             float bodyX = BitConverter.ToSingle(buffer, 44);
             float bodyY = BitConverter.ToSingle(buffer, 48);
             float bodyZ = BitConverter.ToSingle(buffer, 52);
             double bodyMagnitude = Math.Sqrt(bodyX * bodyX + bodyY * bodyY + bodyZ * bodyZ);
-            double bodyRoll = bodyMagnitude < double.Epsilon ? 0.0 : -Math.Asin(bodyZ / bodyMagnitude);
+            double roll = bodyMagnitude < double.Epsilon ? 0.0 : -Math.Asin(bodyZ / bodyMagnitude);
             
             int gear = (int)BitConverter.ToSingle(buffer, 132);
             // The field at 148 is scaled by 10 to give the kph value that is sent with the motion
             // data.
             float speedKph = BitConverter.ToSingle(buffer, 148) * 10.0f;
             
-            MotionAlgorithms.AddPitchRollRadians(wheelRoll, bodyRoll);
+            MotionAlgorithms.AddPitchRollRadians(pitch, roll);
             MotionAlgorithms.AddSurgeSwayAccSI(surgeAcceleration, projectedMagnitude);
             MotionAlgorithms.AddHeaveAccSI(heaveAcceleration);
             MotionAlgorithms.AddGear(gear);
             // The value passed as speed is the one read at offset 28, not the kph speed published
             // below.
-            MotionAlgorithms.AddSpeedMps(heaveVelocity);
+            MotionAlgorithms.AddSpeedMps(speed);
             MotionAlgorithms.Calculate(deltaTimeMs, IsFirstMotionData);
             
             _motionData.SetData(

@@ -110,7 +110,7 @@ namespace Motion.Signal.XPlane
             // 20 ms.
             double time = idIncrement * 1000.0 / GameFrequency;
             
-            float _groundspeedPitch = BitConverter.ToSingle(buffer, 56);
+            float groundSpeedMps = BitConverter.ToSingle(buffer, 56);
             double pitch = BitConverter.ToSingle(buffer, 8);
             double roll = -BitConverter.ToSingle(buffer, 12);
             double accZLocal = BitConverter.ToSingle(buffer, 28);
@@ -118,11 +118,11 @@ namespace Motion.Signal.XPlane
             // Standard gravity (9.80665 m/s²) is subtracted so that level, unaccelerated flight
             // gives about zero heave rather than a constant 1 g offset.
             double accZ = accZLocal + accZFric - 9.80665;
-            double speedMps = BitConverter.ToSingle(buffer, 36) * 1.33333;
+            double vibrations = BitConverter.ToSingle(buffer, 36) * 1.33333;
 
             MotionAlgorithms.AddPitchRollDegrees(pitch, roll);
             MotionAlgorithms.AddHeaveAccSI(accZ);
-            MotionAlgorithms.AddSpeedMps(_groundspeedPitch);
+            MotionAlgorithms.AddSpeedMps(groundSpeedMps);
             MotionAlgorithms.Calculate(time, IsFirstMotionData);
 
             // Heave is scaled by 39.3701, converting metres to inches.
@@ -132,7 +132,7 @@ namespace Motion.Signal.XPlane
                                 MotionAlgorithms.Roll,
                                 MotionAlgorithms.PitchBias,
                                 MotionAlgorithms.RollBias,
-                                speedMps,
+                                vibrations,
                                 0,
                                 0);
 

@@ -109,10 +109,10 @@ public class R3E : MemoryMappedMotion, IMotionSignal
             // value is later truncated to ushort for the event.
             double deltaMs = idIncrement * GamePhysicsPeriodMs;
             float fltSpeedMps = BitConverter.ToSingle(buffer, 1336);
-            // Lateral and longitudinal accelerations are negated before use, while vertical
-            // acceleration keeps its sign.
-            double lat_A = -BitConverter.ToDouble(buffer, 160);
-            double lon_A = -BitConverter.ToDouble(buffer, 144);
+            // Surge and sway accelerations are negated before use, while vertical acceleration
+            // keeps its sign.
+            double surgeAcceleration = -BitConverter.ToDouble(buffer, 160);
+            double swayAcceleration = -BitConverter.ToDouble(buffer, 144);
             double vert_A = BitConverter.ToDouble(buffer, 152) * HeaveBoost;
             double ori_pitch = BitConverter.ToDouble(buffer, 168);
             double ori_roll = BitConverter.ToDouble(buffer, 184);
@@ -122,8 +122,7 @@ public class R3E : MemoryMappedMotion, IMotionSignal
             int gear = BitConverter.ToInt32(buffer, 1352);
 
             MotionAlgorithms.AddPitchRollRadians(ori_pitch,ori_roll);
-            // Lateral acceleration is passed first here, then longitudinal.
-            MotionAlgorithms.AddSurgeSwayAccSI(lat_A, lon_A);
+            MotionAlgorithms.AddSurgeSwayAccSI(surgeAcceleration, swayAcceleration);
             MotionAlgorithms.AddHeaveAccSI(vert_A);
             MotionAlgorithms.AddGear(gear);
             MotionAlgorithms.AddSpeedMps(fltSpeedMps);

@@ -121,7 +121,7 @@ namespace Motion.Signal.Forza
             // Pitch is negated here; roll keeps the packet's sign.
             float pitch = -BitConverter.ToSingle(buffer, 60);
             float roll = BitConverter.ToSingle(buffer, 64);
-            float scale = BitConverter.ToSingle(buffer, 16);
+            float engineRpm = BitConverter.ToSingle(buffer, 16);
             // Gear is a single byte, so values range 0 to 255.
             int gear = buffer[319];
             
@@ -136,7 +136,7 @@ namespace Motion.Signal.Forza
             
             // The cast truncates the delta time, e.g. 16.67 ms becomes 16.
             _motionData.SetData((ushort)deltaTimeMs, MotionAlgorithms.Heave, MotionAlgorithms.Pitch,
-                MotionAlgorithms.Roll, MotionAlgorithms.PitchBias, MotionAlgorithms.RollBias, scale, 0, 0);
+                MotionAlgorithms.Roll, MotionAlgorithms.PitchBias, MotionAlgorithms.RollBias, engineRpm, 0, 0);
             _motionData.AddRoadVibrationsWithFreqBoost(HighFreqDataCount, MotionAlgorithms.RoadVibrations);
             
             PublishDataAndMeasureTime(_motionData, 1);

@@ -115,7 +115,7 @@ namespace Motion.Signal.Forza
             // Pitch sign is inverted; roll is used as read.
             float pitch = -BitConverter.ToSingle(buffer, 60);
             float roll = BitConverter.ToSingle(buffer, 64);
-            float scale = BitConverter.ToSingle(buffer, 16);
+            float engineRpm = BitConverter.ToSingle(buffer, 16);
             // One byte at this offset gives gears 0 to 255.
             int gear = buffer[307];
             
@@ -129,7 +129,7 @@ namespace Motion.Signal.Forza
             
             // The delta time is truncated by the cast, e.g. 16.9 ms becomes 16.
             _motionData.SetData((ushort)deltaTimeMs, MotionAlgorithms.Heave, MotionAlgorithms.Pitch,
-                MotionAlgorithms.Roll, MotionAlgorithms.PitchBias, MotionAlgorithms.RollBias, scale, 0, 0);
+                MotionAlgorithms.Roll, MotionAlgorithms.PitchBias, MotionAlgorithms.RollBias, engineRpm, 0, 0);
             _motionData.AddRoadVibrationsWithFreqBoost(HighFreqDataCount, MotionAlgorithms.RoadVibrations);
             
             PublishDataAndMeasureTime(_motionData, 1);

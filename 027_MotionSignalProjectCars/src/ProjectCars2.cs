@@ -225,25 +225,22 @@ public class ProjectCars2 : MemoryMappedMotion, IMotionSignal
         //  result = ( sMotionData[2] + sMotionData[0] ) - ( sMotionData[3] + sMotionData[1] )   // roll
 
         double speed = BitConverter.ToSingle(buffer, 6848);
-        // The offsets read here do not match the field names in the layout table above; the local
-        // names are kept as they appear in the code. Pitch and roll are negated to match the sign
-        // the algorithms expect.
-        double pitch = -BitConverter.ToSingle(buffer, 6964);    // velocity, trust in value over acceleration as it is not as noisy
-        double roll = -BitConverter.ToSingle(buffer, 6956);     // velocity, trust in value over acceleration as it is not as noisy
+        // The offsets read here do not match the field names in the layout table above. Surge and
+        // sway are negated to match the sign the algorithms expect.
+        double surge = -BitConverter.ToSingle(buffer, 6964);    // velocity, trust in value over acceleration as it is not as noisy
+        double sway = -BitConverter.ToSingle(buffer, 6956);     // velocity, trust in value over acceleration as it is not as noisy
         // The heave input is scaled by 1.75. A raw 0.4 reaches the algorithms as 0.7.
         double heave = BitConverter.ToSingle(buffer, 6960) * HeaveBoost;
         // these are better to calc pitch and roll from as they seem to be noisy when the wheels are not moving on the ground
-        double yawRad = BitConverter.ToSingle(buffer, 6908);
+        double pitchRad = BitConverter.ToSingle(buffer, 6908);
         double rollRad = -BitConverter.ToSingle(buffer, 6916);
-        double forwardAcc = BitConverter.ToSingle(buffer, 6852);
+        double engineRpm = BitConverter.ToSingle(buffer, 6852);
         // The gear is read as a 32-bit integer, while every other field here is a 4-byte float.
         int gear = BitConverter.ToInt32(buffer, 6876);
 
-        // yawRad is passed as the pitch argument and rollRad as the roll argument. The body angles
-        // feed the angle path, while the suspension values named pitch and roll feed the surge and
-        // sway path.
-        MotionAlgorithms.AddPitchRollRadians(yawRad, rollRad);
-        MotionAlgorithms.AddSurgeSwayAccSI(pitch, roll);
+        // The body angles feed the angle path, and surge and sway the acceleration path.
+        MotionAlgorithms.AddPitchRollRadians(pitchRad, rollRad);
+        MotionAlgorithms.AddSurgeSwayAccSI(surge, sway);
         MotionAlgorithms.AddHeaveAccSI(heave);
         MotionAlgorithms.AddGear(gear);
         MotionAlgorithms.AddSpeedMps(speed);
@@ -255,7 +252,7 @@ public class ProjectCars2 : MemoryMappedMotion, IMotionSignal
         // The delta is cast to ushort, so a gap longer than 65535 ms wraps around instead of
         // saturating.
         _motionData.SetData((ushort) deltaTimeMs, MotionAlgorithms.Heave, MotionAlgorithms.Pitch, MotionAlgorithms.Roll,
-            MotionAlgorithms.PitchBias, MotionAlgorithms.RollBias, forwardAcc, 0, 0);
+            MotionAlgorithms.PitchBias, MotionAlgorithms.RollBias, engineRpm, 0, 0);
             
         // The road vibration data is added after SetData and before the sample is published, so
         // both consumers receive the filled-in values.

@@ -88,37 +88,37 @@ namespace Motion.Signal.AC
 
             // Offsets are in 4-byte fields of the physics block; speed is field 7.
             var speedKph = BitConverter.ToSingle(buffer, 4 * 7);
-            var accG0 = BitConverter.ToSingle(buffer, 4 * 13);
+            var surgeG = BitConverter.ToSingle(buffer, 4 * 13);
             // The lateral, vertical and longitudinal fields are not in axis order: surge uses
             // field 13, sway 11, heave 12.
-            var accG1 = BitConverter.ToSingle(buffer, 4 * 11);
-            var accG2 = BitConverter.ToSingle(buffer, 4 * 12);
+            var swayG = BitConverter.ToSingle(buffer, 4 * 11);
+            var heaveG = BitConverter.ToSingle(buffer, 4 * 12);
 
             // 100 km/h times 0.27777778 gives about 27.78 m/s.
-            var speedIsMs = speedKph * KphToMpsFactor;
+            var speedMps = speedKph * KphToMpsFactor;
 
-            double surge = accG0;
+            double surge = surgeG;
             // Sway sign is flipped so lateral force matches the platform's roll direction.
-            double sway = -accG1;
-            double heave = accG2;
+            double sway = -swayG;
+            double heave = heaveG;
 
             var pitch = BitConverter.ToSingle(buffer, 4 * 53);
             var roll = BitConverter.ToSingle(buffer, 4 * 54);
 
             // Byte offset 16 is field 4, the gear, read as an integer.
             var gear = BitConverter.ToInt32(buffer, 16);
-            double gearFlag = BitConverter.ToInt32(buffer, 4 * 5);
+            double engineRpm = BitConverter.ToInt32(buffer, 4 * 5);
             MotionAlgorithms.AddPitchRollRadians(pitch, roll);
             MotionAlgorithms.AddSurgeSwayGForces(surge, sway);
             MotionAlgorithms.AddHeaveGForce(heave);
             MotionAlgorithms.AddGear(gear);
-            MotionAlgorithms.AddSpeedMps(speedIsMs);
+            MotionAlgorithms.AddSpeedMps(speedMps);
             MotionAlgorithms.Calculate(timestampMs, IsFirstMotionData);
 
 
             // The timestamp is cast to ushort, so it wraps after 65535 ms.
             _motionData.SetData((ushort)timestampMs, MotionAlgorithms.Heave, MotionAlgorithms.Pitch,
-                MotionAlgorithms.Roll, MotionAlgorithms.PitchBias, MotionAlgorithms.RollBias, gearFlag,
+                MotionAlgorithms.Roll, MotionAlgorithms.PitchBias, MotionAlgorithms.RollBias, engineRpm,
                 0.0, 0);
 
             _motionData.AddRoadVibrations(0, MotionAlgorithms.RoadVibrations);

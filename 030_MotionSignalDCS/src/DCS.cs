@@ -105,14 +105,14 @@ namespace Motion.Signal.DCS
             // Subtracting 1 g removes gravity, so level unaccelerated flight gives 0 heave rather
             // than 1.
             double gForceZ = BitConverter.ToSingle(buffer, 28) - 1.0;
-            double rotationMotionRad = BitConverter.ToSingle(buffer, 8);// Radians
-            double rotationTractionRad = -BitConverter.ToSingle(buffer, 12);// Radians, sign must be changed so positive roll (right) is to the right
+            double pitchRad = BitConverter.ToSingle(buffer, 8);// Radians
+            double rollRad = -BitConverter.ToSingle(buffer, 12);// Radians, sign must be changed so positive roll (right) is to the right
 
             // Roadvibrations
             double vibrations = BitConverter.ToSingle(buffer, 32) * 1.33333;
 
             // Add parameters and data
-            MotionAlgorithms.AddPitchRollRadians(rotationMotionRad, rotationTractionRad);
+            MotionAlgorithms.AddPitchRollRadians(pitchRad, rollRad);
             MotionAlgorithms.AddHeaveGForce(gForceZ);
             MotionAlgorithms.AddSpeedMps(speedInMetersPerSecond);
 

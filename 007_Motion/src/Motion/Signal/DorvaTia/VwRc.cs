@@ -118,12 +118,12 @@ namespace Motion.Signal.DorvaTia
             double speedMps = data[5];
             // Subtracts standard gravity so heave is zero when the car is at rest on level ground.
             double heaveAccelerationSi = data[2] - 9.80665;
-            double rollDegrees = data[0];
-            double pitchDegrees = data[1];
+            double pitchDegrees = data[0];
+            double rollDegrees = data[1];
 
-            double frictionMu = 4_000.0;
+            double engineRpm = 4_000.0;
 
-            MotionAlgorithms.AddPitchRollDegrees(rollDegrees, pitchDegrees);
+            MotionAlgorithms.AddPitchRollDegrees(pitchDegrees, rollDegrees);
             MotionAlgorithms.AddSurgeSwayAccSI(surgeAccelerationSi, swayAccelerationSi);
             MotionAlgorithms.AddHeaveAccSI(heaveAccelerationSi);
             MotionAlgorithms.AddSpeedMps(speedMps);
@@ -132,7 +132,7 @@ namespace Motion.Signal.DorvaTia
 
             // Delta time is truncated to ushort, so gaps longer than 65535 ms wrap around.
             _motionData.SetData((ushort)deltaTimeMs, MotionAlgorithms.Heave, MotionAlgorithms.Pitch,
-                MotionAlgorithms.Roll, MotionAlgorithms.PitchBias, MotionAlgorithms.RollBias, frictionMu, 0.0, 0);
+                MotionAlgorithms.Roll, MotionAlgorithms.PitchBias, MotionAlgorithms.RollBias, engineRpm, 0.0, 0);
 
             _motionData.AddRoadVibrationsWithFreqBoost(HighFreqDataCount, MotionAlgorithms.RoadVibrations);
 
