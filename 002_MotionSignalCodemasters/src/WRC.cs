@@ -108,9 +108,9 @@ namespace Motion.Signal.Codemasters
             double speed = BitConverter.ToSingle(buffer, 13);
 
             // use body local velocity for surge, sway, heave motion
-            double vx = (double) BitConverter.ToSingle(buffer, 17);
-            double vy = (double) BitConverter.ToSingle(buffer, 21);
-            double vz = (double) BitConverter.ToSingle(buffer, 25);
+            double vx = BitConverter.ToSingle(buffer, 17);
+            double vy = BitConverter.ToSingle(buffer, 21);
+            double vz = BitConverter.ToSingle(buffer, 25);
 
             float ox = BitConverter.ToSingle(buffer, 29);
             float oy = BitConverter.ToSingle(buffer, 33);

@@ -128,8 +128,8 @@ namespace Motion.Signal.Codemasters
             double surgeAcceleration = -BitConverter.ToSingle(buffer, 140);
             double swayJerk = BitConverter.ToSingle(buffer, 136);
             
-            double velocityX = (double)BitConverter.ToSingle(buffer, 32) * FpsToMps;
-            double velocityY = (double)BitConverter.ToSingle(buffer, 36) * FpsToMps;
+            double velocityX = BitConverter.ToSingle(buffer, 32) * FpsToMps;
+            double velocityY = BitConverter.ToSingle(buffer, 36) * FpsToMps;
             double velocityMagnitude = Math.Sqrt(velocityX * velocityX + velocityY * velocityY);
             double velocityAngle = CalculateAngle(velocityX, velocityY, velocityMagnitude);
             

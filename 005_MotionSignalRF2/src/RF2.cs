@@ -122,7 +122,7 @@ namespace Motion.Signal.RF2
             // RoadVibrations are read from its results.
             MotionAlgorithms.Calculate(timeMs, IsFirstMotionData);
             // The time is cast to ushort, so values above 65535 ms wrap around.
-            _motionData.SetData((ushort)timeMs, MotionAlgorithms.Heave, MotionAlgorithms.Pitch, MotionAlgorithms.Roll, (double)MotionAlgorithms.PitchBias, (double)MotionAlgorithms.RollBias, steeringAngleMaxRadians, 0, 0);
+            _motionData.SetData((ushort)timeMs, MotionAlgorithms.Heave, MotionAlgorithms.Pitch, MotionAlgorithms.Roll, MotionAlgorithms.PitchBias, MotionAlgorithms.RollBias, steeringAngleMaxRadians, 0, 0);
             _motionData.AddRoadVibrationsWithFreqBoost(HighFreqDataCount, MotionAlgorithms.RoadVibrations);            
             PublishDataAndMeasureTime(_motionData, idIncrement);
             // Subscribers get the same reused _motionData instance on every frame, so they must
@@ -132,8 +132,7 @@ namespace Motion.Signal.RF2
 
         protected override int GetId(byte[] buffer)
         {
-            var id = BitConverter.ToInt32(buffer, 0);
-            return id;
+            return BitConverter.ToInt32(buffer, 0);
         }
     }
 }

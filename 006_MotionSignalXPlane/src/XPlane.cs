@@ -117,7 +117,7 @@ namespace Motion.Signal.XPlane
             double accZFric = BitConverter.ToSingle(buffer, 32);
             // Standard gravity (9.80665 m/s²) is subtracted so that level, unaccelerated flight
             // gives about zero heave rather than a constant 1 g offset.
-            double accZ = accZLocal + accZFric - 9.80665;
+            double accZ = accZLocal + accZFric - MotionAlgorithms.StandardGravity;
             double vibrations = BitConverter.ToSingle(buffer, 36) * 1.33333;
 
             MotionAlgorithms.AddPitchRollDegrees(pitch, roll);
@@ -125,9 +125,9 @@ namespace Motion.Signal.XPlane
             MotionAlgorithms.AddSpeedMps(groundSpeedMps);
             MotionAlgorithms.Calculate(time, IsFirstMotionData);
 
-            // Heave is scaled by 39.3701, converting metres to inches.
+            // Flight heave is the heave converted from metres to inches.
             _motionData.SetData((ushort)time,
-                                MotionAlgorithms.Heave * 39.3701,
+                                MotionAlgorithms.FlightHeave,
                                 MotionAlgorithms.Pitch,
                                 MotionAlgorithms.Roll,
                                 MotionAlgorithms.PitchBias,

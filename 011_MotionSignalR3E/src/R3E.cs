@@ -78,7 +78,7 @@ public class R3E : MemoryMappedMotion, IMotionSignal
                 { "RunningAverages", MotionSmoothing.RunningAverages }
             };
 
-            _motionData = new MotionDataEventArgs((ushort)1);
+            _motionData = new MotionDataEventArgs(1);
             Publish = settings.PublishDiagnostics;
         }
 

@@ -100,12 +100,12 @@ namespace Motion.Signal.BeamNG
             // Speed and engine RPM come from the latest gauges packet, so they may lag the motion
             // packet by one gauge update.
             var speedMps = _speedMps3Fpd / 1000d;
-            var surge = BitConverter.ToSingle(buffer, 32) / 1;
-            var sway = BitConverter.ToSingle(buffer, 28) / 1;
-            var heave = BitConverter.ToSingle(buffer, 36) / 1;
-            var pitch = BitConverter.ToSingle(buffer, 56) / 1;
+            var surge = BitConverter.ToSingle(buffer, 32);
+            var sway = BitConverter.ToSingle(buffer, 28);
+            var heave = BitConverter.ToSingle(buffer, 36);
+            var pitch = BitConverter.ToSingle(buffer, 56);
             // Roll is negated so its sign matches the platform's roll direction.
-            var roll = -BitConverter.ToSingle(buffer, 52) / 1;
+            var roll = -BitConverter.ToSingle(buffer, 52);
             var gear = _gear;
             var engineRpm = _engineRpm3Fpd / 1000d;
 

@@ -78,8 +78,6 @@ namespace API.ViewModelCommon
                     result = false;
                     Value = 0.0;
                 }
-
-                Value = value is double ? (double)value : 0.0f;
             }
             else if (Type == ValueType.Integer)
             {

@@ -755,7 +755,7 @@ namespace SharedUI.Data
                 return (int)GetValue("Numerical7WebUiPort");
             }
 
-            return (int)80;
+            return 80;
         }
 
         #region Profiles

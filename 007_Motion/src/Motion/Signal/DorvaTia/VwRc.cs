@@ -75,7 +75,7 @@ namespace Motion.Signal.DorvaTia
                 {nameof(MotionSmoothing.RunningAverages),MotionSmoothing.RunningAverages}
             };
 
-            _motionData = new MotionDataEventArgs(3);
+            _motionData = new MotionDataEventArgs(HighFreqDataCount);
 
             _isFirstMotionData = true;
 
@@ -117,7 +117,7 @@ namespace Motion.Signal.DorvaTia
             double swayAccelerationSi = -data[4];
             double speedMps = data[5];
             // Subtracts standard gravity so heave is zero when the car is at rest on level ground.
-            double heaveAccelerationSi = data[2] - 9.80665;
+            double heaveAccelerationSi = data[2] - MotionAlgorithms.StandardGravity;
             double pitchDegrees = data[0];
             double rollDegrees = data[1];
 
