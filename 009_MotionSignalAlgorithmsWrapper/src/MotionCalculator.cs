@@ -18,7 +18,7 @@ public class MotionCalculator
     public double Roll => _motionData[1];
     public double Heave => _motionData[2];
     public short[] RoadVibrations => _roadVibrations;
-    public double GlobalIntesnity 
+    public double GlobalIntensity 
     { 
         set
         {
@@ -55,13 +55,13 @@ public class MotionCalculator
         }
     }
 
-    public void Calculate(int biasMOde, double[] pitchValues, double[] rollValues, double[] heaveValues, int currentGear)
+    public void Calculate(int biasMode, double[] pitchValues, double[] rollValues, double[] heaveValues, int currentGear)
     {
         lock (_locker)
         {
             // Runs under _locker together with the scaling below, so a ChangeValue call or an
             // intensity update is never applied between the native calculation and the scaling.
-            _intPtr = BRANELORImport.Calculate(biasMOde, pitchValues, rollValues, heaveValues, currentGear);
+            _intPtr = BRANELORImport.Calculate(biasMode, pitchValues, rollValues, heaveValues, currentGear);
             // Copies exactly three doubles (pitch, roll, heave) from native memory, so
             // degreesOfFreedom must be at least 3 or the copy throws.
             Marshal.Copy(_intPtr, _motionData, 0, 3);

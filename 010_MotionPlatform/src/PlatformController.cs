@@ -36,7 +36,7 @@ namespace Motion.Platform
         /// <summary>
         /// Gets if firmware update process has been initiated
         /// </summary>
-        public bool FwUpdateSarted { get => _srtaProcessor.FwUpdateSarted; }
+        public bool FwUpdateStarted { get => _srtaProcessor.FwUpdateStarted; }
 
         /// <summary>
         /// Constructor

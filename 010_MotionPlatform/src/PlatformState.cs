@@ -88,7 +88,7 @@ namespace Motion.Platform
         {
             // Requests not acknowledged here are rejected, and the state stays as it was.
             if (ValidateTransition(e.RequestState, e.CurrentState))
-                _stateMachine.AcknowledgeStateRquest();
+                _stateMachine.AcknowledgeStateRequest();
         }
 
         private void OnStateChanged(object sender, StateChangedEventArgs<PlatformStates> e)

@@ -8,9 +8,9 @@ namespace Motion.Platform
         /// <summary>
         /// The version is only logged; the same PlatformState type is always returned.
         /// </summary>
-        internal static PlatformStateBase Create(int stateMachineVesion)
+        internal static PlatformStateBase Create(int stateMachineVersion)
         {
-            BranelorLog.Log.Debug($"Platform State Machine Version: {stateMachineVesion}");
+            BranelorLog.Log.Debug($"Platform State Machine Version: {stateMachineVersion}");
             return new PlatformState();
         }
     }

@@ -72,7 +72,7 @@ namespace API.Profiles
 			}
 		}
 
-		private bool IsItemVaidWithDelete(Entry entry)
+		private bool IsItemValidWithDelete(Entry entry)
 		{
 			if (entry.Name == string.Empty || File.Exists(entry.Path))
 			{

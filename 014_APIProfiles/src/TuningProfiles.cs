@@ -42,11 +42,11 @@ namespace API.Profiles
             
 
             var path = _recent.GetMostRecentPath();
-            var pathExistd = File.Exists(path);
+            var pathExists = File.Exists(path);
             IsLoaded = Database.Open(path);
             if (IsLoaded)
             {
-                if (!pathExistd)
+                if (!pathExists)
                 {
                     // A file that did not exist before Open is a fresh database, so the game table
                     // is built and every default column added before validation.

@@ -202,7 +202,7 @@ namespace API.RenmeZa
 
             // Initializing after subscribing means the first reader data is already routed to
             // OnReaderData.
-            IntializeDevices();
+            InitializeDevices();
 
             return true;
         }
@@ -210,7 +210,7 @@ namespace API.RenmeZa
         /// <summary>
         /// Method to start and initialize devices.
         /// </summary>
-        public void IntializeDevices()
+        public void InitializeDevices()
         {
             // Stop device reader and release steering and pedals devices.
             _reader.Stop();
@@ -305,7 +305,7 @@ namespace API.RenmeZa
                 if (item.Key == SteeringDeviceName)
                 {
                     // Fails when the matching device is null; names only change together with the
-                    // device in IntializeDevices.
+                    // device in InitializeDevices.
                     _steeringDevice.AddData(item.Value);
                     _axisData[SteeringDeviceIndex] = _steeringDevice.AxisData[0];
                     _controlsData[SteeringDeviceIndex] = _steeringDevice.CalculatedData[0];

@@ -92,7 +92,7 @@ namespace API.RenmeZa
         /// <summary>
         /// Flag indicating when the FW update is in progress
         /// </summary>
-        public bool FwUpdateSarted => _platform.FwUpdateSarted;
+        public bool FwUpdateStarted => _platform.FwUpdateStarted;
 
         /// <summary>
         /// Private so only the static singleton exists.

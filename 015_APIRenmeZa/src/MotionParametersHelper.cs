@@ -88,7 +88,7 @@ namespace API.RenmeZa
                 RollPercent = MotionParameters.GetParameterDouble( "PlatformRollPercent" ),
                 PitchRollPercent = MotionParameters.GetParameterDouble( "PlatformPitchRollPercent" ),
                 HeavePercent = MotionParameters.GetParameterDouble( "PlatformHeavePercent" ),
-                PostConfigruation = MotionParameters.GetParameterDouble( "PlatformPostConfiguration" )
+                PostConfiguration = MotionParameters.GetParameterDouble( "PlatformPostConfiguration" )
             };
 
             // The wheelbase is adjusted before the maximum motion is calculated from these
@@ -315,7 +315,7 @@ namespace API.RenmeZa
         private static void CalculateWheelbase( PlatformSettings settings )
         {
             // For post configuration 3, recalculate the wheelbase.
-            if( settings.PostConfigruation == 3 )
+            if( settings.PostConfiguration == 3 )
             {
                 double firstLength = settings.Wheelbase;
                 settings.Wheelbase = Math.Sqrt( firstLength * firstLength

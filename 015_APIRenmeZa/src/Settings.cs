@@ -133,7 +133,7 @@ namespace API.RenmeZa
             set { _realTimeSliders.Calculate(SliderType.SuspensionImpacts, value); }
         }
 
-        public double SuspensionImpactsSensitivtyValue
+        public double SuspensionImpactsSensitivityValue
         {
             set { _realTimeSliders.Calculate(SliderType.SensitivityImpacts, value); }
         }
@@ -148,7 +148,7 @@ namespace API.RenmeZa
             set { _realTimeSliders.Calculate(SliderType.RoadVibrations, value); }
         }
 
-        public double RoadVibrationsSensitivtyValue
+        public double RoadVibrationsSensitivityValue
         {
             set { _realTimeSliders.Calculate(SliderType.SensitivityRoad, value); }
         }
@@ -433,7 +433,7 @@ namespace API.RenmeZa
             // each key may appear only once below. The four vibration keys are written by the
             // indexer in the EV calculation, so they must not also be added here.
             ConfigurationParameters.Clear();
-            ConfigurationParameters.Add(SrtaConfiguration.PlatformPostConfiguration, _platformSettings.PostConfigruation);
+            ConfigurationParameters.Add(SrtaConfiguration.PlatformPostConfiguration, _platformSettings.PostConfiguration);
             ConfigurationParameters.Add(SrtaConfiguration.PlatformWheelbase, _platformSettings.Wheelbase);
             ConfigurationParameters.Add(SrtaConfiguration.PlatformTrack, _platformSettings.Track);
             ConfigurationParameters.Add(SrtaConfiguration.PlatformPitchPercent, _platformSettings.PitchPercent);
@@ -441,7 +441,7 @@ namespace API.RenmeZa
             ConfigurationParameters.Add(SrtaConfiguration.PlatformPitchRollPercent, _platformSettings.PitchRollPercent);
             ConfigurationParameters.Add(SrtaConfiguration.PlatformHeavePercent, _platformSettings.HeavePercent);
 
-            if (_platformSettings.PostConfigruation == 3)
+            if (_platformSettings.PostConfiguration == 3)
             {
                 CalculateEvIntensitiesThreePost();
             }
@@ -459,7 +459,7 @@ namespace API.RenmeZa
 
         private void CalculateEvIntensities()
         {
-            if (_platformSettings.PostConfigruation == 3)
+            if (_platformSettings.PostConfiguration == 3)
             {
                 CalculateEvIntensitiesThreePost();
             }

@@ -122,16 +122,16 @@ public class MotionDataEventArgs : EventArgs
         {
             for (var i = 0; i < dataCount; i++)
             {
-                var valueMultiplyer = (short)1;
+                var valueMultiplier = (short)1;
                 if (i % 2 == 1)
                 {
-                    valueMultiplyer = -1;
+                    valueMultiplier = -1;
                 }
 
                 // The frequency is scaled by dataCount and cast to short, which wraps on overflow.
                 // Example: 1200 * 30 = 36000 becomes -29536.
                 RoadVibrations[i, 0] = (short)(data[0] * dataCount);
-                RoadVibrations[i, 1] = (short)(valueMultiplyer * data[1]);
+                RoadVibrations[i, 1] = (short)(valueMultiplier * data[1]);
             }
         }
         else
@@ -144,14 +144,14 @@ public class MotionDataEventArgs : EventArgs
         {
             for (var i = 0; i < dataCount; i++)
             {
-                var valueMultiplyer = (short)1;
+                var valueMultiplier = (short)1;
                 if (i % 2 == 1)
                 {
-                    valueMultiplyer = -1;
+                    valueMultiplier = -1;
                 }
 
                 RoadVibrations[i, 2] = (short)(data[2] * dataCount);
-                RoadVibrations[i, 3] = (short)(valueMultiplyer * data[3]);
+                RoadVibrations[i, 3] = (short)(valueMultiplier * data[3]);
             }
         }
         else
@@ -164,14 +164,14 @@ public class MotionDataEventArgs : EventArgs
         {
             for (var i = 0; i < dataCount; i++)
             {
-                var valueMultiplyer = (short)1;
+                var valueMultiplier = (short)1;
                 if (i % 2 == 1)
                 {
-                    valueMultiplyer = -1;
+                    valueMultiplier = -1;
                 }
 
                 RoadVibrations[i, 4] = (short)(data[4] * dataCount);
-                RoadVibrations[i, 5] = (short)(valueMultiplyer * data[5]);
+                RoadVibrations[i, 5] = (short)(valueMultiplier * data[5]);
             }
         }
         else

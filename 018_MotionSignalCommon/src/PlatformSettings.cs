@@ -8,7 +8,7 @@ namespace Motion.Signal.Common
     /// </summary>
     public class PlatformSettings
     {
-        public double PostConfigruation { get; set; }
+        public double PostConfiguration { get; set; }
         public double Wheelbase { get; set; }
         public double Track { get; set; }
 

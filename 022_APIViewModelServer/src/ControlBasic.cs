@@ -46,7 +46,7 @@ namespace API.ViewModelServer
         /// Allows special derived classes to set the underlying control type to something more derived, when needed for serialization
         /// </summary>
         /// <param name="control">Underlying control to be set</param>
-        protected void Setcontrol(ViewBasic control)
+        protected void SetControl(ViewBasic control)
         {
             this.ViewControl = control;
         }

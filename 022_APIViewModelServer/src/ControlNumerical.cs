@@ -34,7 +34,7 @@ namespace API.ViewModelServer
                 Minimum = 0,
                 Maximum = 10
             };
-            Setcontrol(_control);
+            SetControl(_control);
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace API.ViewModelServer
                 Text = string.Empty,
                 ItemSelected = string.Empty
             };
-            Setcontrol(_control);
+            SetControl(_control);
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace API.ViewModelServer
                 OffLabel = "Off",
                 IsOn = false
             };
-            Setcontrol(_control);
+            SetControl(_control);
         }
 
         /// <summary>

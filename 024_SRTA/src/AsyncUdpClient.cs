@@ -18,7 +18,7 @@ namespace SRTA
         private volatile bool _receive;
         private bool _connected;
 
-        internal event EventHandler<PayloadEventAgs> Data;
+        internal event EventHandler<PayloadEventArgs> Data;
 
         public string ClientIp { get; set; }
         public string ServerIp { get; set; }
@@ -102,7 +102,7 @@ namespace SRTA
                     while (_receive)
                     {
                         _receiveData = await _client.ReceiveAsync();
-                        Data?.Invoke(this, new PayloadEventAgs(_receiveData.Buffer));
+                        Data?.Invoke(this, new PayloadEventArgs(_receiveData.Buffer));
                     }
                 }
                 catch(Exception e)

@@ -53,7 +53,7 @@ namespace SRTA
             }
         }
 
-        public bool FwUpdateSarted
+        public bool FwUpdateStarted
         {
             get
             {
@@ -97,7 +97,7 @@ namespace SRTA
                 case EmbedMotionStates.FirmwareUpdateDone:
                     // If these motion states are received and the start FW update flag was not yet set, 
                     // the update was started by another process: PC-Cla.
-                    if (!FwUpdateSarted) break;
+                    if (!FwUpdateStarted) break;
                     lock (_updateLocker)
                     {
                         Monitor.Pulse(_updateLocker);
@@ -108,14 +108,14 @@ namespace SRTA
                 // The controller confirmed activation, so this process no longer answers
                 // update-related states.
                 case EmbedMotionStates.FirmwareUpdateActivated:
-                    FwUpdateSarted = false;
+                    FwUpdateStarted = false;
                     break;
 
                 case EmbedMotionStates.Stanced:
                 case EmbedMotionStates.Motion:
                     // If these motion states are received and the start FW update flag is set, the PC got
                     // the EmbedMotion update started response and needs to send the request to Shutdown.
-                    if (!FwUpdateSarted) break;
+                    if (!FwUpdateStarted) break;
                     _encoder.StateRequest(SrtaMotionStateRequests.Shutdown);
                     break;
 
@@ -123,7 +123,7 @@ namespace SRTA
                 case EmbedMotionStates.Landed:
                     // If these motion states are received and the start FW update flag is set, the PC got
                     // the EmbedMotion update started response and needs to send the request to FirmwareUpdateStarted.
-                    if (FwUpdateSarted)
+                    if (FwUpdateStarted)
                     {
                         _encoder.StateRequest(SrtaMotionStateRequests.FirmwareUpdateStarted);
                     }
@@ -234,7 +234,7 @@ namespace SRTA
         internal void OnSrtaProcessorState(object sender, SrtaProcessorEventArgs e)
         {
             if (e.State != SrtaProcessorState.EmbedConnected) return;
-            FwUpdateSarted = false;
+            FwUpdateStarted = false;
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace SRTA
                 firmwareVersion != _firmwareVersionWithInstaller)
             {
                 BranelorLog.Log.Debug($"Old FW version: {firmwareVersion}, updating to FW version: {_firmwareVersionWithInstaller}");
-                FwUpdateSarted = true;
+                FwUpdateStarted = true;
                 // A moving platform is shut down first; reaching Homed or Landed then triggers the
                 // update request in OnEmbedMotionState.
                 if (motionState == EmbedMotionStates.Motion ||

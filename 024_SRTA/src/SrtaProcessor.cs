@@ -141,13 +141,13 @@ namespace SRTA
         readonly SrtaEncoder _encoder;
         readonly SrtaDecoder _decoder;
         readonly Heartbeat _heartbeat;
-        readonly Dictionary<SrtaPayloadTypes, SrtaHandler> _payloadTypehandler; // Payload handlers
+        readonly Dictionary<SrtaPayloadTypes, SrtaHandler> _payloadTypeHandler; // Payload handlers
         readonly FirmwareUpdateManager _firmwareUpdate;
 
         /// <summary>
         /// Notifies on firmware update state
         /// </summary>
-        public bool FwUpdateSarted { get { return _firmwareUpdate.FwUpdateSarted; } }
+        public bool FwUpdateStarted { get { return _firmwareUpdate.FwUpdateStarted; } }
 
         /// <summary>
         /// Instantiate the SRTA processor
@@ -165,7 +165,7 @@ namespace SRTA
 
             // Create a handler per each payload type
             State = SrtaProcessorState.EmbedDisconnected;
-            _payloadTypehandler = new Dictionary<SrtaPayloadTypes, SrtaHandler>(5)
+            _payloadTypeHandler = new Dictionary<SrtaPayloadTypes, SrtaHandler>(5)
             {
                 { SrtaPayloadTypes.Heartbeat, OnEmbedHeartbeat },
                 { SrtaPayloadTypes.Commands, _decoder.DecodeCommands },
@@ -292,13 +292,13 @@ namespace SRTA
         /// Handles payload data from UDP client
         /// </summary>
         /// <param name="payload">the payload data</param>
-        private void OnPayloadData(object sender, PayloadEventAgs payload)
+        private void OnPayloadData(object sender, PayloadEventArgs payload)
         {
             // Handle payload by packet type, only for packets that were fully extracted
             int packetCount = Math.Min(payload.NumberPackets, Math.Min(payload.Type.Count, payload.Data.Count));
             for (int i = 0; i < packetCount; i++)
             {
-                if (_payloadTypehandler.TryGetValue(payload.Type[i], out SrtaHandler handler))
+                if (_payloadTypeHandler.TryGetValue(payload.Type[i], out SrtaHandler handler))
                 {
                     handler.Invoke(payload.Data[i]);
                 }
@@ -354,12 +354,12 @@ namespace SRTA
         /// <summary>
         /// Add motion data to be streamed to embedded device
         /// </summary>
-        /// <param name="dofPostions">DOF degrees in 24bit fixed point format</param>
+        /// <param name="dofPositions">DOF degrees in 24bit fixed point format</param>
         /// <param name="roadVibrations">road vibration in 24bit fixed point format</param>
         /// <param name="engineRpm">engine in 24bit fixed point format</param>
-        public void AddMotionData(uint deltaTimeMs, int[] dofPostions, short[,] roadVibrations, int engineRpm)
+        public void AddMotionData(uint deltaTimeMs, int[] dofPositions, short[,] roadVibrations, int engineRpm)
         {
-            _encoder.AddMotionData(deltaTimeMs, dofPostions, roadVibrations, engineRpm);
+            _encoder.AddMotionData(deltaTimeMs, dofPositions, roadVibrations, engineRpm);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace Controls.Platform
 
 		private void OnStateChanged(object sender, PlatformStateEventArgs e) { StateChanged?.Invoke(this, e); }
 
-		public bool FwUpdateSarted => _srtaProcessor.FwUpdateSarted;
+		public bool FwUpdateStarted => _srtaProcessor.FwUpdateStarted;
 
 		public PlatformController(SrtaSettings srtaSettings)
 		{

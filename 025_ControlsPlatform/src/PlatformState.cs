@@ -109,7 +109,7 @@ namespace Controls.Platform
 			// A request that fails the check is never acknowledged, so the state stays as it is.
 			if (ValidateTransition(e.RequestState, e.CurrentState))
 			{
-				_stateMachine.AcknowledgeStateRquest();
+				_stateMachine.AcknowledgeStateRequest();
 			}
 		}
 

@@ -7,9 +7,9 @@ namespace Controls.Platform
 		/// <summary>
 		/// The version is only logged; every version gets the same PlatformState.
 		/// </summary>
-		internal static PlatformStateBase Create(int stateMachineVesion)
+		internal static PlatformStateBase Create(int stateMachineVersion)
 		{
-			BranelorLog.Log.Debug($"Platform State Machine Version: {stateMachineVesion}");
+			BranelorLog.Log.Debug($"Platform State Machine Version: {stateMachineVersion}");
 			return new PlatformState();
 		}
 	}

@@ -775,7 +775,7 @@ namespace API.ViewModels.SimpleUI
         /// </summary>
         private void CheckMotionSignalFirstData(SystemStates state)
         {
-            if (state != SystemStates.On && BranelorInstance.Settings.IsAutoPower && !BranelorInstance.FwUpdateSarted)
+            if (state != SystemStates.On && BranelorInstance.Settings.IsAutoPower && !BranelorInstance.FwUpdateStarted)
             {
                 BranelorInstance.IsMotionSignalFirstData = true;
             }
@@ -2719,7 +2719,7 @@ namespace API.ViewModels.SimpleUI
                     _profiles.UpdateParameter("Suspension Impacts", value);
                     break;
                 case SliderSensitivitySuspensionImpacts:
-                    BranelorInstance.Settings.SuspensionImpactsSensitivtyValue = value;
+                    BranelorInstance.Settings.SuspensionImpactsSensitivityValue = value;
                     _profiles.UpdateParameter("Sensitivity Impacts", value);
                     break;
                 case SliderBoostSuspensionImpacts:
@@ -2731,7 +2731,7 @@ namespace API.ViewModels.SimpleUI
                     _profiles.UpdateParameter("Road Vibration", value);
                     break;
                 case SliderSensitivityRoadVibrations:
-                    BranelorInstance.Settings.RoadVibrationsSensitivtyValue = value;
+                    BranelorInstance.Settings.RoadVibrationsSensitivityValue = value;
                     _profiles.UpdateParameter("Sensitivity Road", value);
                     break;
                 case SliderBoostRoadVibrations:

@@ -4,7 +4,7 @@ namespace Motion.Common
 {
     /// <summary>
     /// A state holder where setting the state is only a request: subscribers of NewStateRequested
-    /// acknowledge it (AcknowledgeStateRquest) from inside the callback, and only then the state
+    /// acknowledge it (AcknowledgeStateRequest) from inside the callback, and only then the state
     /// changes and StateChanged is raised. Request, acknowledge and change run under one lock; StateChanged
     /// is raised after it.
     /// </summary>
@@ -66,7 +66,7 @@ namespace Motion.Common
         /// <summary>
         /// Accepts the request being raised; only valid inside a NewStateRequested handler.
         /// </summary>
-        public void AcknowledgeStateRquest()
+        public void AcknowledgeStateRequest()
         {
             lock (_locker) { _acknowledged = true; }
         }

@@ -77,7 +77,7 @@ namespace Tests.Signal
             calculator.ChangeValue(0, 0, 0, 0, 100);
             Assert.Equal(2, Run(calculator, 2, new double[] { 10, 0, 0 })[0], 6);
 
-            calculator.GlobalIntesnity = 5;
+            calculator.GlobalIntensity = 5;
             Assert.Equal(1, Run(calculator, 2, new double[] { 10, 0, 0 })[0], 6);
             calculator.Shutdown();
         }

@@ -88,7 +88,7 @@ namespace Motion.Signal.Common.Algorithms
         private double[] _surgeArray;
         private double[] _swayArray;
 
-        private bool _isCarheave;
+        private bool _isCarHeave;
         private double _heaveSI;
         private double _heaveGForce;
         private double _heave;
@@ -184,10 +184,10 @@ namespace Motion.Signal.Common.Algorithms
             _smoothing = smoothing;
 
             Parameters = new AlgorithmParametersDictionary<string, double>();
-            Parameters.ParameterChanged += OnParameterChaged;
+            Parameters.ParameterChanged += OnParameterChanged;
 
             _parameterMap = settings.MotionSettings.ParameterMap;
-            InitilizeFactors(settings);
+            InitializeFactors(settings);
 
             InitializeCalculator(settings);
 
@@ -217,7 +217,7 @@ namespace Motion.Signal.Common.Algorithms
             _surgeArray = null;
             _swayArray = null;
 
-            _isCarheave = settings.MotionSettings.IsCarHeave;
+            _isCarHeave = settings.MotionSettings.IsCarHeave;
             _heaveSI = 0;
             _heaveGForce = 0;
 
@@ -244,7 +244,7 @@ namespace Motion.Signal.Common.Algorithms
         /// </summary>
         ~MotionAlgorithms()
         {
-            Parameters.ParameterChanged -= OnParameterChaged;
+            Parameters.ParameterChanged -= OnParameterChanged;
         }
 
         #endregion
@@ -292,7 +292,7 @@ namespace Motion.Signal.Common.Algorithms
             // heave
             _heave = _smoothing.Calculate(SmoothingIndex.Heave, _startFilter.Heave);
 
-            if (_isCarheave)
+            if (_isCarHeave)
             {
                 _heaveValues[HeaveCar] = _heave;
             }
@@ -328,7 +328,7 @@ namespace Motion.Signal.Common.Algorithms
             _roadVibrationsData[HighFreqHeaveIndex] = _heaveSI;
 
             // Car heave is fed in g and flight heave in m/s².
-            _heave = _isCarheave ? _heaveGForce : _heaveSI;
+            _heave = _isCarHeave ? _heaveGForce : _heaveSI;
             _startFilter.Calculate(_speedMps, deltaTimeMs, isFirstData, _surge, _sway, _heave, _roadVibrationsData);
 
             double[] data = _roadVibrations.CalculateFromPositions(deltaTimeMs,
@@ -569,7 +569,7 @@ namespace Motion.Signal.Common.Algorithms
                                                         settings.MotionSettings.VibrationsSampleRateHz);
         }
 
-        private void InitilizeFactors(PlatformSettings settings)
+        private void InitializeFactors(PlatformSettings settings)
         {
             // Parameter index 4 reads its initial value from the calibration table. The other
             // indices come from the platform percentages. Any other index gets no entry.
@@ -626,7 +626,7 @@ namespace Motion.Signal.Common.Algorithms
         /// Impacts map to the calculator's "Med" vibration setters and road maps to the "High"
         /// setters, each across all three channels.
         /// </summary>
-        private void OnParameterChaged(object sender, AlgorithmParameterChangedEventArgs<string, double> e)
+        private void OnParameterChanged(object sender, AlgorithmParameterChangedEventArgs<string, double> e)
         {
             switch (e.Key)
             {
@@ -701,7 +701,7 @@ namespace Motion.Signal.Common.Algorithms
                     break;
 
                 case ParameterKeys.GlobalIntensity:
-                    _motionCalculator.GlobalIntesnity = e.Value;
+                    _motionCalculator.GlobalIntensity = e.Value;
                     break;
 
                 // Keys that are not in the map are ignored.

@@ -72,7 +72,7 @@ namespace Motion.Signal.Common.Algorithms
             /// Sine of the angle times this half wheel base gives the actuator displacement; at 1
             /// it drops out of the formula.
             /// </summary>
-            private const double HalfHypothehus = 1; //We assume that the rig half wheel base is 1 meter like in rFactor.
+            private const double HalfHypotenuse = 1; //We assume that the rig half wheel base is 1 meter like in rFactor.
 
             public AngularConversion(RunningAverageSmoothing angularPositions, int stream)
             {

@@ -40,13 +40,13 @@ namespace Motion.Signal.Common.Algorithms
                 minBufferSizes[i] = bufferSize;
                 maxBufferSizes[i] = bufferSize;
             }
-            Intialize(userValues, minBufferSizes, maxBufferSizes);
+            Initialize(userValues, minBufferSizes, maxBufferSizes);
         }
 
 
         public RunningAverageSmoothing(int[] userValues, int[] minBufferSizes, int[] maxBufferSizes)
         {
-            Intialize(userValues, minBufferSizes, maxBufferSizes);
+            Initialize(userValues, minBufferSizes, maxBufferSizes);
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace Motion.Signal.Common.Algorithms
         /// <param name="userValues">The values read from Motion.UserInterface application - between min and max values </param>
         /// <param name="minBufferSizes">The min number of elements to be keept in memory to calculate the rolling average</param>
         /// <param name="maxBufferSizes">The max number of elements to be keept in memory to calculate the rolling average</param>
-        public void Intialize(int[] userValues, int[] minBufferSizes, int[] maxBufferSizes)
+        public void Initialize(int[] userValues, int[] minBufferSizes, int[] maxBufferSizes)
         {
             // The stream count comes from minBufferSizes; userValues and maxBufferSizes must be at
             // least as long.

@@ -66,7 +66,7 @@ namespace Motion.Signal.Common.DataStream
 
             _heartbeatStopwatch.Start();
             _heartbeatTimeout.Interval = HeartbeatTimeoutMs;
-            _heartbeatTimeout.Elapsed += CheckHearbeat;
+            _heartbeatTimeout.Elapsed += CheckHeartbeat;
             _heartbeatTimeout.Start();
 
             _stopwatch.Start();
@@ -84,7 +84,7 @@ namespace Motion.Signal.Common.DataStream
             }
 
             _heartbeatStopwatch.Stop();
-            _heartbeatTimeout.Elapsed -= CheckHearbeat;
+            _heartbeatTimeout.Elapsed -= CheckHeartbeat;
             _heartbeatTimeout.Stop();
 
             _stopwatch.Stop();
@@ -109,7 +109,7 @@ namespace Motion.Signal.Common.DataStream
             data.ProcessingTimeMs = _stopwatch.Elapsed.TotalMilliseconds;
         }
 
-        protected void CheckHearbeat(object sender, ElapsedEventArgs e)
+        protected void CheckHeartbeat(object sender, ElapsedEventArgs e)
         {
             // After a timeout the next changed packet becomes a baseline instead of being sent
             // with a long delta.

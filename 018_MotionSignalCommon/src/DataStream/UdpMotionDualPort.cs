@@ -62,7 +62,7 @@ public abstract class UdpMotionDualPort
         _heartbeatStopwatch.Start();
         _heartbeatTimeout.Interval = HeartbeatTimeoutMs;
         // Stop removes this handler, so each Start adds it exactly once.
-        _heartbeatTimeout.Elapsed += CheckHearbeat;
+        _heartbeatTimeout.Elapsed += CheckHeartbeat;
         _heartbeatTimeout.Start();
 
         _stopwatch.Start();
@@ -82,7 +82,7 @@ public abstract class UdpMotionDualPort
         }
 
         _heartbeatStopwatch.Stop();
-        _heartbeatTimeout.Elapsed -= CheckHearbeat;
+        _heartbeatTimeout.Elapsed -= CheckHeartbeat;
         _heartbeatTimeout.Stop();
 
         _stopwatch.Stop();
@@ -107,7 +107,7 @@ public abstract class UdpMotionDualPort
     protected abstract float GetElapsedTime(byte[] buffer);
     
 
-    protected void CheckHearbeat(object sender, ElapsedEventArgs e)
+    protected void CheckHeartbeat(object sender, ElapsedEventArgs e)
     {
         // The timer fires every 250 ms, so a lost stream is noticed between 250 and about 500 ms
         // after the last accepted packet.

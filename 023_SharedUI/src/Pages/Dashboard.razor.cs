@@ -48,8 +48,8 @@ namespace SharedUI.Pages
         /// Written inside the rig picture render from ToggleIsFourPost just before the images read
         /// them. They are not state that outlives a render.
         /// </summary>
-        private Visibility _visbilityFourPost;
-        private Visibility _visbilityThreePost;
+        private Visibility _visibilityFourPost;
+        private Visibility _visibilityThreePost;
         /// <summary>
         /// Goes straight through the view model, so a click in the game menu changes the selection
         /// there. The next render then reads it back instead of a local copy.
@@ -676,42 +676,42 @@ namespace SharedUI.Pages
                         // the configuration changes.
                         if (ToggleIsFourPost)
                         {
-                            _visbilityFourPost = Visibility.Visible;
-                            _visbilityThreePost = Visibility.Invisible;
+                            _visibilityFourPost = Visibility.Visible;
+                            _visibilityThreePost = Visibility.Invisible;
                         }
                         else
                         {
-                            _visbilityFourPost = Visibility.Invisible;
-                            _visbilityThreePost = Visibility.Visible;
+                            _visibilityFourPost = Visibility.Invisible;
+                            _visibilityThreePost = Visibility.Visible;
                         }
 
                         picture.OpenComponent<Image>(349);
                         picture.AddAttribute(350, "Source", "_content/SharedUI/chassis_4post.png");
-                        picture.AddAttribute(351, "Visibility", _visbilityFourPost);
+                        picture.AddAttribute(351, "Visibility", _visibilityFourPost);
                         picture.AddAttribute(352, "Style", "position:absolute; max-width:100%; max-height:100%;");
                         picture.CloseComponent();
                         picture.AddMarkupContent(353, "\r\n            ");
                         picture.OpenComponent<Image>(354);
                         picture.AddAttribute(355, "Source", "_content/SharedUI/act1_4post.png");
-                        picture.AddAttribute(356, "Visibility", _visbilityFourPost);
+                        picture.AddAttribute(356, "Visibility", _visibilityFourPost);
                         picture.AddAttribute(357, "Style", "position:absolute; max-width:100%; max-height:100%;");
                         picture.CloseComponent();
                         picture.AddMarkupContent(358, "\r\n            ");
                         picture.OpenComponent<Image>(359);
                         picture.AddAttribute(360, "Source", "_content/SharedUI/act2_4post.png");
-                        picture.AddAttribute(361, "Visibility", _visbilityFourPost);
+                        picture.AddAttribute(361, "Visibility", _visibilityFourPost);
                         picture.AddAttribute(362, "Style", "position:absolute; max-width:100%; max-height:100%;");
                         picture.CloseComponent();
                         picture.AddMarkupContent(363, "\r\n            ");
                         picture.OpenComponent<Image>(364);
                         picture.AddAttribute(365, "Source", "_content/SharedUI/chassis_3post.png");
-                        picture.AddAttribute(366, "Visibility", _visbilityThreePost);
+                        picture.AddAttribute(366, "Visibility", _visibilityThreePost);
                         picture.AddAttribute(367, "Style", "position:absolute; max-width:100%; max-height:100%;");
                         picture.CloseComponent();
                         picture.AddMarkupContent(368, "\r\n            ");
                         picture.OpenComponent<Image>(369);
                         picture.AddAttribute(370, "Source", "_content/SharedUI/act2_3post.png");
-                        picture.AddAttribute(371, "Visibility", _visbilityThreePost);
+                        picture.AddAttribute(371, "Visibility", _visibilityThreePost);
                         picture.AddAttribute(372, "Style", "position:absolute; max-width:100%; max-height:100%;");
                         picture.CloseComponent();
                         picture.AddMarkupContent(373, "\r\n            ");

@@ -203,46 +203,46 @@ namespace SharedUI.Pages
                     // Invisible keeps the layout box in place, and all images are absolutely
                     // positioned on top of each other, so switching layouts never moves the
                     // overlays.
-                    _visbilityFourPost = Visibility.Visible;
-                    _visbilityThreePost = Visibility.Invisible;
+                    _visibilityFourPost = Visibility.Visible;
+                    _visibilityThreePost = Visibility.Invisible;
                 }
                 else
                 {
-                    _visbilityFourPost = Visibility.Invisible;
-                    _visbilityThreePost = Visibility.Visible;
+                    _visibilityFourPost = Visibility.Invisible;
+                    _visibilityThreePost = Visibility.Visible;
                 }
 
                 picture.OpenComponent<Image>(63);
                 picture.AddAttribute(64, "Source", "_content/SharedUI/chassis_4post.png");
-                picture.AddAttribute(65, "Visibility", _visbilityFourPost);
+                picture.AddAttribute(65, "Visibility", _visibilityFourPost);
                 picture.AddAttribute(66, "Style", ImageStyle);
                 picture.CloseComponent();
                 picture.AddMarkupContent(67, "\r\n        ");
 
                 picture.OpenComponent<Image>(68);
                 picture.AddAttribute(69, "Source", "_content/SharedUI/act1_4post.png");
-                picture.AddAttribute(70, "Visibility", _visbilityFourPost);
+                picture.AddAttribute(70, "Visibility", _visibilityFourPost);
                 picture.AddAttribute(71, "Style", ImageStyle);
                 picture.CloseComponent();
                 picture.AddMarkupContent(72, "\r\n        ");
 
                 picture.OpenComponent<Image>(73);
                 picture.AddAttribute(74, "Source", "_content/SharedUI/act2_4post.png");
-                picture.AddAttribute(75, "Visibility", _visbilityFourPost);
+                picture.AddAttribute(75, "Visibility", _visibilityFourPost);
                 picture.AddAttribute(76, "Style", ImageStyle);
                 picture.CloseComponent();
                 picture.AddMarkupContent(77, "\r\n        ");
 
                 picture.OpenComponent<Image>(78);
                 picture.AddAttribute(79, "Source", "_content/SharedUI/chassis_3post.png");
-                picture.AddAttribute(80, "Visibility", _visbilityThreePost);
+                picture.AddAttribute(80, "Visibility", _visibilityThreePost);
                 picture.AddAttribute(81, "Style", ImageStyle);
                 picture.CloseComponent();
                 picture.AddMarkupContent(82, "\r\n        ");
 
                 picture.OpenComponent<Image>(83);
                 picture.AddAttribute(84, "Source", "_content/SharedUI/act2_3post.png");
-                picture.AddAttribute(85, "Visibility", _visbilityThreePost);
+                picture.AddAttribute(85, "Visibility", _visibilityThreePost);
                 picture.AddAttribute(86, "Style", ImageStyle);
                 picture.CloseComponent();
                 picture.AddMarkupContent(87, "   \r\n        ");
@@ -517,7 +517,7 @@ namespace SharedUI.Pages
             set { if (value) VM.SetSelection("Selection2PostConfiguration", 1); else VM.SetSelection("Selection2PostConfiguration", 0); }
         }
 
-        private Blazorise.Visibility _visbilityFourPost;
-        private Blazorise.Visibility _visbilityThreePost;
+        private Blazorise.Visibility _visibilityFourPost;
+        private Blazorise.Visibility _visibilityThreePost;
     }
 }

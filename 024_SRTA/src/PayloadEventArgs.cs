@@ -7,7 +7,7 @@ namespace SRTA
     /// <summary>
     /// Provides notifications of new SRTA payloads
     /// </summary>
-    class PayloadEventAgs : EventArgs
+    class PayloadEventArgs : EventArgs
     {
         /// <summary>
         /// The SRTA payload
@@ -33,7 +33,7 @@ namespace SRTA
         /// Extract the properties of the packet
         /// </summary>
         /// <param name="packet">The received packet</param>
-        internal PayloadEventAgs(byte[] packet)
+        internal PayloadEventArgs(byte[] packet)
         {
             // Layout: one count byte, then per packet one type byte, a two-byte size sent high
             // byte first, and the payload.
