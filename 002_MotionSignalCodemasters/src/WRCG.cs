@@ -161,11 +161,11 @@ namespace Motion.Signal.Codemasters
             // Trapezoidal integration of the jerk over this frame: mean of this and last frame's
             // jerk times the interval in seconds (ms / 1000, halved for the mean). Example: jerks
             // 2.0 and 4.0 over 16 ms give (6.0 × 16) / 2000 = 0.048.
-            double previousValue = (swayJerk + _previousJerk) * deltaTimeMs / 2000.0;
-            double currentValue = _swaySmoothing.Peek(2);
+            double jerkIntegral = (swayJerk + _previousJerk) * deltaTimeMs / 2000.0;
+            double smoothedSway = _swaySmoothing.Peek(2);
             // The sway average in slot 2 is moved by the integrated jerk before the new sample is
             // averaged in, so jerk changes show up in sway ahead of the smoothing lag.
-            _swaySmoothing.DragTo(2, currentValue + previousValue);
+            _swaySmoothing.DragTo(2, smoothedSway + jerkIntegral);
             // SwayBoostFactor is applied a second time here, so the published sway is about 1.667²
             // ≈ 2.78 times the raw projected acceleration.
             projectedMagnitude = _swaySmoothing.Calculate(2, projectedMagnitude, IsFirstMotionData) * SwayBoostFactor;

@@ -270,7 +270,7 @@ namespace Motion.Signal.iRacing
             // Zero the elapsed time after 250 ms of silence from iRacing or when resuming from pause.
             var zeroElapsed = true;
 
-            var heartbeatTimeoutMs = 0;
+            var msSinceLastTick = 0;
 
             // Block until memory map is found or not.
             // Loop controls memory map for connected/disconnected.
@@ -297,7 +297,7 @@ namespace Motion.Signal.iRacing
                     continue;
                 }
 
-                heartbeatTimeoutMs += PollIntervalMs;
+                msSinceLastTick += PollIntervalMs;
 
                 // Get latest tick index and tick (both 360 fps).
                 var index = _header.GetLatestTickIndex(out var tick);
@@ -307,7 +307,7 @@ namespace Motion.Signal.iRacing
                 {
                     zeroElapsed = false;
 
-                    heartbeatTimeoutMs = 0;
+                    msSinceLastTick = 0;
                     _stopwatch.Restart();
 
                     IsFirstMotionData = true;
@@ -315,7 +315,7 @@ namespace Motion.Signal.iRacing
                 else if (tick > _previousTick)
                 {
                     // iRacing doesn't provide elapsed time so we must track it manually.
-                    heartbeatTimeoutMs = 0;
+                    msSinceLastTick = 0;
                     _stopwatch.Restart();
 
                     // The increment counts the skipped ticks; for example, a previous tick of 100
@@ -332,7 +332,7 @@ namespace Motion.Signal.iRacing
                 else if (tick < _previousTick)
                 {
                     // iRacing doesn't provide elapsed time so we must track it manually.
-                    heartbeatTimeoutMs = 0;
+                    msSinceLastTick = 0;
                     _stopwatch.Restart();
 
                     // One of the rare cases that give a tick 0.
@@ -345,7 +345,7 @@ namespace Motion.Signal.iRacing
                         IsFirstMotionData = true;
                     }
                 }
-                else if (heartbeatTimeoutMs > HeartbeatTimeoutMs)
+                else if (msSinceLastTick > HeartbeatTimeoutMs)
                 {
                     // Handle case where the SHM remains but iRacing shuts down (this has happened).
                     _mmf.Dispose();

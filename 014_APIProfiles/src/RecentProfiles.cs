@@ -175,15 +175,15 @@ namespace API.Profiles
 			var found = false;
 			// Slots after the removed one move up one place; the emptied entry goes into the last
 			// slot, so the slot keys stay Slot1 to SlotN.
-			var lastSave = _recentProfiles[SlotKey(1)];
-			var previousLast = 0;
+			var removedEntry = _recentProfiles[SlotKey(1)];
+			var removedSlot = 0;
 			for (var i = 1; i <= _recentProfiles.Count; i++)
 			{
 				if (!found && _recentProfiles[SlotKey(i)].Name == name)
 				{
 					found = true;
-					lastSave = _recentProfiles[SlotKey(i)];
-					previousLast = i;
+					removedEntry = _recentProfiles[SlotKey(i)];
+					removedSlot = i;
 					// The entry is blanked in place, which turns it into a free slot.
 					_recentProfiles[SlotKey(i)].Name = string.Empty;
 					_recentProfiles[SlotKey(i)].Path = string.Empty;
@@ -195,9 +195,9 @@ namespace API.Profiles
 				}
 			}
 
-			if (previousLast != _recentProfiles.Count)
+			if (removedSlot != _recentProfiles.Count)
 			{
-				_recentProfiles[SlotKey(_recentProfiles.Count)] = lastSave;
+				_recentProfiles[SlotKey(_recentProfiles.Count)] = removedEntry;
 			}
 		}
 	}
@@ -249,15 +249,15 @@ namespace API.Profiles
 				Directory.CreateDirectory(myAppdata);
 			}
 
-			var useriface = Path.Combine(myAppdata, UserInterfaceFolder);
-			if (!Directory.Exists(useriface))
+			var userInterfaceFolder = Path.Combine(myAppdata, UserInterfaceFolder);
+			if (!Directory.Exists(userInterfaceFolder))
 			{
-				Directory.CreateDirectory(useriface);
+				Directory.CreateDirectory(userInterfaceFolder);
 			}
 
-			FilePathItems = Path.Combine(useriface, RecentItemsFileName);
-			DirectoryPathDefaultProfile = useriface;
-			FilePathDefaultProfile = Path.Combine(useriface, DefaultProfile);
+			FilePathItems = Path.Combine(userInterfaceFolder, RecentItemsFileName);
+			DirectoryPathDefaultProfile = userInterfaceFolder;
+			FilePathDefaultProfile = Path.Combine(userInterfaceFolder, DefaultProfile);
 		}
 
 		internal void Clear()

@@ -36,9 +36,9 @@ namespace Motion.Signal.Test
 
         public MotionTest(PlatformSettings settings, double signalFrequency, double amplitude, string signalType, string controlType)
         {
-            SignalType ts = (SignalType)Enum.Parse(typeof(SignalType), signalType);
-            ControlType tc = (ControlType)Enum.Parse(typeof(ControlType), controlType);
-            _signalGenerator = new SignalGenerator(settings, signalFrequency, amplitude, ts, tc);
+            SignalType parsedSignalType = (SignalType)Enum.Parse(typeof(SignalType), signalType);
+            ControlType parsedControlType = (ControlType)Enum.Parse(typeof(ControlType), controlType);
+            _signalGenerator = new SignalGenerator(settings, signalFrequency, amplitude, parsedSignalType, parsedControlType);
 
             Algorithms = new AlgorithmParametersDictionary<string, IAlgorithm>
             {

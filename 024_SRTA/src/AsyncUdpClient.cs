@@ -45,28 +45,28 @@ namespace SRTA
         private bool BindAndConnect()
         {
             _connected = false;
-            IPAddress cIP       = IPAddress.Parse(ClientIp);
-            IPAddress sIP       = IPAddress.Parse(ServerIp);
-            var       localEnds = new IPEndPoint(cIP, UdpPort);
-            var       udpClient = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            IPAddress clientAddress = IPAddress.Parse(ClientIp);
+            IPAddress serverAddress = IPAddress.Parse(ServerIp);
+            var localEndPoint = new IPEndPoint(clientAddress, UdpPort);
+            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             try
             {
-                udpClient.Bind(localEnds);
+                socket.Bind(localEndPoint);
                 _connected = true;
             }
             catch
             {
-                BranelorLog.HighFreqLog.Debug($"Could not bind local end point: {localEnds.Address}, port {localEnds.Port}");
+                BranelorLog.HighFreqLog.Debug($"Could not bind local end point: {localEndPoint.Address}, port {localEndPoint.Port}");
                 return false;
             }
 
             _client = new UdpClient
             {
-                Client = udpClient
+                Client = socket
             };
             // Connecting filters incoming datagrams to the server endpoint and lets Send omit a
             // destination.
-            _client.Connect(sIP, UdpPort);
+            _client.Connect(serverAddress, UdpPort);
             return true;
         }
 

@@ -45,27 +45,27 @@ namespace SRTA
 
             while (offset < last)
             {
-                // Example: header 0x81 gives shift 2 and command 1, followed by two parameter
+                // Example: header 0x81 gives parameterSize 2 and command 1, followed by two parameter
                 // bytes.
-                var              shift                   = (byte)(payload[offset] >> 6);
+                var              parameterSize                   = (byte)(payload[offset] >> 6);
                 var              embedCommand = (SrtaEmbedCommands)(payload[offset] & 0x3f);
                 offset++;
                 // A truncated final entry is logged and dropped; entries already decoded have been
                 // processed.
-                if (offset + shift > last)
+                if (offset + parameterSize > last)
                 {
                     LogIncompleteEntry();
                     return;
                 }
 
-                var bytes = new byte[shift];
-                for (ushort i = 0; i < shift; i++)
+                var bytes = new byte[parameterSize];
+                for (ushort i = 0; i < parameterSize; i++)
                 {
                     bytes[i] = payload[offset];
                     offset++;
                 }
 
-                int parameter = NumberDecoder.DecodeSignedNumber(shift, bytes);
+                int parameter = NumberDecoder.DecodeSignedNumber(parameterSize, bytes);
                 ProcessCommands(embedCommand, parameter);
             }
         }

@@ -28,7 +28,7 @@ namespace SRTA
         private          string                  _fileName;
         private          uint                    _fileSize;
         private          uint                    _bytesSent;
-        private          byte[]                  _fileStream;
+        private          byte[]                  _fileBytes;
         private readonly object                  _embedStateLocker = new object();
         private          EmbedMotionStates       _embedMotionState;
         private readonly object                  _fwUpdateLocker = new object();
@@ -365,9 +365,9 @@ namespace SRTA
             var fileInfo = new FileInfo(fileName);
             _fileSize = Convert.ToUInt32(fileInfo.Length);
             BranelorLog.Log.Debug($"Size of file {_fileName} is {_fileSize}");
-            _fileStream = new byte[_fileSize];
-            var fs         = new StreamReader(fileName);
-            int bytesRead = fs.BaseStream.Read(_fileStream, 0, Convert.ToInt32(fileInfo.Length));
+            _fileBytes = new byte[_fileSize];
+            var reader = new StreamReader(fileName);
+            int bytesRead = reader.BaseStream.Read(_fileBytes, 0, Convert.ToInt32(fileInfo.Length));
             if (bytesRead != _fileSize)
             {
                 BranelorLog.Log.Error($"Error reading file, bytes read is {bytesRead}");
@@ -387,7 +387,7 @@ namespace SRTA
             if (bytesToSend > MaxBytesToSend) bytesToSend = MaxBytesToSend;
             if (bytesToSend > 0)
             {
-                _encoder.SendFirmwareFileData(bytesToSend, _fileStream, _bytesSent);
+                _encoder.SendFirmwareFileData(bytesToSend, _fileBytes, _bytesSent);
                 _bytesSent += bytesToSend;
             }
             else

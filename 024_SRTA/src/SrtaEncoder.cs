@@ -148,19 +148,19 @@ namespace SRTA
         }
 
         /// <summary>
-        /// Chunk layout: sub-type byte 1 followed by dataFileSize bytes copied from fileStream
+        /// Chunk layout: sub-type byte 1 followed by chunkSize bytes copied from fileBytes
         /// starting at offset.
         /// </summary>
-        internal void SendFirmwareFileData(uint dataFileSize, byte[] fileStream, uint offset)
+        internal void SendFirmwareFileData(uint chunkSize, byte[] fileBytes, uint offset)
         {
-            BranelorLog.Log.Debug($"Data size: {dataFileSize}");
-            byte[] payload = new byte[PacketProcessor.HeaderSize + dataFileSize + 1];
+            BranelorLog.Log.Debug($"Data size: {chunkSize}");
+            byte[] payload = new byte[PacketProcessor.HeaderSize + chunkSize + 1];
             payload[PacketProcessor.HeaderSize] = FirmwareUpdateHeaderFileData;
-            for (uint i = 0; i < dataFileSize; i++)
+            for (uint i = 0; i < chunkSize; i++)
             {
                 // The fixed index 4 places data right after the sub-type byte only when
                 // PacketProcessor.HeaderSize is 3.
-                payload[FirmwareUpdatePayloadIndex + i] = fileStream[i + offset];
+                payload[FirmwareUpdatePayloadIndex + i] = fileBytes[i + offset];
             }
 
             PublishUdpPacket(SrtaPayloadTypes.FirmwareUpdate, payload);

@@ -13,8 +13,8 @@ namespace SRTA
         private VelocityTrapDiagPublisher _publisher;
         internal bool Publish { get; set; }
 
-        private const string _fileName = "Diagnostics";
-        private const string _fileExtension = ".vt";
+        private const string FileName = "Diagnostics";
+        private const string FileExtension = ".vt";
         private const byte ByteStreamHeaderSize = 4; // Used for data size
 
         /// <summary>
@@ -50,14 +50,14 @@ namespace SRTA
         /// </summary>
         private QueueFixedSize<byte[]> CreateHistory(ushort size)
         {
-            List<byte[]> PositionsBuffer = new List<byte[]>(size);
+            List<byte[]> entries = new List<byte[]>(size);
 
             for (int i = 0; i < size; i++)
             {
                 byte[] entry = new byte[_entrySizeBytes];
-                PositionsBuffer.Add(entry);
+                entries.Add(entry);
             }
-            return new QueueFixedSize<byte[]>(size, PositionsBuffer);
+            return new QueueFixedSize<byte[]>(size, entries);
         }
 
         /// <summary>
@@ -176,7 +176,7 @@ namespace SRTA
             }
 
             // The timestamp in the file name keeps each save distinct, to one-second resolution.
-            EmbedLog.WriteBytes($"{_fileName}_{DateTime.Now:yyyyMMddTHHmmss}{_fileExtension}", scratch);
+            EmbedLog.WriteBytes($"{FileName}_{DateTime.Now:yyyyMMddTHHmmss}{FileExtension}", scratch);
         }
     }
 

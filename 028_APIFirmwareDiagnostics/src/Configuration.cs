@@ -19,7 +19,7 @@ namespace API.FirmwareDiagnostics
         private MemoryMappedViewStream _viewStream;
         private readonly string _mmfName = "Local\\WelteFenFwConfig";
         private readonly int _mmfViewSize = 12;
-        private Thread _motionDataThread;
+        private Thread _readThread;
 
 
         private readonly object _shutdownLocker = new object();
@@ -53,8 +53,8 @@ namespace API.FirmwareDiagnostics
             InitializedMemoryMappedFile();
 
             ShutdownRequest = false;
-            _motionDataThread = new Thread(ReadMotionData);
-            _motionDataThread.Start();
+            _readThread = new Thread(ReadConfigurationUpdates);
+            _readThread.Start();
         }
 
         public void Stop()
@@ -62,10 +62,10 @@ namespace API.FirmwareDiagnostics
             BranelorLog.Log.Debug("Stopping");
             ShutdownRequest = true;
 
-            if ((_motionDataThread != null) && (_motionDataThread.IsAlive))
+            if ((_readThread != null) && (_readThread.IsAlive))
             {
                 // Waits at most three seconds, then returns even if the reader is still running.
-                _motionDataThread.Join(3000);
+                _readThread.Join(3000);
             }
 
             BranelorLog.Log.Debug("Done");
@@ -99,12 +99,12 @@ namespace API.FirmwareDiagnostics
             return success;
         }
 
-        private void ReadMotionData()
+        private void ReadConfigurationUpdates()
         {
             // View layout is three Int32 values: update counter at offset 0, setting identifier at
             // 4, raw value at 8.
             var data = new byte[_mmfViewSize];
-            var motionCounter = 0;
+            var previousUpdateCounter = 0;
             var isFirst = true;
 
             while (!ShutdownRequest)
@@ -130,7 +130,7 @@ namespace API.FirmwareDiagnostics
                         {
                             isFirst = false;
                         }
-                        else if (updateCounter != motionCounter)
+                        else if (updateCounter != previousUpdateCounter)
                         {
                             _event.Name = (SrtaConfiguration)BitConverter.ToInt32(data, 4);
                             // The raw integer is in thousandths, so 2500 becomes 2.5.
@@ -141,7 +141,7 @@ namespace API.FirmwareDiagnostics
                             Data?.Invoke(this, _event);
                         }
 
-                        motionCounter = updateCounter;
+                        previousUpdateCounter = updateCounter;
                         // Yields the time slice without sleeping, so polling stays busy.
                         Thread.Sleep(0);
                     }

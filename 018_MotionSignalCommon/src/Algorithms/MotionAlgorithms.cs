@@ -479,7 +479,7 @@ namespace Motion.Signal.Common.Algorithms
                                                      settings.PitchPercent, settings.RollPercent, settings.PitchRollPercent, settings.HeavePercent,
                                                      settings.MotionSettings.SampleRateHz, settings.MotionSettings.GlobalIntensity);
 
-            // Each calibration row holds four columns in the order start, low, med, high.
+            // Each calibration row holds four columns in the order percent, hard, soft, soft percent.
             for (int d = 0; d < degreesOfFreedom; ++d)
             {
                 MotionCalibrations branelor = settings.MotionSettings.MotionCalibrations[d];
@@ -487,20 +487,20 @@ namespace Motion.Signal.Common.Algorithms
                 int count = branelor.NumberOfMotions;
                 double max = branelor.Max;
 
-                double[] start = new double[count];
-                double[] low = new double[count];
-                double[] med = new double[count];
-                double[] high = new double[count];
+                double[] percent = new double[count];
+                double[] hard = new double[count];
+                double[] soft = new double[count];
+                double[] softPercent = new double[count];
 
                 for (int m = 0; m < count; ++m)
                 {
-                    start[m] = branelor.Calibrations[m, 0];
-                    low[m] = branelor.Calibrations[m, 1];
-                    med[m] = branelor.Calibrations[m, 2];
-                    high[m] = branelor.Calibrations[m, 3];
+                    percent[m] = branelor.Calibrations[m, 0];
+                    hard[m] = branelor.Calibrations[m, 1];
+                    soft[m] = branelor.Calibrations[m, 2];
+                    softPercent[m] = branelor.Calibrations[m, 3];
                 }
 
-                _motionCalculator.AddMotion(d, count, max, start, low, med, high);
+                _motionCalculator.AddMotion(d, count, max, percent, hard, soft, softPercent);
             }
         }
 

@@ -179,10 +179,10 @@ namespace Motion.Signal.Common.Plugins
                 return;
             }
 
-            Process[] pname = null;
+            Process[] gameProcesses = null;
             try
             {
-                pname = Process.GetProcessesByName(_applicationExeName);
+                gameProcesses = Process.GetProcessesByName(_applicationExeName);
             }
             catch (Exception ex)
             {
@@ -190,12 +190,12 @@ namespace Motion.Signal.Common.Plugins
             }
 
             _isGameClosed = false;
-            if (pname != null && pname.Length != 0)
+            if (gameProcesses != null && gameProcesses.Length != 0)
             {
                 // Only the first matching process is killed, so the DLL is not locked while being
                 // replaced.
-                pname[0].Kill();
-                pname[0].WaitForExit();
+                gameProcesses[0].Kill();
+                gameProcesses[0].WaitForExit();
                 _isGameClosed = true;
             }
 
@@ -215,19 +215,19 @@ namespace Motion.Signal.Common.Plugins
 
         private void WaitForApplication()
         {
-            Process[] pname = null;
+            Process[] gameProcesses = null;
             bool pluginLoaded = false;
             while (!ShutdownRequest)
             {
-                pname = null;
+                gameProcesses = null;
                 try
                 {
-                    pname = Process.GetProcessesByName(_applicationExeName);
+                    gameProcesses = Process.GetProcessesByName(_applicationExeName);
 
-                    if (pname != null && pname.Length != 0)
+                    if (gameProcesses != null && gameProcesses.Length != 0)
                     {
                         // Get the game path
-                        var gamePath = pname[0].MainModule.FileName;
+                        var gamePath = gameProcesses[0].MainModule.FileName;
 
                         // Setting Location persists the discovered folder so later starts skip
                         // waiting.

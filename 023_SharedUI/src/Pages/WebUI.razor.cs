@@ -44,7 +44,7 @@ namespace SharedUI.Pages
             Dictionary<string, string> result = new Dictionary<string, string>();
 
             System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName());
-            var _httpClient = new HttpClient();
+            var httpClient = new HttpClient();
 
             // Get all available interfaces
             foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
@@ -61,9 +61,9 @@ namespace SharedUI.Pages
                         // page text promises.
                         if (ip.Address.AddressFamily != AddressFamily.InterNetworkV6)
                         {
-                            var _address = "http://" + ip.Address.ToString();
+                            var address = "http://" + ip.Address.ToString();
                             // This one address is never listed or probed.
-                            if (_address == "http://192.168.153.1")
+                            if (address == "http://192.168.153.1")
                                 continue;
 
                             HttpResponseMessage? httpResponse = null;
@@ -72,7 +72,7 @@ namespace SharedUI.Pages
                                 // Only headers are awaited, so a reachable server counts without
                                 // downloading the body; a refused or timed-out request leaves
                                 // httpResponse null and reads as not running.
-                                httpResponse = await _httpClient.GetAsync(_address, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+                                httpResponse = await httpClient.GetAsync(address, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
                             }
                             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
                             {
@@ -80,12 +80,12 @@ namespace SharedUI.Pages
 
                             // Newlines separate name, description and status; the markup turns
                             // them into line breaks.
-                            var _entry = networkInterface.Name + "\n" + networkInterface.Description + "\nStatus: ";
-                            _entry += httpResponse != null && httpResponse.IsSuccessStatusCode ? "Running" : "Not Running";
+                            var entry = networkInterface.Name + "\n" + networkInterface.Description + "\nStatus: ";
+                            entry += httpResponse != null && httpResponse.IsSuccessStatusCode ? "Running" : "Not Running";
 
                             // Add throws on a duplicate key, so the same address on two interfaces
                             // would fail the whole listing.
-                            result.Add(_address, _entry);
+                            result.Add(address, entry);
                         }
                     }
                 }

@@ -26,7 +26,7 @@ namespace Motion.Signal.DorvaTia
         //Cache
         private double _surge;
         private double _sway;
-        private double _speedMs;
+        private double _speedMps;
         private double _rpm;
         private int _gear;
         private double _turningRadius;
@@ -66,7 +66,7 @@ namespace Motion.Signal.DorvaTia
         private bool _physicsShutdownRequest;
 
         //Threading
-        private Thread _renderThread;
+        private Thread _physicsThread;
 
         //Event
         private PhysicsDataEventArgs _physicsEvent;
@@ -90,8 +90,8 @@ namespace Motion.Signal.DorvaTia
 
             _physicsShutdownRequest = false;
 
-            _renderThread = new Thread(PhysicsLoop);
-            _renderThread.Start();
+            _physicsThread = new Thread(PhysicsLoop);
+            _physicsThread.Start();
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace Motion.Signal.DorvaTia
                 Monitor.Pulse(_physicsLocker);
             }
 
-            _renderThread.Join(3000);
+            _physicsThread.Join(3000);
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace Motion.Signal.DorvaTia
         /// </summary>
         private void Restart()
         {
-            _speedMs = 0;
+            _speedMps = 0;
             _rpm = 0;
             _state = CarState.Standby;
 
@@ -228,32 +228,32 @@ namespace Motion.Signal.DorvaTia
             _turningRadius = 10 / steeringFactor;
 
             // Centripetal acceleration v² over r; it is negative when steering left.
-            _sway = Math.Pow(_speedMs, 2) / _turningRadius;
+            _sway = Math.Pow(_speedMps, 2) / _turningRadius;
         }
 
         private void CalculateSpeed()
         {
             // Trapezoidal step with time in ms: (a0 + a1) / 2 * dt / 1000. With 2 m/s² on both
             // sides and 50 ms this adds 0.1 m/s.
-            double newSpeed = (_previousSurge + _surge) * _deltaTimeMs / 2000;
+            double speedIncrement = (_previousSurge + _surge) * _deltaTimeMs / 2000;
 
-            _speedMs += newSpeed;
+            _speedMps += speedIncrement;
 
             //Temporal
             _gear = 1;
 
             // Braking never drives the car backwards; speed stops at zero.
-            if (_speedMs < 0)
+            if (_speedMps < 0)
             {
-                _speedMs = 0;
+                _speedMps = 0;
 
                 return;
             }
 
             //Cap
-            if (_speedMs > ThirdGearMaxSpeed)
+            if (_speedMps > ThirdGearMaxSpeed)
             {
-                _speedMs = ThirdGearMaxSpeed;
+                _speedMps = ThirdGearMaxSpeed;
             }
         }
 
@@ -263,14 +263,14 @@ namespace Motion.Signal.DorvaTia
         /// </summary>
         private void CalculateGear()
         {
-            if (_speedMs < FirstGearMaxSpeed)
+            if (_speedMps < FirstGearMaxSpeed)
             {
                 _gear = 1;
 
                 return;
             }
 
-            if (_speedMs < SecondGearMaxSpeed)
+            if (_speedMps < SecondGearMaxSpeed)
             {
                 _gear = 2;
 
@@ -286,15 +286,15 @@ namespace Motion.Signal.DorvaTia
             // at that gear's top speed.
             if (_gear == 1)
             {
-                _rpm = _speedMs / FirstGearMaxSpeed * EngineMaxRpm;
+                _rpm = _speedMps / FirstGearMaxSpeed * EngineMaxRpm;
             }
             else if (_gear == 2)
             {
-                _rpm = _speedMs / SecondGearMaxSpeed * EngineMaxRpm;
+                _rpm = _speedMps / SecondGearMaxSpeed * EngineMaxRpm;
             }
             else
             {
-                _rpm = _speedMs / ThirdGearMaxSpeed * EngineMaxRpm;
+                _rpm = _speedMps / ThirdGearMaxSpeed * EngineMaxRpm;
             }
 
             if (_rpm < IdleRpm)
@@ -346,10 +346,10 @@ namespace Motion.Signal.DorvaTia
 
                     // In standby the throttle revs the engine freely: full throttle adds 16000 -
                     // 6000 = 10000 rpm/s, while no throttle drops it by 6000 rpm/s.
-                    double targetRpm = GetThrottleFactor(localThrottle) * EngineMaxAcceleration;
-                    targetRpm -= EngineDeceleration;
+                    double rpmRatePerSecond = GetThrottleFactor(localThrottle) * EngineMaxAcceleration;
+                    rpmRatePerSecond -= EngineDeceleration;
 
-                    _rpm += targetRpm * _deltaTimeMs / 1000;
+                    _rpm += rpmRatePerSecond * _deltaTimeMs / 1000;
                     if (_rpm < IdleRpm)
                     {
                         _rpm = IdleRpm;
@@ -373,7 +373,7 @@ namespace Motion.Signal.DorvaTia
                 _physicsEvent.SurgeAcceleration = _surge;
                 _physicsEvent.SwayAcceleration = _sway;
                 _physicsEvent.EngineRpm = _rpm;
-                _physicsEvent.SpeedMph = _speedMs * MsToMphFactor;
+                _physicsEvent.SpeedMph = _speedMps * MsToMphFactor;
 
                 //Emit the telemetry
                 Data?.Invoke(this, _physicsEvent);
