@@ -2,7 +2,7 @@
 // board), which are devices not available here. This file holds what both boards share: the
 // SRTA link over UDP (connect, heartbeats, silence), state requests with follow-up states,
 // readbacks, configuration printing, the firmware-update handshake, hardware-id update, reset
-// and diagnostics entries. Wire rules follow 024_SRTA (SrtaEncoder/SrtaDecoder and friends).
+// and diagnostics entries. Wire rules follow SRTA (SrtaEncoder/SrtaDecoder and friends).
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;

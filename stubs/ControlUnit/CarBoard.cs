@@ -1,4 +1,4 @@
-// Stand-in for the RC car's control board (DIS board states = 025 EmbedDisStates): it drives a
+// Stand-in for the RC car's control board (DIS board states = ControlsPlatform EmbedDisStates): it drives a
 // simple car model from the steering and pedal values it receives and reports IMU and lap readbacks.
 using System.Net;
 using Controls.Platform;

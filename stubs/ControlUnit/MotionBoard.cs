@@ -1,4 +1,4 @@
-// Stand-in for the rig's motion control unit (SRTA board states = 024 EmbedMotionStates).
+// Stand-in for the rig's motion control unit (SRTA board states = SRTA EmbedMotionStates).
 using System.Net;
 using SRTA;
 

@@ -1,4 +1,4 @@
-// Stand-in for the games (host programs writing telemetry) that the game readers 002-030 and the MSFS
+// Stand-in for the games (host programs writing telemetry) that the MotionSignal* game readers and the MSFS
 // class listen to. It plays one chosen game: a simple car drives a loop (cruise, brake, a
 // right corner, accelerate, a left corner; a plane for XPlane, DCS and MSFS: level, nose down, bank
 // right, nose up, bank left) and its state goes out in that game's layout:

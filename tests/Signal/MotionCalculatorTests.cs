@@ -4,8 +4,8 @@ using Motion.Signal.AlgorithmsWrapper;
 namespace Tests.Signal
 {
     /// <summary>
-    /// The motion rules of the native library (035), through 009's MotionCalculator as
-    /// MotionAlgorithms calls it.
+    /// The motion rules of the native library (MotionSignalAlgorithms), through the wrapper's
+    /// MotionCalculator as MotionAlgorithms calls it.
     /// </summary>
     [Collection(SignalCollection.Name)]
     public class MotionCalculatorTests

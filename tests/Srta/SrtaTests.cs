@@ -8,7 +8,7 @@ using SRTA;
 namespace Tests.Srta
 {
     /// <summary>
-    /// The rig's PlatformController (010) over SRTA (024) against the stand-in board on loopback.
+    /// The rig's PlatformController (MotionPlatform) over SRTA against the stand-in board on loopback.
     /// One collection: the firmware test puts a Firmware folder beside the tests for a moment.
     /// </summary>
     [Collection("Srta")]

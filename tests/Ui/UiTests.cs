@@ -11,7 +11,7 @@ using SharedUI.Data;
 namespace Tests.Ui
 {
     /// <summary>
-    /// The UI's ViewModelService against a view-model server on a test pipe (022's NamedPipeServer):
+    /// The UI's ViewModelService against a view-model server on a test pipe (APIViewModelServer's NamedPipeServer):
     /// the server answers the client's view-model request with its controls and records the actions
     /// that come back; pages render through bUnit with that service.
     /// </summary>

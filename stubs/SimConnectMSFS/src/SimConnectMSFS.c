@@ -3,7 +3,7 @@
  * Microsoft Flight Simulator, a host program that isn't here. This one serves the values that
  * stubs/Games writes for MSFS into the file /dev/shm/SimConnectMSFS: 12 doubles, [0] a frame counter
  * that the game advances after writing [1..11] (Category, Speed, Surge, Sway, Heave, Pitch, Roll,
- * Engine1, Engine2, Rotor, Tail: the SimDataIndex order of the 021 wrapper).
+ * Engine1, Engine2, Rotor, Tail: the SimDataIndex order of the MotionSignalSimConnectWrapper wrapper).
  * Exports the three calls the wrapper imports (cdecl): Start, GetData, Stop.
  */
 #include <fcntl.h>
