@@ -169,12 +169,7 @@ namespace API.RenmeZa
 
             // A new controller is created on every call; a previous one is stopped and
             // unsubscribed first.
-            if (_platform is not null)
-            {
-                _platform.StateChanged -= OnPlatformStateChanged;
-                _platform.Readbacks -= OnReadbacks;
-                _platform.Stop();
-            }
+            StopPlatform();
             _platform = new(srtaSettings);
             try
             {
@@ -334,14 +329,7 @@ namespace API.RenmeZa
         {
             BranelorLogger.DisLog.Log.Debug("Stopping");
 
-            if (_platform is not null)
-            {
-                // Handlers are removed before stopping so no state or readback event reaches this
-                // object during shutdown.
-                _platform.StateChanged -= OnPlatformStateChanged;
-                _platform.Readbacks -= OnReadbacks;
-                _platform.Stop();
-            }
+            StopPlatform();
 
             _reader.Data -= OnReaderData;
             _reader.Stop();
@@ -351,6 +339,18 @@ namespace API.RenmeZa
             // Closes the device input log; Start will not reinitialize it because
             // _isLoggingStarted stays true.
             BranelorLogger.DisLog.Close();
+        }
+
+        private void StopPlatform()
+        {
+            if (_platform is not null)
+            {
+                // Handlers are removed before stopping so no state or readback event reaches this
+                // object during shutdown.
+                _platform.StateChanged -= OnPlatformStateChanged;
+                _platform.Readbacks -= OnReadbacks;
+                _platform.Stop();
+            }
         }
 
         /// <summary>
