@@ -158,6 +158,9 @@ namespace Motion.Signal.Common.DataStream
                 AddMotionData(e.Data, deltaTime);
 
                 IsFirstMotionData = false;
+                // Only a forward step updates the stored delta, so a backward step never stores a
+                // negative one.
+                _previousDeltaTimeMs = deltaTime;
             }
             else if (deltaTime < 0)
             {
@@ -170,12 +173,6 @@ namespace Motion.Signal.Common.DataStream
             }
 
             _previousTimeMs = time;
-            // Only a forward step updates the stored delta, so a backward step never stores a
-            // negative one.
-            if (deltaTime > 0)
-            {
-                _previousDeltaTimeMs = deltaTime;
-            }
         }
         #endregion
     }

@@ -156,6 +156,8 @@ public abstract class UdpMotionDualPort
             _stopwatch.Restart();
             AddMotionData(e.Data, deltaTimeMs);
             IsFirstMotionData = false;
+            // Stores only a positive delta, so a backwards step in a row reuses the last forward delta.
+            _previousDeltaTimeMs = deltaTimeMs;
         }
         else if (deltaTimeMs < 0)
         {
@@ -166,11 +168,6 @@ public abstract class UdpMotionDualPort
         }
 
         _previousTimeMs = currentTimeMs;
-        // Stores only a positive delta, so a backwards step in a row reuses the last forward delta.
-        if (deltaTimeMs > 0)
-        {
-            _previousDeltaTimeMs = deltaTimeMs;
-        }
     }
 
     public virtual void OnGaugesData(object sender, UdpEventArgs e)
