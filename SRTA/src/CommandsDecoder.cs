@@ -47,7 +47,7 @@ namespace SRTA
             {
                 // Example: header 0x81 gives parameterSize 2 and command 1, followed by two parameter
                 // bytes.
-                var              parameterSize                   = (byte)(payload[offset] >> 6);
+                var              parameterSize = (byte)(payload[offset] >> 6);
                 var              embedCommand = (SrtaEmbedCommands)(payload[offset] & 0x3f);
                 offset++;
                 // A truncated final entry is logged and dropped; entries already decoded have been
