@@ -132,6 +132,11 @@ namespace Motion.Signal.Codemasters
             double velocityY = BitConverter.ToSingle(buffer, 36) * FpsToMps;
             double velocityMagnitude = Math.Sqrt(velocityX * velocityX + velocityY * velocityY);
             double velocityAngle = CalculateAngle(velocityX, velocityY, velocityMagnitude);
+            if (IsFirstMotionData)
+            {
+                _prevVelocityX = velocityX;
+                _prevVelocityY = velocityY;
+            }
             
             // Velocities are differentiated per packet; the * 1000 converts the millisecond
             // interval to seconds so results are in m/s².
@@ -172,6 +177,10 @@ namespace Motion.Signal.Codemasters
             _previousJerk = swayJerk;
             
             double rawHeaveVelocity = BitConverter.ToSingle(buffer, 40) * FpsToMps;
+            if (IsFirstMotionData)
+            {
+                _prevHeaveVelocity = rawHeaveVelocity;
+            }
             double heaveAcceleration = (rawHeaveVelocity - _prevHeaveVelocity) / deltaTimeMs * 1000.0;
             _prevHeaveVelocity = rawHeaveVelocity;
             
