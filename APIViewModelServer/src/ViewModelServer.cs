@@ -20,6 +20,8 @@ namespace API.ViewModelServer
         private volatile bool _clientControlsInitialized;
         private readonly object _statusLocker = new object();
         private Status _status;
+        // Guards the view updates, which the transport thread and the view model's thread both use.
+        private readonly object _viewUpdatesLocker = new object();
 
         internal Status Status
         {
@@ -75,37 +77,43 @@ namespace API.ViewModelServer
 
         internal bool AddControls(string viewModelId, List<ViewBasic> Controls)
         {
-            _viewModelId = viewModelId;
-            _currentViewUpdatesKeys.Clear();
-            _currentViewUpdates.Clear();
-            foreach (var viewControl in Controls)
+            lock (_viewUpdatesLocker)
             {
-                if (_currentViewUpdatesKeys.Contains(viewControl.Key))
-                    return false;
-                _currentViewUpdatesKeys.Add(viewControl.Key);
-                _currentViewUpdates.Add(viewControl);
+                _viewModelId = viewModelId;
+                _currentViewUpdatesKeys.Clear();
+                _currentViewUpdates.Clear();
+                foreach (var viewControl in Controls)
+                {
+                    if (_currentViewUpdatesKeys.Contains(viewControl.Key))
+                        return false;
+                    _currentViewUpdatesKeys.Add(viewControl.Key);
+                    _currentViewUpdates.Add(viewControl);
+                }
+                _transportServer.Send(_currentViewUpdates.Serialize());
+                _clientControlsInitialized = true;
+                return true;
             }
-            _transportServer.Send(_currentViewUpdates.Serialize());
-            _clientControlsInitialized = true;
-            return true;
         }
         
         internal bool SendViewUpdates(List<string> controlKeys)
         {
             if (!_clientControlsInitialized)
                 return true;
-            _viewUpdatesForClient.Clear();
-            foreach (var key in controlKeys)
+            lock (_viewUpdatesLocker)
             {
-                if (key is null)
-                    continue;
-                var viewControl = _currentViewUpdates.Get(key);
-                if (viewControl is null)
-                    return false;
-                _viewUpdatesForClient.Add(viewControl);               
+                _viewUpdatesForClient.Clear();
+                foreach (var key in controlKeys)
+                {
+                    if (key is null)
+                        continue;
+                    var viewControl = _currentViewUpdates.Get(key);
+                    if (viewControl is null)
+                        return false;
+                    _viewUpdatesForClient.Add(viewControl);               
+                }
+                _transportServer.Send(_viewUpdatesForClient.Serialize());
+                return true;
             }
-            _transportServer.Send(_viewUpdatesForClient.Serialize());
-            return true;
         }
 
         private void OnData(object sender, ByteArrayEventArgs e)
@@ -113,7 +121,8 @@ namespace API.ViewModelServer
             var action = new UserAction(e.Data);
             if(action.Action == UserActions.ViewModelRequest && action.Key == _viewModelId)
             {
-                _transportServer.Send(_currentViewUpdates.Serialize());
+                lock (_viewUpdatesLocker)
+                    _transportServer.Send(_currentViewUpdates.Serialize());
                 _clientControlsInitialized = true;
             }
             else
