@@ -107,8 +107,9 @@ namespace Motion.Platform
             RequestEmbedState?.Invoke(this, new EmbedStateEventArgs((int)state));
             lock (_waitLocker)
             {
-                // Pulse is lost if the wait thread is not currently in Wait, in which case this
-                // request is not timed.
+                // The flag keeps the request for the wait thread when it is not in Wait at this
+                // moment, so every request is timed.
+                _stateRequested = true;
                 System.Threading.Monitor.Pulse(_waitLocker);
             }
         }
@@ -121,17 +122,24 @@ namespace Motion.Platform
                 {
                     // Blocks until a request or shutdown; spurious wakeups also start a timed
                     // check. The flag is checked first, so a Stop while the thread was busy is not missed.
-                    if (!_waitShutdownRequest)
+                    if (!_waitShutdownRequest && !_stateRequested)
                         System.Threading.Monitor.Wait(_waitLocker);
                     if (_waitShutdownRequest)
                         break;
+                    _stateRequested = false;
                 }
 
                 var signaled = _embedStateChanged.WaitOne(WaitTimeoutMs);
                 // Success needs the requested board state reported within WaitTimeoutMs, even if
-                // the board has moved on since.
-                if (signaled)
-                    continue;
+                // the board has moved on since. Each request resets the event, so a signal answers
+                // the latest one; a request made during a wait that timed out is timed anew.
+                lock (_waitLocker)
+                {
+                    if (signaled)
+                        _stateRequested = false;
+                    if (signaled || _stateRequested)
+                        continue;
+                }
 
                 // ControllerFault is refused while Disconnected, so in that state a failure is
                 // only logged.
@@ -327,6 +335,7 @@ namespace Motion.Platform
         private readonly StateMachine<PlatformStates> _stateMachine;
         private SRTA.EmbedMotionStates _embedMotionState;
         private bool _waitShutdownRequest;
+        private bool _stateRequested;
         private System.Threading.Thread _waitThread;
         private readonly System.Threading.AutoResetEvent _embedStateChanged;
         private readonly object _waitLocker = new object();

@@ -99,6 +99,31 @@ namespace Tests.Srta
         }
 
         [Fact]
+        public void RequestMadeWhileAnotherIsTimedGetsItsOwnDeadline()
+        {
+            _board = new LateBoard(new IPEndPoint(IPAddress.Parse("127.0.0.2"), _port), new IPEndPoint(IPAddress.Loopback, _port));
+            _board.Start();
+            StartController();
+            WaitFor(() => _controller.State == PlatformStates.Off);
+            _board.ForceState((int)EmbedMotionStates.Shutdown);
+            Thread.Sleep(200);
+            // Homing is requested; Homed comes 500 ms later and requests Stancing while Homing is still timed.
+            _controller.State = PlatformStates.TurningOn;
+            WaitFor(() => _controller.State == PlatformStates.On);
+            lock (_states) Assert.DoesNotContain(PlatformStates.ControllerFault, _states);
+        }
+
+        /// <summary>A board that homes without reporting Homing, and reports Stancing 700 ms after the request.</summary>
+        private class LateBoard : MotionBoard
+        {
+            public LateBoard(IPEndPoint local, IPEndPoint peer) : base(local, peer, 42, 5, 6) { }
+
+            protected override void OnStateRequest(int request) => ReportSequence(request == (int)EmbedMotionStates.Homing
+                ? new[] { (500, (int)EmbedMotionStates.Homed) }
+                : new[] { (700, request), (400, (int)EmbedMotionStates.Stanced) });
+        }
+
+        [Fact]
         public void RefusedRequestKeepsStateAndStopDoesNotWaitForPendingRequest()
         {
             StartController();
