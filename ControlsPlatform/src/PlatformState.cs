@@ -122,11 +122,11 @@ namespace Controls.Platform
 
 		private void RequestState(EmbedDisStates state)
 		{
-			RequestEmbedState?.Invoke(this, new EmbedStateEventArgs((int)state));
-			// A report that arrives before the Reset below is cleared, and the waiter then times
-			// out.
+			// The expected state is stored and the event reset before the request is sent, so a
+			// very fast board reply is not discarded.
 			_expectedState = state;
 			_embedStateChanged.Reset();
+			RequestEmbedState?.Invoke(this, new EmbedStateEventArgs((int)state));
 			// Wakes the waiter so that it starts timing this request.
 			lock(_waitLocker) { Monitor.Pulse(_waitLocker); }
 		}

@@ -67,6 +67,29 @@ namespace Tests.RcCar
             Wait(() => restartedFrames > 0);
         }
 
+        [Fact]
+        public void BoardReplyThatComesWithTheRequestIsNotLost()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+            BranelorLogger.BranelorLog.Initialize();
+            const BindingFlags Internal = BindingFlags.NonPublic | BindingFlags.Instance;
+            var type = typeof(Controls.Platform.PlatformController).Assembly.GetType("Controls.Platform.PlatformState");
+            var platform = Activator.CreateInstance(type, true);
+            var state = type.GetProperty("State", Internal);
+            void Report(Controls.Platform.EmbedDisStates s) => type.GetMethod("OnEmbedDisState", Internal).Invoke(platform, new object[] { null, new SRTA.EmbedStateEventArgs((int)s) });
+            // The board answers each request at once, before the request call has returned.
+            type.GetEvent("RequestEmbedState", Internal).GetAddMethod(true).Invoke(platform, new object[] { new EventHandler<SRTA.EmbedStateEventArgs>((_, e) => Report((Controls.Platform.EmbedDisStates)e.State)) });
+            type.GetMethod("Start", Internal).Invoke(platform, null);
+            try
+            {
+                Report(Controls.Platform.EmbedDisStates.Shutdown);
+                state.SetValue(platform, Controls.Platform.PlatformStates.TurningOn);
+                Thread.Sleep(1500);
+                Assert.Equal(Controls.Platform.PlatformStates.TurningOn, state.GetValue(platform));
+            }
+            finally { type.GetMethod("Stop", Internal).Invoke(platform, null); }
+        }
+
         private void Start()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
