@@ -310,12 +310,13 @@ namespace SRTA
 
         /// <summary>
         /// A manual update is accepted only while the controller is in Shutdown; the started flag
-        /// stays false, so the Tick and Tock handlers ignore the resulting states.
+        /// is set, so the Tick and Tock handlers send the file.
         /// </summary>
         internal bool Update(string firmwareFileName)
         {
             if (EmbedMotionState != EmbedMotionStates.Shutdown) return false;
             _fileName = firmwareFileName;
+            FwUpdateStarted = true;
             _encoder.StateRequest(SrtaMotionStateRequests.FirmwareUpdateStarted);
             return true;
         }

@@ -163,6 +163,29 @@ namespace Tests.Srta
         }
 
         [Fact]
+        public void ManualFirmwareUpdateFromShutdownIsSentWhole()
+        {
+            var folder = Path.Combine(AppContext.BaseDirectory, "Firmware");
+            var image = new byte[3000];
+            new Random(2).NextBytes(image);
+            Directory.CreateDirectory(folder);
+            try
+            {
+                // Not an installer file name, so only the manual request starts the update.
+                File.WriteAllBytes(Path.Combine(folder, "manual.bin"), image);
+                StartBoard(firmware: 5, newFirmware: 6);
+                StartController();
+                WaitFor(() => _controller.State == PlatformStates.Off);
+                _board.ForceState((int)EmbedMotionStates.Shutdown);
+                var processor = (SrtaProcessor)typeof(PlatformController).GetField("_srtaProcessor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(_controller);
+                WaitFor(() => processor.FirmwareUpdate("manual.bin"));
+                WaitFor(() => Readback(0, v => (v & 0xFF) == 6), 10000);
+                Assert.Equal(image, _board.Firmware);
+            }
+            finally { Directory.Delete(folder, true); }
+        }
+
+        [Fact]
         public void DiagnosticsGoToEmbedLogAndVelocityTrapIsSavedOnStop()
         {
             StartBoard();
