@@ -420,10 +420,6 @@ namespace API.ViewModels.SimpleUI
             // Isolate the list of names from the dictionary.
             var gameNames = _gameDictionary.Values.ToList();
 
-            // Initialized variables before starting because Start may instantaneously call OnGameDetected.
-            _profiles.GameDetected += OnGameDetected;
-            // Start can raise GameDetected at once, so everything that OnGameDetected touches must
-            // already be set.
             _profiles.Start(gameNames, _profilesParameters.GenerateDefaultParameters(), true);
 
             // Create the controls when the SimpleUIInterface initializes; define the controls that will be visible to customers.
@@ -446,8 +442,9 @@ namespace API.ViewModels.SimpleUI
             _labelSwVersion = $"Software: {SwVersion}";
             _gameDetected = Games.None;
 
-            // Subscribed last, so a first-data event cannot arrive before the controls and the
-            // state exist.
+            // Subscribed last, so a first-data or game-detected event cannot arrive before the
+            // controls, the contents and the state exist. Detection reports again on every tick.
+            _profiles.GameDetected += OnGameDetected;
             BranelorInstance.MotionSignalFirstData += OnMotionSignalFirstData;
 
             // This must be last
@@ -2918,8 +2915,7 @@ namespace API.ViewModels.SimpleUI
         }
 
         /// <summary>
-        /// Runs under ControlsLocker because the profiles manager may raise it from its own thread,
-        /// including synchronously inside Start during Initialize.
+        /// Runs under ControlsLocker because the profiles manager raises it from its own thread.
         /// </summary>
         private void OnGameDetected(object sender, GameDetectEventArgs e)
         {
