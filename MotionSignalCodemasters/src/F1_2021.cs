@@ -112,7 +112,7 @@ namespace Motion.Signal.Codemasters
             // Gear and speed come from the last telemetry datagram, so they stay 0 until one has
             // arrived.
             int gear = _gear;
-            double speed = _speed;
+            double speed = _speed / 3.6; // the telemetry packet gives km/h
             
             MotionAlgorithms.AddPitchRollRadians(pitch, roll);
             MotionAlgorithms.AddSurgeSwayGForces(surge, sway);

@@ -143,7 +143,7 @@ namespace Motion.Signal.Codemasters
             double pitch = -BitConverter.ToSingle(buffer, playerCarIndexOffset + 52);
             double roll = -BitConverter.ToSingle(buffer, playerCarIndexOffset + 56);
             int gear = _gear;
-            double speed = _speed;
+            double speed = _speed / 3.6; // the telemetry packet gives km/h
 
             MotionAlgorithms.AddPitchRollRadians(pitch, roll);
             MotionAlgorithms.AddSurgeSwayGForces(surge, sway);
