@@ -66,7 +66,7 @@ namespace Tests.Signal
 
         /// <summary>
         /// Pitch and roll accelerations come from their own integrated positions: a pitch rate
-        /// with no roll rate leaves roll at zero.
+        /// with no roll rate leaves roll at zero. Clear starts them anew.
         /// </summary>
         [Fact]
         public void RoadVibrationsKeepRollApartFromPitch()
@@ -80,6 +80,10 @@ namespace Tests.Signal
                 Assert.Equal(0, result[1]);
             }
             Assert.Contains(pitch, p => p != 0);
+
+            var fresh = (double[])new RoadVibrations(100, 3).Calculate(10, 1, 0).Clone();
+            vibrations.Clear();
+            Assert.Equal(fresh, vibrations.Calculate(10, 1, 0));
         }
     
         /// <summary>

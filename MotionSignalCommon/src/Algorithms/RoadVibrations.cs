@@ -56,6 +56,8 @@ namespace Motion.Signal.Common.Algorithms
         public void Clear()
         {
             _angularPositions.Clear();
+            _pitch.Clear();
+            _roll.Clear();
         }
 
         /// <summary>
