@@ -128,9 +128,9 @@ public class MotionDataEventArgs : EventArgs
                     valueMultiplier = -1;
                 }
 
-                // The frequency is scaled by dataCount and cast to short, which wraps on overflow.
-                // Example: 1200 * 30 = 36000 becomes -29536.
-                RoadVibrations[i, 0] = (short)(data[0] * dataCount);
+                // The frequency is scaled by dataCount and held at short.MaxValue, so it can't wrap.
+                // Example: 1200 * 30 = 36000 becomes 32767.
+                RoadVibrations[i, 0] = (short)Math.Min(data[0] * dataCount, short.MaxValue);
                 RoadVibrations[i, 1] = (short)(valueMultiplier * data[1]);
             }
         }
@@ -150,7 +150,7 @@ public class MotionDataEventArgs : EventArgs
                     valueMultiplier = -1;
                 }
 
-                RoadVibrations[i, 2] = (short)(data[2] * dataCount);
+                RoadVibrations[i, 2] = (short)Math.Min(data[2] * dataCount, short.MaxValue);
                 RoadVibrations[i, 3] = (short)(valueMultiplier * data[3]);
             }
         }
@@ -170,7 +170,7 @@ public class MotionDataEventArgs : EventArgs
                     valueMultiplier = -1;
                 }
 
-                RoadVibrations[i, 4] = (short)(data[4] * dataCount);
+                RoadVibrations[i, 4] = (short)Math.Min(data[4] * dataCount, short.MaxValue);
                 RoadVibrations[i, 5] = (short)(valueMultiplier * data[5]);
             }
         }
