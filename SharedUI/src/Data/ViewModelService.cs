@@ -422,13 +422,13 @@ namespace SharedUI.Data
                 return;
             }
 
-            if (viewSelection.IsDisabled)
+            // An index outside Items, such as -1 for no selection, is ignored like a disabled
+            // selection.
+            if (viewSelection.IsDisabled || item < 0 || item >= viewSelection.Items.Count)
             {
                 return;
             }
 
-            // The index is looked up directly, with no range check, so an index outside Items
-            // throws here.
             UserAction userAction = new UserAction
             {
                 Key = key,
